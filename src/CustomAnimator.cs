@@ -62,7 +62,7 @@ public class CustomAnimator
                         case State.FallenForward:
                         case State.FallenBackward:
                             // Our up body state is also changed here.
-                            if (owner.state == Mech.State.Up)
+                            if (owner.state == Mech.State.Motion)
                             {
                                 owner.state = Mech.State.Fallen;
                             }

@@ -738,7 +738,7 @@ public class NetBench : MonoBehaviour {
 										}
 										else
 										{
-											c.forcedRelayQue.AddFirst(msg);
+											c.forcedRelayQue.AddFirst(msg.MakeCopy());
 										}
 									}
 									relayActivity++;
@@ -1113,6 +1113,7 @@ public class NetBench : MonoBehaviour {
 	public void ServerStart(int uport)
 	{
 		ID_Host = NetworkTransport.AddHost(m_HostTopology, uport);
+		_localConnectionIndex = 0;
 	}
 
 	
@@ -1507,7 +1508,7 @@ public class NetBench : MonoBehaviour {
 
 			clients.Clear ();
 			persistentData.Clear ();
-			dataPackets.Clear ();
+			_dataPackets = null;
 
 			ResetIPnPort();
 		}

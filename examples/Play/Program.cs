@@ -1,7 +1,7 @@
 // The start: does the host's part (what Unity and the scene do) and no more.
 // Usage: Play [frames] [input file]. Input lines: "<frame> <action> <args>", actions:
 //   down/up <button>, keydown/keyup <KeyCode>, mousedown/mouseup <n>, mouse <dx> <dy>,
-//   cursor <x> <y>, click <GUI label>, type <text>, press <Main method, e.g. LoadWorld>.
+//   cursor <x> <y>, click <GUI label>, type <label before the field>|<text>, press <Main method, e.g. LoadWorld>.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,7 +57,7 @@ static class Program
             case "mouse": Input.SetAxis("Mouse X", float.Parse(p[0])); Input.SetAxis("Mouse Y", float.Parse(p[1])); break;
             case "cursor": Input.SetMousePosition(new Vector3(float.Parse(p[0]), float.Parse(p[1]), 0)); break;
             case "click": GUILayout.QueueClick(arg); break;
-            case "type": GUILayout.Type(arg); break;
+            case "type": GUILayout.Type(arg.Split('|')[0], arg.Split('|')[1]); break;
             case "press": typeof(global::Main).GetMethod(arg).Invoke(Scene.main, null); break;
         }
         Console.WriteLine("> " + action + " " + arg);

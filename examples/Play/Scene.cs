@@ -9,7 +9,7 @@ public static class Scene
     public static NetBench netBench;
     public static MainUI mainUI;
 
-    public static void Build(string mech3GameLocation, string world = "c1", string mission = "c1m1")
+    public static void Build(string mech3GameLocation, string world = "c1", string mission = "readerm1")
     {
         GameObject cam = new GameObject("Main Camera");
         cam.tag = "MainCamera";

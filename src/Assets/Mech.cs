@@ -5,7 +5,7 @@ using UnityEngine.Networking;
 
 using System;
 using System.IO;
-using Mech3AxInterop.Wrapper;
+using static Mech3AxInterop.Wrapper;
 using SimpleJSON;
 using Debug = UnityEngine.Debug;
 public class Mech : MonoBehaviour {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-using AStar;
+using static AStar;
 
 public class AllebexStuff : MonoBehaviour
 {

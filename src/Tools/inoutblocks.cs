@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 
-using AStar;
+using static AStar;
 using System.Collections.Generic;
 
 public class InOut

@@ -50,7 +50,7 @@ public class Critical
 		set{
 			if (value != _hits){
 				if (value > criticalHitMultiplier && _hits < criticalHitMultiplier && value > criticalHitMultiplier
-					 && ownerMech != null && ownerMech.controlMode == ControlMode.Player && ownerMech.betty != null){
+					 && ownerMech != null && ownerMech.controlMode == Mech.ControlMode.Player && ownerMech.betty != null){
 					ownerMech.betty.Play(ownerMech.betty.snd_criticalHit);
 				}
 				_hits = value;
@@ -258,7 +258,7 @@ public class Critical
 				Firepoint avail_fire = ownerMech.NextAvailFirepoint (mechPart);
 				if (avail_fire != null) {
 					ownerMech.weapons.Add (ownerMech.weapons.Count, Weapon.Mount (this, avail_fire));
-					if (ownerMech.controlMode == ControlMode.Player) {
+					if (ownerMech.controlMode == Mech.ControlMode.Player) {
 						if (MainUI.mainUI != null && MainUI.mainUI.weapons != null) {
 							if (MainUI.mainUI.weapons.owner == ownerMech) {
 								MainUI.mainUI.weapons.Destroy ();

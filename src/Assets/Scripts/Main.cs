@@ -763,6 +763,7 @@ public class Main : MonoBehaviour
                                     objInOutChosen = FindByName(item.unityOb.transform, "inout" + cMap.Substring(6));
                                     break;
                             }
+                            InOut.Compute(objInOutChosen);
                             objInOut.gameObject.SetActive(false);
                         }
                         break;

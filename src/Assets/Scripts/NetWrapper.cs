@@ -680,6 +680,7 @@ public class NetWrapper : MonoBehaviour
 					switch (pack.msgType)
 					{
 						case NetBenchPacket.MessageType.ConnTerminated:
+							if (netBench.mode == NetBench.Mode.Server) break;
 							if (ui.stage == MainUI.Stage.MultiplayerJoining)
 							{
 								ui.stage = MainUI.Stage.BackToMain;

@@ -346,7 +346,7 @@ public class ZNode
 /// <see cref="ZNode"/> wrapper for Empty nodes
 /// </summary>
 [System.Serializable]
-public class ZEmpty
+public class ZEmpty : AbstractStructure
 {
     public string name;
     public ZNodeBitFlags flags;

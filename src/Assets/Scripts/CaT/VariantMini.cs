@@ -1,5 +1,5 @@
 using System;
-using Mech;
+using static Mech;
 using UnityEngine;
 using UnityEngine.UI;
 

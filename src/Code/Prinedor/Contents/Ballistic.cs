@@ -871,7 +871,7 @@ public class Weapon {
 
 	public void Update () {
 		recharge = Mathf.MoveTowards (recharge, 1f, Time.deltaTime * recycleSpeed);
-		if (mechOwner != null && mechOwner.controlMode == Mech.ControlMode.Local && recycleSound != null) {
+		if (mechOwner != null && mechOwner.controlMode == Mech.ControlMode.Player && recycleSound != null) {
 			if (recharge < 1f) {
 				if (recycleSound.isPlaying == false) {
 					recycleSound.Play ();

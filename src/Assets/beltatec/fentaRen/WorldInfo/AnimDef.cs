@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
-using Mech3AxInterop.Wrapper;
+using static Mech3AxInterop.Wrapper;
 
 [Serializable]
 public class AnimDef

@@ -1,0 +1,3 @@
+; interpreter script of world c1
+world c1
+mission c1m1

@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The UI root: the mechlab diagram and armour screen over the variant in the lab, and the network stages.
+public class MainUITests
+{
+    // Boots the game as the scene does (Main on the stand-in install, the UI root) unless a test already did: Main loads once per run.
+    static MainUI.MechLab Boot()
+    {
+        if ((object)Main.reader == null)
+        {
+            string work = Path.Combine(Path.GetTempPath(), "unmech3-ui-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(work, "Assets"));
+            Directory.CreateDirectory(Path.Combine(work, "persistent"));
+            Application.dataPath = Path.Combine(work, "Assets");
+            Application.persistentDataPath = Path.Combine(work, "persistent");
+            PlayerLoop.Initialize();
+            Main main = new GameObject("Main").AddComponent<Main>();
+            main.mech3GameLocation = Mech3Folder();
+            main.cWorld = "c1";
+            PlayerLoop.RunFrame();
+        }
+        if (MainUI.mainUI == null)
+        {
+            new GameObject("MainUI").AddComponent<MainUI>();
+        }
+        // The lab opens in the UI's Update; its widgets start in the frame after.
+        PlayerLoop.Run(2);
+        return MainUI.mainUI.mechLab;
+    }
+
+    static string Mech3Folder()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "mech3")))
+        {
+            dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+        }
+        return Path.Combine(dir, "stubs", "mech3");
+    }
+
+    static MainUI.CriticalLabItem ItemOf(MainUI.MechlabLayoutDiagram d, Critical c)
+    {
+        return d.items.FirstOrDefault(i => i.critical == c);
+    }
+
+    // Each item sits in its location's column, below the slots of the items before it.
+    static void AssertStacked(MainUI.MechlabLayoutDiagram d, Critical.MechPart part)
+    {
+        float y = 0f;
+        foreach (Critical c in d.subject.criticals.Where(c => c.mechPart == part))
+        {
+            MainUI.CriticalLabItem item = ItemOf(d, c);
+            Assert.Same(d.columns[part], item.main.transform.parent);
+            Assert.Equal(-y, item.main.rectTransform.anchoredPosition.y);
+            Assert.Equal(c.criticals * MainUI.MechlabLayoutDiagram.slotHeight, item.main.rectTransform.rect.height);
+            y += item.main.rectTransform.rect.height;
+        }
+    }
+
+    [Fact]
+    public void MechlabShowsTheCriticalsPerLocationAndFollowsAddAndRemove()
+    {
+        MainUI.MechLab lab = Boot();
+        Assert.NotNull(lab);
+        MainUI.MechlabLayoutDiagram d = lab.diagram;
+        Variant v = Main.lastMechlabVariant;
+        Assert.Same(v, d.subject);
+        Assert.Equal(v.criticals.Count, d.items.Count);
+        foreach (Critical.MechPart part in d.columns.Keys)
+        {
+            AssertStacked(d, part);
+        }
+
+        Critical cannon = Critical.Add(v, Main.vault.GetFromID(103), Critical.MechPart.ArmL);
+        Assert.NotNull(cannon);
+        MainUI.CriticalLabItem added = ItemOf(d, cannon);
+        Assert.Equal(cannon.blueprint.name, added.label.text);
+        Assert.Equal(cannon.criticals.ToString(), added.crt.text);
+        AssertStacked(d, Critical.MechPart.ArmL);
+
+        // The first item of the column animates out; the rest move up into its slots.
+        Critical first = v.criticals.First(c => c.mechPart == Critical.MechPart.ArmL);
+        Image removed = ItemOf(d, first).main;
+        first.owner = null;
+        Assert.Null(ItemOf(d, first));
+        Assert.NotNull(removed.GetComponent<MechlabItemRemoval>());
+        Assert.Null(removed.GetComponent<Button>());
+        PlayerLoop.Run(20);
+        Assert.True(removed == null);
+        AssertStacked(d, Critical.MechPart.ArmL);
+    }
+
+    [Fact]
+    public void ArmourButtonsMovePointsBetweenThePoolAndLocationsWithinLimits()
+    {
+        MechlabArmorUI ui = Boot().armorUI;
+        Variant v = ui.variant;
+        Assert.Equal("Center Torso", Main.FindByName(ui.torsoCenter.transform.parent, "Location").GetComponent<Text>().text);
+
+        ui.Button_AddArmorTons();
+        float pool = v.GetArmor_Total(Critical.ArmorPointLocation.None);
+        Assert.True(pool > 0f);
+        Assert.Equal(pool + " Pts", ui.unassignedPoints.text);
+
+        float centre = v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC);
+        ui.torsoCenter.increase.onClick.Invoke();
+        Assert.Equal(centre + 1, v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC));
+        Assert.Equal(pool - 1, v.GetArmor_Total(Critical.ArmorPointLocation.None));
+        ui.torsoCenter.decrease.onClick.Invoke();
+        Assert.Equal(centre, v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC));
+        Assert.Equal(pool, v.GetArmor_Total(Critical.ArmorPointLocation.None));
+
+        // Front and rear together stay under the location's limit.
+        float rear = v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC_B);
+        for (int i = 0; i < 200; i++)
+        {
+            ui.torsoCenter.increase.onClick.Invoke();
+        }
+        Assert.Equal(v.MaxAllowedArmorPoints(Critical.ArmorPointLocation.TorsoC) - rear, ui.torsoCenter.maxValue);
+        Assert.True(v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC) <= ui.torsoCenter.maxValue);
+
+        // With the pool empty an increase is refused and the slider falls back.
+        v.SetArmor_Total(Critical.ArmorPointLocation.None, 0f);
+        float head = v.GetArmor_Total(Critical.ArmorPointLocation.Head);
+        ui.head.increase.onClick.Invoke();
+        Assert.Equal(head, v.GetArmor_Total(Critical.ArmorPointLocation.Head));
+        Assert.Equal(Mathf.CeilToInt(head), ui.head.numValue);
+    }
+}

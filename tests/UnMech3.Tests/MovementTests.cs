@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// Mech movement, factions and the world's animations, through Main.LoadWorld on the stand-in install.
+public class MovementTests
+{
+    // Main loads once per run (as WorldTests does); each test loads the world afresh, with the scene's camera.
+    static Main LoadWorld()
+    {
+        if ((object)Main.reader == null)
+        {
+            string work = Path.Combine(Path.GetTempPath(), "unmech3-movement-" + Guid.NewGuid().ToString("N"));
+            Application.dataPath = Path.Combine(work, "Data");
+            Application.persistentDataPath = work;
+            Directory.CreateDirectory(Application.dataPath);
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "mech3"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            PlayerLoop.Initialize();
+            Main boot = new GameObject("Main").AddComponent<Main>();
+            boot.mech3GameLocation = Path.Combine(root, "stubs", "mech3");
+            boot.cWorld = "c1";
+            PlayerLoop.RunFrame();
+        }
+        if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        Main main = Main.reader;
+        main.cMap = "readerm1";
+        main.DeleteWorld();
+        PlayerLoop.RunFrame();
+        main.LoadWorld();
+        PlayerLoop.Run(150);
+        return main;
+    }
+
+    static void Press(string button, int frames = 1)
+    {
+        Input.SetButton(button, true);
+        PlayerLoop.Run(frames);
+        Input.SetButton(button, false);
+        PlayerLoop.RunFrame();
+    }
+
+    static Mech[] Mechs(Main main)
+    {
+        return main.mechs.Where(m => m != null).ToArray();
+    }
+
+    [Fact]
+    public void PilotedMechThrottlesTurnsReversesJumpsAndLands()
+    {
+        Main main = LoadWorld();
+        Mech player = main.playerMech;
+        foreach (Mech m in Mechs(main).Where(m => m != player)) m.Del();
+        PlayerLoop.RunFrame();
+        MovementNode node = player.mNode;
+        Assert.False(node.airborne);
+        float groundY = node.transform.position.y;
+
+        Press("StartShut");
+        Assert.True(player.power);
+        Press("CMD_THROTTLE0");
+        Assert.True(node.constantThrottle);
+        Vector3 start = node.transform.position;
+        PlayerLoop.Run(400);
+        Assert.InRange(node.speed, node.topForwardSpeed - 0.5f, node.topForwardSpeed + 0.01f);
+        Assert.True(Vector3.Dot(node.transform.position - start, node.transform.forward) > 50);
+
+        float heading = node.nodeDirection;
+        Press("CMD_TURN_LEFT", 50);
+        Assert.InRange((node.nodeDirection - heading + 540f) % 360f - 180f, -60f, -10f);
+
+        Press("CMD_THROTTLE_REV");
+        PlayerLoop.Run(500);
+        Assert.InRange(node.speed, node.topBackwardSpeed - 0.01f, node.topBackwardSpeed + 0.5f);
+        start = node.transform.position;
+        PlayerLoop.Run(50);
+        Assert.True(Vector3.Dot(node.transform.position - start, node.transform.forward) < -5);
+
+        Press("CMD_THROTTLE1");
+        PlayerLoop.Run(300);
+        Assert.Equal(0f, node.speed);
+        groundY = node.transform.position.y;
+        player.jumpjetFuel = 1;
+        Press("Jump", 25);
+        Assert.True(node.airborne);
+        Assert.True(node.transform.position.y > groundY + 1);
+        PlayerLoop.Run(300);
+        Assert.False(node.airborne);
+        Assert.Equal(0f, node.speedVertical);
+        Assert.InRange(node.transform.position.y, groundY - 0.05f, groundY + 0.05f);
+    }
+
+    [Fact]
+    public void AIMechsPickEnemiesByFactionAndCloseIn()
+    {
+        Main main = LoadWorld();
+        Mech[] ai = Mechs(main).Where(m => m.controlMode == Mech.ControlMode.AI).ToArray();
+        Mech ally = ai.First(m => m.iff == IFF.teams[0]);
+        Mech nearAlly = ai.First(m => m.iff == IFF.teams[0] && m != ally);
+        Mech enemy = ai.First(m => m.iff == IFF.teams[1]);
+        foreach (Mech m in Mechs(main).Where(m => m != ally && m != nearAlly && m != enemy)) m.Del();
+        PlayerLoop.RunFrame();
+        Vector3 at = ally.mNode.transform.position;
+        nearAlly.mNode.TeleportToPosition(at + new Vector3(10, 0, 0));
+        enemy.mNode.TeleportToPosition(at + new Vector3(0, 0, 70));
+        foreach (Mech m in new[] { ally, nearAlly, enemy }) m.target = null;
+
+        PlayerLoop.Run(5);
+        Assert.Same(enemy, ally.targetMech);
+        Assert.Same(enemy, nearAlly.targetMech);
+        Assert.Same(ally.iff, enemy.targetMech.iff);
+        float before = Vector3.Distance(ally.mNode.transform.position, enemy.mNode.transform.position);
+        float closest = before;
+        for (int i = 0; i < 400; i++)
+        {
+            PlayerLoop.RunFrame();
+            closest = Mathf.Min(closest, Vector3.Distance(ally.mNode.transform.position, enemy.mNode.transform.position));
+        }
+        Assert.True(closest < before - 20);
+    }
+
+    [Fact]
+    public void WorldAnimationsStartAtLoadAndAStructureHitToZeroPlaysItsDestruction()
+    {
+        Main main = LoadWorld();
+        AnimDef start = main.world.worldAnimation.First(a => a.anim_name.name == "start_single_player");
+        Assert.True(start.ranAtLeastOnce);
+        Assert.Equal(0, start.defInstance.numberOfPendingSequences);
+
+        AnimDef tower = main.world.worldAnimation.First(a => a.anim_name.name == "tower");
+        GameObject towerNode = tower.defInstance.gameObject;
+        Weapon.Projectile.Collide(towerNode, 25, 0, towerNode.transform.position, main.playerMech);
+        PlayerLoop.Run(5);
+        Assert.Equal(15f, tower.health);
+        Assert.True(towerNode.activeSelf);
+        Weapon.Projectile.Collide(towerNode, 25, 0, towerNode.transform.position, main.playerMech);
+        Assert.Equal(0f, tower.health);
+        Assert.Equal(1, tower.defInstance.numberOfPendingSequences);
+        PlayerLoop.Run(5);
+        Assert.False(towerNode.activeSelf);
+    }
+}

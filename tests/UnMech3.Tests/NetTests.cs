@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+// NetBench's lobby, handshake, moderation and relay over the loopback transport. The host and every client run in
+// their own AppDomain, each with its own engine, like separate game processes.
+public class NetTests : IDisposable
+{
+    // Records what NetBench queued for the game each frame (it runs after NetBench, before NetWrapper and the purge).
+    public class PacketProbe : MonoBehaviour
+    {
+        public NetBench net;
+        public List<string> seen = new List<string>();
+
+        void Update()
+        {
+            foreach (NetBenchPacket p in net.dataPackets)
+            {
+                seen.Add(p.msgType + " " + p.from + " " + p.to);
+            }
+        }
+    }
+
+    // One game process: the scene's Main object (Main, NetBench, NetWrapper) and the MainUI root.
+    public class Peer : MarshalByRefObject
+    {
+        NetBench net;
+        PacketProbe probe;
+
+        public void Boot(string work, string mech3)
+        {
+            Directory.CreateDirectory(Path.Combine(work, "Assets"));
+            Directory.CreateDirectory(Path.Combine(work, "persistent"));
+            Application.dataPath = Path.Combine(work, "Assets");
+            Application.persistentDataPath = Path.Combine(work, "persistent");
+            PlayerLoop.Initialize();
+            GameObject root = new GameObject("Main");
+            root.AddComponent<Main>().mech3GameLocation = mech3;
+            net = root.AddComponent<NetBench>();
+            probe = root.AddComponent<PacketProbe>();
+            probe.net = net;
+            root.AddComponent<NetWrapper>();
+            new GameObject("MainUI").AddComponent<MainUI>();
+            PlayerLoop.RunFrame();
+        }
+
+        public void Frame() { PlayerLoop.RunFrame(); }
+        public void Click(string label) { GUILayout.QueueClick(label); }
+        public void Type(string label, string text) { GUILayout.Type(label, text); }
+        public void Quit() { NetworkTransport.Shutdown(); }
+
+        public bool running { get { return net.running; } }
+        public int myClientID { get { return net.myClientID; } }
+        public bool fullAuthLocal { get { return net.fullAuthLocal; } }
+        public int myShardChannel { get { return net.myShardChannel; } }
+        public string sessionName { get { return net.serverInfo.sessionName; } }
+        public string adminPassword { get { return net.serverInfo.adminPassword; } }
+        public string[] appVersions { get { return net.appVersions == null ? null : net.appVersions.ToArray(); } }
+        public string[] seen { get { return probe.seen.ToArray(); } }
+        public string lastSession { get { string f = Application.dataPath + "/lastsession.json"; return File.Exists(f) ? File.ReadAllText(f) : null; } }
+
+        // "id ip fullAuth shard" for each client this peer knows
+        public string[] clients { get { return net.clients.Values.Select(c => c.id + " " + c.ip + " " + c.fullAuth + " " + c.shardChannel).ToArray(); } }
+
+        public byte[] pdu { get { return net.persistentData.Count == 0 ? null : net.persistentData.First.Value.data0; } }
+
+        public void AddPdu(byte[] data0) { net.persistentData.AddLast(new NetBenchPersistentData { id = 1, data0 = data0 }); }
+
+        public void SendStateUpdate() { net.SendUnreliableOnlyLast(new NetBenchPacket { data1 = BitConverter.GetBytes(-1), from = net.myClientID, to = -2 }); }
+    }
+
+    static int nextPort = 54400;
+    readonly int port = nextPort++;
+    readonly string work = Path.Combine(Path.GetTempPath(), "unmech3-net-" + Guid.NewGuid().ToString("N"));
+    readonly List<AppDomain> domains = new List<AppDomain>();
+    readonly List<Peer> peers = new List<Peer>();
+
+    Peer NewPeer(string name, string folder = null)
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "mech3")))
+        {
+            dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+        }
+        AppDomain d = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase });
+        domains.Add(d);
+        Peer p = (Peer)d.CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
+        p.Boot(Path.Combine(work, folder ?? name), Path.Combine(dir, "stubs", "mech3"));
+        peers.Add(p);
+        return p;
+    }
+
+    // Runs frames on every live peer in turn until the condition holds (or gives up), and returns it.
+    bool RunUntil(Func<bool> done, int rounds = 300)
+    {
+        for (int i = 0; i < rounds && !done(); i++)
+        {
+            foreach (Peer p in peers)
+            {
+                p.Frame();
+            }
+            Thread.Sleep(1);
+        }
+        return done();
+    }
+
+    Peer Host(string session = "Night Ops", string password = "ember")
+    {
+        Peer host = NewPeer("host");
+        host.Type("Session name:", session);
+        host.Type("Admin password:", password);
+        host.Type("Host port:", port.ToString());
+        host.Click("Host server");
+        host.Frame();
+        Assert.True(host.running);
+        return host;
+    }
+
+    void Join(Peer client)
+    {
+        client.Type("IP:", "127.0.0.1");
+        client.Type("Port:", port.ToString());
+        client.Click("Join server");
+    }
+
+    Peer Joined(string name)
+    {
+        Peer client = NewPeer(name);
+        Join(client);
+        Assert.True(RunUntil(() => client.fullAuthLocal && client.myShardChannel == 0));
+        return client;
+    }
+
+    public void Dispose()
+    {
+        foreach (Peer p in peers)
+        {
+            p.Quit();
+        }
+        foreach (AppDomain d in domains)
+        {
+            AppDomain.Unload(d);
+        }
+        Directory.Delete(work, true);
+    }
+
+    [Fact]
+    public void ClientsJoinPassVersionChecksAndAnnounceTheirShard()
+    {
+        Peer host = Host();
+        Peer a = NewPeer("a");
+        Join(a);
+
+        Assert.True(RunUntil(() => host.clients.Contains("1 127.0.0.1 True 0")));
+        Assert.Equal(1, a.myClientID);
+        Assert.True(a.fullAuthLocal);
+        Assert.Contains("IDget 1 0", a.seen);
+        Assert.Contains("FullAuth 0 1", a.seen);
+        Assert.Equal(new[] { Application.version }, host.appVersions);
+        Assert.Equal("Night Ops", host.sessionName);
+
+        Peer b = Joined("b");
+        Assert.Equal(2, b.myClientID);
+        Assert.True(RunUntil(() => host.clients.Contains("2 127.0.0.1 True 0") && a.clients.Contains("2  False 0")));
+        Assert.Contains("NewClient 2 0", a.seen);
+        Assert.Contains("NewClient 1 0", b.seen);
+        Assert.Contains("SetShard 2 1", a.seen);
+    }
+
+    [Fact]
+    public void HostRefusesAClientWithAnotherGameVersion()
+    {
+        Peer host = Host();
+        host.Click("+");
+        host.Frame();
+        host.Type("Allowed application versions:", "9.9.9");
+        host.Click("Done");
+        host.Frame();
+        Assert.Equal(new[] { "9.9.9" }, host.appVersions);
+
+        Peer a = NewPeer("a");
+        Join(a);
+        Assert.True(RunUntil(() => a.seen.Contains("IDget 1 0") && !a.running));
+        Assert.False(a.fullAuthLocal);
+        Assert.True(host.running);
+        Assert.Empty(host.clients);
+    }
+
+    [Fact]
+    public void KickDropsAClientAndBanKeepsItsAddressOut()
+    {
+        Peer host = Host();
+        Peer a = Joined("a");
+
+        host.Click("Kick");
+        Assert.True(RunUntil(() => !a.running && host.clients.Length == 0));
+        Assert.True(host.running);
+
+        Join(a);
+        Assert.True(RunUntil(() => a.fullAuthLocal && host.clients.Length == 1));
+        Assert.Equal(2, a.myClientID);
+
+        host.Click("Ban");
+        Assert.True(RunUntil(() => !a.running && host.clients.Length == 0));
+        Join(a);
+        Assert.True(RunUntil(() => !a.running, 100));
+        Assert.Equal(-1, a.myClientID);
+        Assert.True(host.running);
+        Assert.Empty(host.clients);
+    }
+
+    [Fact]
+    public void BlockedHostTurnsNewClientsAwayUntilAllowed()
+    {
+        Peer host = Host();
+        host.Click("Block new connections");
+        host.Frame();
+
+        Peer a = NewPeer("a");
+        Join(a);
+        Assert.True(RunUntil(() => a.seen.Contains("IDget 1 0") && !a.running));
+        Assert.False(a.fullAuthLocal);
+        Assert.Empty(host.clients);
+
+        host.Click("Allow new connections");
+        Join(a);
+        Assert.True(RunUntil(() => a.fullAuthLocal && host.clients.Length == 1));
+    }
+
+    [Fact]
+    public void StateUpdatesAreRelayedToEveryOtherClientInTheShard()
+    {
+        Peer host = Host();
+        Peer a = Joined("a");
+        Peer b = Joined("b");
+        Peer c = Joined("c");
+        Assert.True(RunUntil(() => host.clients.Count(s => s.EndsWith("True 0")) == 3));
+
+        a.SendStateUpdate();
+        Assert.True(RunUntil(() => b.seen.Contains("Data 1 2") && c.seen.Contains("Data 1 3")));
+        Assert.DoesNotContain(a.seen, s => s.StartsWith("Data"));
+    }
+
+    [Fact]
+    public void SessionSavedOnShutdownIsRestored()
+    {
+        Peer host = Host("Night Ops", "ember");
+        host.AddPdu(new byte[] { 7, 8, 9 });
+        Peer a = Joined("a");
+
+        host.Click("Disconnect");
+        Assert.True(RunUntil(() => !host.running && !a.running));
+        Assert.Contains("Night Ops", host.lastSession);
+        host.Quit();
+        peers.Remove(host);
+
+        Peer again = NewPeer("host2", "host");
+        again.Click("Restore previous session");
+        again.Frame();
+        Assert.True(again.running);
+        Assert.Equal("Night Ops", again.sessionName);
+        Assert.Equal("ember", again.adminPassword);
+
+        Peer b = Joined("b");
+        Assert.Contains("CompletePersistentData 1 0", b.seen);
+        Assert.Equal(new byte[] { 7, 8, 9 }, b.pdu);
+    }
+}

@@ -1,0 +1,186 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The world of the stand-in install (stubs/mech3/zbd/c1, mission readerm1) through Main.LoadWorld/DeleteWorld and the ZRoot classes.
+public class WorldTests
+{
+    // Boots the game as the scene does (camera, UI root, Main on the stand-in install) unless a test already did: Main loads once per run.
+    static Main Boot()
+    {
+        if ((object)Main.reader == null)
+        {
+            string work = Path.Combine(Path.GetTempPath(), "unmech3-world-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(work, "Assets"));
+            Directory.CreateDirectory(Path.Combine(work, "persistent"));
+            Application.dataPath = Path.Combine(work, "Assets");
+            Application.persistentDataPath = Path.Combine(work, "persistent");
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "mech3")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            PlayerLoop.Initialize();
+            Main main = new GameObject("Main").AddComponent<Main>();
+            main.mech3GameLocation = Path.Combine(dir, "stubs", "mech3");
+            main.cWorld = "c1";
+            PlayerLoop.RunFrame();
+        }
+        if (MainUI.mainUI == null)
+        {
+            new GameObject("MainUI").AddComponent<MainUI>();
+        }
+        if (Camera.main == null)
+        {
+            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        }
+        Main.reader.cMap = "readerm1";
+        return Main.reader;
+    }
+
+    static Main LoadWorld()
+    {
+        Main main = Boot();
+        main.DeleteWorld();
+        PlayerLoop.RunFrame();
+        try { main.LoadWorld(); } catch (Exception e) { Console.WriteLine("SCRATCH " + e.GetType().Name); }
+        PlayerLoop.RunFrame();
+        return main;
+    }
+
+    static GameObject Node(Main main, string name)
+    {
+        return main.world.nodes.Single(n => n.name == name).unityOb;
+    }
+
+    static bool UsesMesh(Transform t, Mesh mesh)
+    {
+        MeshFilter filter = t.GetComponent<MeshFilter>();
+        if (filter != null && filter.sharedMesh == mesh) return true;
+        foreach (Transform child in t)
+        {
+            if (UsesMesh(child, mesh)) return true;
+        }
+        return false;
+    }
+
+    [Fact]
+    public void LoadWorldBuildsNodesMeshesMaterialsNetsAndFog()
+    {
+        Main main = LoadWorld();
+        try
+        {
+            Assert.Equal(new[] { "c1", "ground", "tower", "horizon", "inout", "inoutm1" }, main.world.nodes.Select(n => n.name));
+            Assert.Same(Node(main, "c1").transform, Node(main, "inoutm1").transform.parent.parent);
+            Assert.False(Node(main, "inoutm1").activeInHierarchy);
+            Assert.NotNull(Node(main, "horizon").GetComponent<Horizon>());
+
+            GameObject ground = Node(main, "ground");
+            Assert.Equal(30, ground.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+            foreach (Vector3 top in new[] { new Vector3(0, 50, -300), new Vector3(450, 50, 250), new Vector3(-250, 50, -450) })
+            {
+                RaycastHit hit;
+                Assert.True(Physics.Raycast(top, Vector3.down, out hit, 100f, 1));
+                Assert.Same(ground, hit.collider.gameObject);
+                Assert.Equal(0f, hit.point.y, 3);
+            }
+            Assert.NotNull(Node(main, "tower").GetComponent<MeshCollider>());
+            Assert.Null(Node(main, "horizon").GetComponent<MeshFilter>());
+
+            Assert.Equal("ground", main.world.materials[0].textured.ztManifest.name);
+            Assert.Equal((Color)new Color32(120, 118, 110, 255), main.world.sceneMaterials[1].color);
+
+            Assert.Equal(AStar.Net.NetType.Region, main.world.reg_ionet.netType);
+            Assert.Equal(4, main.world.reg_ionet.connections.Count);
+            Assert.Equal(new[] { "ainet_c1", "outNet" }, main.world.aiNets.Select(n => n.name));
+            Assert.Equal(new[] { "reg_ionet_c1" }, main.world.regions.Select(n => n.name));
+            Assert.Equal(new Vector3(0, 0, -150), main.world.waynet.sortedNodes["MSG_WAYNET_START"].position);
+
+            Assert.Equal(new Color(0.55f, 0.5f, 0.45f, 1), Camera.main.backgroundColor);
+        }
+        finally
+        {
+            main.DeleteWorld();
+        }
+    }
+
+    [Fact]
+    public void DeleteWorldUnloadsItAndTheNextLoadReusesTheCachedData()
+    {
+        Main main = LoadWorld();
+        ZRoot world = main.world;
+        GameObject[] nodes = world.nodes.Select(n => n.unityOb).ToArray();
+        Mech[] mechs = main.mechs.ToArray();
+        Mesh groundMesh = Node(main, "ground").GetComponent<MeshFilter>().sharedMesh;
+
+        main.DeleteWorld();
+        PlayerLoop.RunFrame();
+
+        Assert.Null(main.world);
+        Assert.Empty(main.mechs);
+        Assert.All(nodes, n => Assert.True(n == null));
+        Assert.All(mechs, m => Assert.True(m == null));
+        Assert.Null(world.nodes);
+
+        main.LoadWorld();
+        try
+        {
+            Assert.Same(world, main.world);
+            Assert.Same(groundMesh, Node(main, "ground").GetComponent<MeshFilter>().sharedMesh);
+            Assert.NotNull(Node(main, "ground").GetComponent<MeshCollider>());
+            Assert.Equal(2, main.world.aiNets.Count);
+        }
+        finally
+        {
+            main.DeleteWorld();
+        }
+    }
+
+    [Fact]
+    public void AMechModelLoadsOnceAndIsServedFromTheCache()
+    {
+        Main main = LoadWorld();
+        try
+        {
+            Mech[] pair = main.mechs.GroupBy(m => m.chassis).First(g => g.Count() > 1).Take(2).ToArray();
+            string id = "mech_" + pair[0].chassis.ToString().ToLowerInvariant();
+            JsonZmesh entry = Main.jsonMeshes.Single(j => j.id == id);
+            Assert.Single(Main.jsonMeshes, j => j.id == id + "_hud");
+            Assert.Same(entry.json, JsonZmesh.FromID(id));
+            Assert.Same(entry.meshes, JsonZmesh.Meshes(entry.json));
+            foreach (Mech mech in pair)
+            {
+                Assert.Contains(entry.meshes, m => UsesMesh(mech.transform, m.finalMesh));
+            }
+        }
+        finally
+        {
+            main.DeleteWorld();
+        }
+    }
+
+    [Fact]
+    public void AStarFindsAPathOverAnAINet()
+    {
+        Main main = LoadWorld();
+        try
+        {
+            AStar.Net net = main.world.aiNets.First(n => n.name == "ainet_c1");
+            GameObject follower = new GameObject("follower");
+            AStar.Path path = new AStar.Path(follower, 20);
+            path.BuildPath(net.sortedNodes["ai_0"].position, net.sortedNodes["ai_2"].position + Vector3.up, net);
+
+            Assert.Equal(new[] { "ai_2", "ai_1", "ai_0" }, path.currentPath.Select(n => n.name));
+
+            follower.transform.position = net.sortedNodes["ai_0"].position;
+            path.Update();
+            Assert.Equal("ai_1", path.currentPath.Last.Value.name);
+        }
+        finally
+        {
+            main.DeleteWorld();
+        }
+    }
+}
