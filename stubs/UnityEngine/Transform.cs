@@ -10,7 +10,8 @@ namespace UnityEngine
     public class Transform : Component, IEnumerable
     {
         public Vector3 localPosition;
-        public Quaternion localRotation = Quaternion.identity;
+        Quaternion localRotationField = Quaternion.identity;
+        public Quaternion localRotation { get { return localRotationField; } set { localRotationField = Quaternion.Normalize(value); } }
         public Vector3 localScale = Vector3.one;
         [NonSerialized] internal Transform parentField;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
@@ -109,7 +110,7 @@ namespace UnityEngine
         {
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = localRotation * q;
-            else rotation = rotation * (Quaternion.Inverse(rotation) * q * rotation);
+            else rotation = q * rotation;
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) { Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo); }

@@ -43,23 +43,26 @@ public class MainUITests
         return Path.Combine(dir, "stubs", "mech3");
     }
 
-    static MainUI.CriticalLabItem ItemOf(MainUI.MechlabLayoutDiagram d, Critical c)
+    static MainUI.CriticalLabItem ItemOf(MainUI.MechlabLayoutDiagram d, Critical c, Critical.MechPart part)
     {
-        return d.items.FirstOrDefault(i => i.critical == c);
+        return d.items.FirstOrDefault(i => i.critical == c && i.part == part);
     }
 
-    // Each item sits in its location's column, below the slots of the items before it.
-    static void AssertStacked(MainUI.MechlabLayoutDiagram d, Critical.MechPart part)
+    // Each critical taking slots in the location has an item in its column, below the slots of the ones before it; returns how many.
+    static int AssertStacked(MainUI.MechlabLayoutDiagram d, Critical.MechPart part)
     {
         float y = 0f;
-        foreach (Critical c in d.subject.criticals.Where(c => c.mechPart == part))
+        int n = 0;
+        foreach (Critical c in d.subject.criticals.Where(c => (c.mechPart & part) != 0 && !c.engineStoredHeatsink && c.blueprint.CriticalsNeeded(part, d.subject) > 0))
         {
-            MainUI.CriticalLabItem item = ItemOf(d, c);
+            MainUI.CriticalLabItem item = ItemOf(d, c, part);
             Assert.Same(d.columns[part], item.main.transform.parent);
             Assert.Equal(-y, item.main.rectTransform.anchoredPosition.y);
-            Assert.Equal(c.criticals * MainUI.MechlabLayoutDiagram.slotHeight, item.main.rectTransform.rect.height);
+            Assert.Equal(c.blueprint.CriticalsNeeded(part, d.subject) * MainUI.MechlabLayoutDiagram.slotHeight, item.main.rectTransform.rect.height);
             y += item.main.rectTransform.rect.height;
+            n++;
         }
+        return n;
     }
 
     [Fact]
@@ -70,26 +73,24 @@ public class MainUITests
         MainUI.MechlabLayoutDiagram d = lab.diagram;
         Variant v = Main.lastMechlabVariant;
         Assert.Same(v, d.subject);
-        Assert.Equal(v.criticals.Count, d.items.Count);
-        foreach (Critical.MechPart part in d.columns.Keys)
-        {
-            AssertStacked(d, part);
-        }
+        Assert.Equal(d.columns.Keys.Sum(p => AssertStacked(d, p)), d.items.Count);
 
         Critical cannon = Critical.Add(v, Main.vault.GetFromID(103), Critical.MechPart.ArmL);
         Assert.NotNull(cannon);
-        MainUI.CriticalLabItem added = ItemOf(d, cannon);
+        MainUI.CriticalLabItem added = ItemOf(d, cannon, Critical.MechPart.ArmL);
         Assert.Equal(cannon.blueprint.name, added.label.text);
         Assert.Equal(cannon.criticals.ToString(), added.crt.text);
         AssertStacked(d, Critical.MechPart.ArmL);
 
         // The first item of the column animates out; the rest move up into its slots.
         Critical first = v.criticals.First(c => c.mechPart == Critical.MechPart.ArmL);
-        Image removed = ItemOf(d, first).main;
+        Image removed = ItemOf(d, first, Critical.MechPart.ArmL).main;
         first.owner = null;
-        Assert.Null(ItemOf(d, first));
+        Assert.Null(ItemOf(d, first, Critical.MechPart.ArmL));
         Assert.NotNull(removed.GetComponent<MechlabItemRemoval>());
-        Assert.Null(removed.GetComponent<Button>());
+        PlayerLoop.RunFrame();
+        Assert.True(removed.GetComponent<Button>() == null);
+        Assert.False(removed.raycastTarget);
         PlayerLoop.Run(20);
         Assert.True(removed == null);
         AssertStacked(d, Critical.MechPart.ArmL);

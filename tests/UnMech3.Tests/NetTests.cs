@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -31,6 +33,7 @@ public class NetTests : IDisposable
     {
         NetBench net;
         PacketProbe probe;
+        StringWriter errors = new StringWriter();
 
         public void Boot(string work, string mech3)
         {
@@ -38,6 +41,7 @@ public class NetTests : IDisposable
             Directory.CreateDirectory(Path.Combine(work, "persistent"));
             Application.dataPath = Path.Combine(work, "Assets");
             Application.persistentDataPath = Path.Combine(work, "persistent");
+            Console.SetError(errors);
             PlayerLoop.Initialize();
             GameObject root = new GameObject("Main");
             root.AddComponent<Main>().mech3GameLocation = mech3;
@@ -62,6 +66,7 @@ public class NetTests : IDisposable
         public string adminPassword { get { return net.serverInfo.adminPassword; } }
         public string[] appVersions { get { return net.appVersions == null ? null : net.appVersions.ToArray(); } }
         public string[] seen { get { return probe.seen.ToArray(); } }
+        public bool netFailed { get { return errors.ToString().Contains("at NetWrapper.") || errors.ToString().Contains("at NetBench."); } }
         public string lastSession { get { string f = Application.dataPath + "/lastsession.json"; return File.Exists(f) ? File.ReadAllText(f) : null; } }
 
         // "id ip fullAuth shard" for each client this peer knows
@@ -74,11 +79,18 @@ public class NetTests : IDisposable
         public void SendStateUpdate() { net.SendUnreliableOnlyLast(new NetBenchPacket { data1 = BitConverter.GetBytes(-1), from = net.myClientID, to = -2 }); }
     }
 
-    static int nextPort = 54400;
-    readonly int port = nextPort++;
+    readonly int port = FreePort();
     readonly string work = Path.Combine(Path.GetTempPath(), "unmech3-net-" + Guid.NewGuid().ToString("N"));
     readonly List<AppDomain> domains = new List<AppDomain>();
     readonly List<Peer> peers = new List<Peer>();
+
+    static int FreePort()
+    {
+        using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+        }
+    }
 
     Peer NewPeer(string name, string folder = null)
     {
@@ -200,6 +212,7 @@ public class NetTests : IDisposable
         host.Click("Kick");
         Assert.True(RunUntil(() => !a.running && host.clients.Length == 0));
         Assert.True(host.running);
+        Assert.False(a.netFailed || host.netFailed);
 
         Join(a);
         Assert.True(RunUntil(() => a.fullAuthLocal && host.clients.Length == 1));

@@ -45,7 +45,7 @@ public class WorldTests
         Main main = Boot();
         main.DeleteWorld();
         PlayerLoop.RunFrame();
-        try { main.LoadWorld(); } catch (Exception e) { Console.WriteLine("SCRATCH " + e.GetType().Name); }
+        main.LoadWorld();
         PlayerLoop.RunFrame();
         return main;
     }

@@ -176,18 +176,18 @@ public class MainUI : MonoBehaviour
             }
         }
 
-        // Puts an item for each critical of the location in the column, in the order the variant holds them
+        // Puts an item for each critical taking slots in the location into its column, in the order the variant holds them
         public void ArrangeCriticals(Critical.MechPart part, Critical changed)
         {
             RectTransform column = columns[part];
             foreach (Critical c in subject.criticals)
             {
-                if (c.mechPart == part)
+                if ((c.mechPart & part) != 0 && CriticalLabItem.Slots(c, part) > 0)
                 {
                     CriticalLabItem item = null;
                     foreach (CriticalLabItem i in items)
                     {
-                        if (i.critical == c)
+                        if (i.critical == c && i.part == part)
                         {
                             item = i;
                             break;
@@ -195,7 +195,7 @@ public class MainUI : MonoBehaviour
                     }
                     if (item == null)
                     {
-                        item = new CriticalLabItem(c);
+                        item = new CriticalLabItem(c, part);
                         items.AddLast(item);
                     }
                     item.main.transform.SetParent(column, false);
@@ -227,12 +227,14 @@ public class MainUI : MonoBehaviour
     public class CriticalLabItem
     {
         public Critical critical;
+        public Critical.MechPart part;
         public Image main;
         public Text label, crt, ton;
 
-        public CriticalLabItem(Critical critical)
+        public CriticalLabItem(Critical critical, Critical.MechPart part)
         {
             this.critical = critical;
+            this.part = part;
             main = NewRect("Item", null).gameObject.AddComponent<Image>();
             main.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 130f);
             main.gameObject.AddComponent<Button>();
@@ -242,8 +244,14 @@ public class MainUI : MonoBehaviour
         }
 
         public CriticalBlueprint blueprint { get { return critical.blueprint; } }
-        public int crits { get { return critical.criticals; } }
+        public int crits { get { return Slots(critical, part); } }
         public float weight { get { return critical.weight; } }
+
+        // Slots a critical takes in a location (none for heat sinks stored in the engine)
+        public static int Slots(Critical c, Critical.MechPart part)
+        {
+            return c.engineStoredHeatsink ? 0 : c.blueprint.CriticalsNeeded(part, c.ownerVariant);
+        }
 
         public void Refresh()
         {

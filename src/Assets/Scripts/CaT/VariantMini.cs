@@ -79,6 +79,7 @@ public class VariantMini
             {
                 variant.armor.Add(Critical.ArmorPointLocation.LegR, vm.armorLegR);
             }
+            variant.SetArmor_Total(Critical.ArmorPointLocation.None, variant.armorPoints - System.Linq.Enumerable.Sum(variant.armor, p => p.Key == Critical.ArmorPointLocation.None ? 0f : p.Value.total));
             return variant;
         }
         return null;
