@@ -23,16 +23,7 @@ static class Program
             }
         }
 
-        string root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "mech3"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-        string work = Path.Combine(Path.GetTempPath(), "unmech3-play");
-        Application.dataPath = Path.Combine(work, "Data");
-        Application.persistentDataPath = Path.Combine(work, "persistent");
-        Directory.CreateDirectory(Application.dataPath);
-        Directory.CreateDirectory(Application.persistentDataPath);
-
-        PlayerLoop.Initialize();
-        Scene.Build(Path.Combine(root, "stubs", "mech3"));
+        Scene.Build(Path.Combine(Path.GetTempPath(), "unmech3-play"));
 
         for (int f = 0; f < frames && !Application.quitRequested; f++)
         {

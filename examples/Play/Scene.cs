@@ -1,5 +1,7 @@
-// The scene's objects with their inspector values, as the Unity scene holds them.
+// The scene's objects with their inspector values, as the Unity scene holds them, on a work folder
+// for Application.dataPath/persistentDataPath and the stand-in install stubs/mech3.
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 
@@ -9,18 +11,27 @@ public static class Scene
     public static NetBench netBench;
     public static MainUI mainUI;
 
-    public static void Build(string mech3GameLocation, string world = "c1", string mission = "readerm1")
+    public static void Build(string work, string world = "c1", string mission = "readerm1")
     {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs", "mech3"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+        Application.dataPath = Path.Combine(work, "Data");
+        Application.persistentDataPath = Path.Combine(work, "persistent");
+        Directory.CreateDirectory(Application.dataPath);
+        Directory.CreateDirectory(Application.persistentDataPath);
+        PlayerLoop.Initialize();
+
         GameObject cam = new GameObject("Main Camera");
         cam.tag = "MainCamera";
         cam.AddComponent<Camera>();
 
         GameObject game = new GameObject("Main");
         main = game.AddComponent<Main>();
-        main.mech3GameLocation = mech3GameLocation;
+        main.mech3GameLocation = Path.Combine(root, "stubs", "mech3");
         main.cWorld = world;
         main.cMap = mission;
         netBench = game.AddComponent<NetBench>();
+        game.AddComponent<NetWrapper>();
 
         mainUI = new GameObject("MainUI").AddComponent<MainUI>();
     }
@@ -32,8 +43,8 @@ public static class Scene
         foreach (Mech m in main.mechs.ToList())
         {
             if (m == null) continue;
-            Console.WriteLine("  " + m.name + " " + m.controlMode + " pos=" + m.mNode.transform.position + " speed=" + m.mNode.speed.ToString("0.0")
-                + " heat=" + m.heat.ToString("0.0") + " target=" + (m.targetMech != null ? m.targetMech.name : "-"));
+            Console.WriteLine("  " + m.chassis + " " + m.controlMode + " pos=" + m.mNode.transform.position + " speed=" + m.mNode.speed.ToString("0.0")
+                + " heat=" + m.heat.ToString("0.0") + " target=" + (m.targetMech != null ? m.targetMech.chassis.ToString() : "-"));
         }
     }
 }

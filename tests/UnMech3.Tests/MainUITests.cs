@@ -1,13 +1,102 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.UI;
 using Xunit;
 
 // The UI root: the mechlab diagram and armour screen over the variant in the lab, and the network stages.
-public class MainUITests
+public class MainUITests : IDisposable
 {
+    // One game process in its own AppDomain: the scene's Main object (Main, NetBench) and the UI root.
+    public class Peer : MarshalByRefObject
+    {
+        public void Boot(string work, string mech3)
+        {
+            Directory.CreateDirectory(Path.Combine(work, "Assets"));
+            Directory.CreateDirectory(Path.Combine(work, "persistent"));
+            Application.dataPath = Path.Combine(work, "Assets");
+            Application.persistentDataPath = Path.Combine(work, "persistent");
+            PlayerLoop.Initialize();
+            GameObject root = new GameObject("Main");
+            root.AddComponent<Main>().mech3GameLocation = mech3;
+            root.AddComponent<NetBench>();
+            new GameObject("MainUI").AddComponent<MainUI>();
+            PlayerLoop.RunFrame();
+        }
+
+        public void Frame() { PlayerLoop.RunFrame(); }
+        public void Quit() { NetworkTransport.Shutdown(); }
+        public MainUI.Stage stage { get { return MainUI.mainUI.stage; } }
+        public string dbg { get { var n = Main.reader.network; return n.running + " " + n.myClientID + " " + n.fullAuthLocal + " " + (Main.reader.GetComponent<NetWrapper>() != null) + " " + stage + string.Join(";", n.clients.Values.Select(c => c.id + " " + c.appVersionVerified + " " + c.serverVersionVerified)); } }
+
+        public void Host(int port)
+        {
+            GUILayout.Type("Host port:", port.ToString());
+            GUILayout.QueueClick("Host server");
+            PlayerLoop.RunFrame();
+        }
+
+        public void Join(int port)
+        {
+            MainUI.mainUI.stage = MainUI.Stage.MultiplayerJoining;
+            GUILayout.Type("IP:", "127.0.0.1");
+            GUILayout.Type("Port:", port.ToString());
+            GUILayout.QueueClick("Join server");
+        }
+    }
+
+    static int nextPort = 54700;
+    readonly int port = nextPort += 2;
+    readonly string work = Path.Combine(Path.GetTempPath(), "unmech3-ui-net-" + Guid.NewGuid().ToString("N"));
+    readonly List<AppDomain> domains = new List<AppDomain>();
+    readonly List<Peer> peers = new List<Peer>();
+
+    Peer NewPeer(string name)
+    {
+        AppDomain d = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase });
+        domains.Add(d);
+        Peer p = (Peer)d.CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
+        p.Boot(Path.Combine(work, name), Mech3Folder());
+        peers.Add(p);
+        return p;
+    }
+
+    // Runs frames on every peer until the condition holds or the seconds pass, and returns it.
+    bool RunUntil(Func<bool> done, float seconds)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < seconds)
+        {
+            foreach (Peer p in peers)
+            {
+                p.Frame();
+            }
+            Thread.Sleep(1);
+        }
+        return done();
+    }
+
+    public void Dispose()
+    {
+        foreach (Peer p in peers)
+        {
+            p.Quit();
+        }
+        foreach (AppDomain d in domains)
+        {
+            AppDomain.Unload(d);
+        }
+        if (Directory.Exists(work))
+        {
+            Directory.Delete(work, true);
+        }
+    }
+
     // Boots the game as the scene does (Main on the stand-in install, the UI root) unless a test already did: Main loads once per run.
     static MainUI.MechLab Boot()
     {
@@ -131,5 +220,21 @@ public class MainUITests
         ui.head.increase.onClick.Invoke();
         Assert.Equal(head, v.GetArmor_Total(Critical.ArmorPointLocation.Head));
         Assert.Equal(Mathf.CeilToInt(head), ui.head.numValue);
+    }
+
+    [Fact]
+    public void NetworkJoinMovesTheStageToPrepareLaunchAndALostConnectionBackToMain()
+    {
+        Peer host = NewPeer("host");
+        host.Host(port);
+        Peer a = NewPeer("a");
+        a.Join(port);
+        Assert.True(RunUntil(() => a.stage == MainUI.Stage.PrepareLaunch, 10f), a.dbg + " HOST " + host.dbg);
+
+        // Nobody answers on the next port: the connection times out before the client has an id.
+        Peer b = NewPeer("b");
+        b.Join(port + 1);
+        Assert.True(RunUntil(() => b.stage != MainUI.Stage.MultiplayerJoining, 10f));
+        Assert.Equal(MainUI.Stage.BackToMain, b.stage);
     }
 }

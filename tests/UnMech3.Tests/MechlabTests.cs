@@ -9,31 +9,9 @@ public class MechlabTests
 {
     static readonly Mech.Chassis[] clanChassis = { Mech.Chassis.Madcat, Mech.Chassis.Puma, Mech.Chassis.Shadowcat, Mech.Chassis.Supernova, Mech.Chassis.Thor, Mech.Chassis.Vulture };
 
-    // Boots the game as the scene does (the UI root, Main on the stand-in install) unless a test already did: Main loads once per run.
     static void Boot()
     {
-        if ((object)Main.reader == null)
-        {
-            string work = Path.Combine(Path.GetTempPath(), "unmech3-mechlab-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(work, "Assets"));
-            Directory.CreateDirectory(Path.Combine(work, "persistent"));
-            Application.dataPath = Path.Combine(work, "Assets");
-            Application.persistentDataPath = Path.Combine(work, "persistent");
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "mech3")))
-            {
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            PlayerLoop.Initialize();
-            Main main = new GameObject("Main").AddComponent<Main>();
-            main.mech3GameLocation = Path.Combine(dir, "stubs", "mech3");
-            main.cWorld = "c1";
-            PlayerLoop.RunFrame();
-        }
-        if (MainUI.mainUI == null)
-        {
-            new GameObject("MainUI").AddComponent<MainUI>();
-        }
+        Game.Boot();
     }
 
     static Mech.Chassis[] ChassisWithDefinitions()

@@ -7,29 +7,9 @@ using Xunit;
 // Mech movement, factions and the world's animations, through Main.LoadWorld on the stand-in install.
 public class MovementTests
 {
-    // Main loads once per run (as WorldTests does); each test loads the world afresh, with the scene's camera.
     static Main LoadWorld()
     {
-        if ((object)Main.reader == null)
-        {
-            string work = Path.Combine(Path.GetTempPath(), "unmech3-movement-" + Guid.NewGuid().ToString("N"));
-            Application.dataPath = Path.Combine(work, "Data");
-            Application.persistentDataPath = work;
-            Directory.CreateDirectory(Application.dataPath);
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "mech3"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            PlayerLoop.Initialize();
-            Main boot = new GameObject("Main").AddComponent<Main>();
-            boot.mech3GameLocation = Path.Combine(root, "stubs", "mech3");
-            boot.cWorld = "c1";
-            PlayerLoop.RunFrame();
-        }
-        if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        Main main = Main.reader;
-        main.cMap = "readerm1";
-        main.DeleteWorld();
-        PlayerLoop.RunFrame();
-        main.LoadWorld();
+        Main main = Game.LoadWorld();
         PlayerLoop.Run(150);
         return main;
     }

@@ -7,47 +7,14 @@ using Xunit;
 // The world of the stand-in install (stubs/mech3/zbd/c1, mission readerm1) through Main.LoadWorld/DeleteWorld and the ZRoot classes.
 public class WorldTests
 {
-    // Boots the game as the scene does (camera, UI root, Main on the stand-in install) unless a test already did: Main loads once per run.
     static Main Boot()
     {
-        if ((object)Main.reader == null)
-        {
-            string work = Path.Combine(Path.GetTempPath(), "unmech3-world-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(work, "Assets"));
-            Directory.CreateDirectory(Path.Combine(work, "persistent"));
-            Application.dataPath = Path.Combine(work, "Assets");
-            Application.persistentDataPath = Path.Combine(work, "persistent");
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "mech3")))
-            {
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            PlayerLoop.Initialize();
-            Main main = new GameObject("Main").AddComponent<Main>();
-            main.mech3GameLocation = Path.Combine(dir, "stubs", "mech3");
-            main.cWorld = "c1";
-            PlayerLoop.RunFrame();
-        }
-        if (MainUI.mainUI == null)
-        {
-            new GameObject("MainUI").AddComponent<MainUI>();
-        }
-        if (Camera.main == null)
-        {
-            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        }
-        Main.reader.cMap = "readerm1";
-        return Main.reader;
+        return Game.Boot();
     }
 
     static Main LoadWorld()
     {
-        Main main = Boot();
-        main.DeleteWorld();
-        PlayerLoop.RunFrame();
-        main.LoadWorld();
-        PlayerLoop.RunFrame();
-        return main;
+        return Game.LoadWorld();
     }
 
     static GameObject Node(Main main, string name)
