@@ -4,12 +4,14 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class Scene
 {
     public static Main main;
     public static NetBench netBench;
     public static MainUI mainUI;
+    public static AllebexStuff dev;
 
     public static void Build(string work, string world = "c1", string mission = "readerm1")
     {
@@ -34,12 +36,34 @@ public static class Scene
         game.AddComponent<NetWrapper>();
 
         mainUI = new GameObject("MainUI").AddComponent<MainUI>();
+
+        dev = Child<AllebexStuff>(mainUI, "DEV tuning");
+        dev.appliedTorsoTwist = Child<Slider>(dev, "appliedTorsoTwist");
+        dev.torsoTwistMouseSens = Child<Slider>(dev, "torsoTwistMouseSens");
+        dev.inputTorsoTwist = Child<Slider>(dev, "inputTorsoTwist");
+        dev.appliedTorsoTwist.maxValue = dev.torsoTwistMouseSens.maxValue = dev.inputTorsoTwist.maxValue = 20;
+        dev.invertY = Child<Toggle>(dev, "invertY");
+        dev.appliedTorsoTwistText = Child<Text>(dev, "appliedTorsoTwistText");
+        dev.torsoTwistMouseSensText = Child<Text>(dev, "torsoTwistMouseSensText");
+        dev.inputTorsoTwistText = Child<Text>(dev, "inputTorsoTwistText");
+        dev.InvertY = Child<Text>(dev, "InvertY");
+    }
+
+    static T Child<T>(Component parent, string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform);
+        return go.AddComponent<T>();
     }
 
     public static void Print(int frame)
     {
         Console.WriteLine("frame " + frame + " t=" + Time.time.ToString("0.00") + " net=" + (netBench.running ? netBench.mode.ToString() : "off") + " stage=" + mainUI.stage);
         if (main.world == null) return;
+        Mech p = main.playerMech;
+        if (p != null) Console.WriteLine("  player power=" + p.power + " throttle=" + p.mNode.speedTarget.ToString("0.0") + " masc=" + p.mascEngaged + " top=" + p.mNode.topForwardSpeed.ToString("0.0")
+            + " fuel=" + p.jumpjetFuel.ToString("0.00") + " air=" + p.mNode.airborne + " dir=" + p.mNode.nodeDirection.ToString("0") + " twist=" + p.torsoTwist + " lock=" + p.torsoTwistLock
+            + " cam=" + p.cameraMode + " at " + Camera.main.transform.position + " timeScale=" + Time.timeScale + (p.torsoTwistLock ? " cursor=" + MouseWrapper.GetMouseOSPosition() : ""));
         foreach (Mech m in main.mechs.ToList())
         {
             if (m == null) continue;

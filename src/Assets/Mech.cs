@@ -2863,6 +2863,8 @@ public class Mech : MonoBehaviour {
             rBody.drag = Mathf.Infinity;
             unitColliderManager = torso.gameObject.AddComponent<UnitColliderManager>();
             unitColliderManager.owner = this;
+            weapons.Clear();
+            variant.currentWeapon = null;
             foreach(var i in criticals) {
                 i.MountIfWeapon();
             }

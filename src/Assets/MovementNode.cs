@@ -81,15 +81,17 @@ public class MovementNode : MonoBehaviour
     {
         float dt = Time.deltaTime;
         float s = speed;
-        float target = Mathf.Clamp(speedTarget, topBackwardSpeed, topForwardSpeed);
+        bool powered = user.power;
+        float target = powered ? Mathf.Clamp(speedTarget, topBackwardSpeed, topForwardSpeed) : 0;
         bool speedingUp = Mathf.Abs(target) > Mathf.Abs(s) && target * s >= 0;
         s = Mathf.MoveTowards(s, target, (speedingUp ? acceleration : deceleration) * dt);
         speedForward = Mathf.Max(s, 0);
         speedBackward = Mathf.Max(-s, 0);
 
         float turnTop = maxTurningSpeed * (1 - turningDampenByForwardSpeedRatio * absoluteSpeedNormalized);
-        turningSpeed_L = Mathf.MoveTowards(turningSpeed_L, leftNeed ? turnTop : 0, (leftNeed ? turningAcceleration : turningDeceleration) * dt);
-        turningSpeed_R = Mathf.MoveTowards(turningSpeed_R, rightNeed ? turnTop : 0, (rightNeed ? turningAcceleration : turningDeceleration) * dt);
+        bool left = leftNeed && powered, right = rightNeed && powered;
+        turningSpeed_L = Mathf.MoveTowards(turningSpeed_L, left ? turnTop : 0, (left ? turningAcceleration : turningDeceleration) * dt);
+        turningSpeed_R = Mathf.MoveTowards(turningSpeed_R, right ? turnTop : 0, (right ? turningAcceleration : turningDeceleration) * dt);
         transform.Rotate(0, (turningSpeed_R - turningSpeed_L) * dt, 0);
 
         Vector3 to = transform.position + (airborne ? transform.forward : slopeDir.forward) * s * dt;

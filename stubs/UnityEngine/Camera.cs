@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         static readonly List<Camera> cameras = new List<Camera>();
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public Color backgroundColor;
 
         public Camera()

@@ -45,7 +45,6 @@ namespace UnityEngine.UI
 
     public abstract class Graphic : MonoBehaviour
     {
-        public Color color = new Color(1f, 1f, 1f, 1f);
         public bool raycastTarget = true;
 
         public RectTransform rectTransform { get { return transform as RectTransform; } }
@@ -65,7 +64,6 @@ namespace UnityEngine.UI
     public class LayoutElement : MonoBehaviour
     {
         public float preferredWidth = -1f;
-        public float preferredHeight = -1f;
     }
 
     public class Button : MonoBehaviour
@@ -81,7 +79,6 @@ namespace UnityEngine.UI
 
         public float minValue;
         public float maxValue = 1f;
-        public bool wholeNumbers;
         public SliderEvent onValueChanged = new SliderEvent();
         float _value;
 
@@ -91,10 +88,6 @@ namespace UnityEngine.UI
             set
             {
                 float v = Mathf.Clamp(value, minValue, maxValue);
-                if (wholeNumbers)
-                {
-                    v = Mathf.Round(v);
-                }
                 if (v != _value)
                 {
                     _value = v;

@@ -12,27 +12,20 @@ using Xunit;
 // The UI root: the mechlab diagram and armour screen over the variant in the lab, and the network stages.
 public class MainUITests : IDisposable
 {
-    // One game process in its own AppDomain: the scene's Main object (Main, NetBench) and the UI root.
+    // One game process in its own AppDomain: the scene's Main object (Main, NetBench, NetWrapper) and the UI root.
     public class Peer : MarshalByRefObject
     {
-        public void Boot(string work, string mech3)
+        public void Boot(string work)
         {
-            Directory.CreateDirectory(Path.Combine(work, "Assets"));
-            Directory.CreateDirectory(Path.Combine(work, "persistent"));
-            Application.dataPath = Path.Combine(work, "Assets");
-            Application.persistentDataPath = Path.Combine(work, "persistent");
-            PlayerLoop.Initialize();
-            GameObject root = new GameObject("Main");
-            root.AddComponent<Main>().mech3GameLocation = mech3;
-            root.AddComponent<NetBench>();
-            new GameObject("MainUI").AddComponent<MainUI>();
+            Scene.Build(work);
             PlayerLoop.RunFrame();
         }
 
         public void Frame() { PlayerLoop.RunFrame(); }
         public void Quit() { NetworkTransport.Shutdown(); }
+        public void Click(string label) { GUILayout.QueueClick(label); }
         public MainUI.Stage stage { get { return MainUI.mainUI.stage; } }
-        public string dbg { get { var n = Main.reader.network; return n.running + " " + n.myClientID + " " + n.fullAuthLocal + " " + (Main.reader.GetComponent<NetWrapper>() != null) + " " + stage + string.Join(";", n.clients.Values.Select(c => c.id + " " + c.appVersionVerified + " " + c.serverVersionVerified)); } }
+        public bool running { get { return Main.reader.network.running; } }
 
         public void Host(int port)
         {
@@ -43,7 +36,6 @@ public class MainUITests : IDisposable
 
         public void Join(int port)
         {
-            MainUI.mainUI.stage = MainUI.Stage.MultiplayerJoining;
             GUILayout.Type("IP:", "127.0.0.1");
             GUILayout.Type("Port:", port.ToString());
             GUILayout.QueueClick("Join server");
@@ -51,7 +43,7 @@ public class MainUITests : IDisposable
     }
 
     static int nextPort = 54700;
-    readonly int port = nextPort += 2;
+    readonly int port = nextPort++;
     readonly string work = Path.Combine(Path.GetTempPath(), "unmech3-ui-net-" + Guid.NewGuid().ToString("N"));
     readonly List<AppDomain> domains = new List<AppDomain>();
     readonly List<Peer> peers = new List<Peer>();
@@ -61,7 +53,7 @@ public class MainUITests : IDisposable
         AppDomain d = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase });
         domains.Add(d);
         Peer p = (Peer)d.CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
-        p.Boot(Path.Combine(work, name), Mech3Folder());
+        p.Boot(Path.Combine(work, name));
         peers.Add(p);
         return p;
     }
@@ -97,39 +89,12 @@ public class MainUITests : IDisposable
         }
     }
 
-    // Boots the game as the scene does (Main on the stand-in install, the UI root) unless a test already did: Main loads once per run.
+    // The program as examples/Play starts it, back at the menu: the lab opens in the UI's Update, its widgets start in the frame after.
     static MainUI.MechLab Boot()
     {
-        if ((object)Main.reader == null)
-        {
-            string work = Path.Combine(Path.GetTempPath(), "unmech3-ui-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(work, "Assets"));
-            Directory.CreateDirectory(Path.Combine(work, "persistent"));
-            Application.dataPath = Path.Combine(work, "Assets");
-            Application.persistentDataPath = Path.Combine(work, "persistent");
-            PlayerLoop.Initialize();
-            Main main = new GameObject("Main").AddComponent<Main>();
-            main.mech3GameLocation = Mech3Folder();
-            main.cWorld = "c1";
-            PlayerLoop.RunFrame();
-        }
-        if (MainUI.mainUI == null)
-        {
-            new GameObject("MainUI").AddComponent<MainUI>();
-        }
-        // The lab opens in the UI's Update; its widgets start in the frame after.
+        Game.Boot().DeleteWorld();
         PlayerLoop.Run(2);
         return MainUI.mainUI.mechLab;
-    }
-
-    static string Mech3Folder()
-    {
-        string dir = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs", "mech3")))
-        {
-            dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-        }
-        return Path.Combine(dir, "stubs", "mech3");
     }
 
     static MainUI.CriticalLabItem ItemOf(MainUI.MechlabLayoutDiagram d, Critical c, Critical.MechPart part)
@@ -229,12 +194,15 @@ public class MainUITests : IDisposable
         host.Host(port);
         Peer a = NewPeer("a");
         a.Join(port);
-        Assert.True(RunUntil(() => a.stage == MainUI.Stage.PrepareLaunch, 10f), a.dbg + " HOST " + host.dbg);
+        Assert.True(RunUntil(() => a.stage == MainUI.Stage.PrepareLaunch, 10f));
 
-        // Nobody answers on the next port: the connection times out before the client has an id.
+        // The host bans 127.0.0.1: the next join from there is dropped before the client has an id.
+        host.Click("Ban");
+        host.Frame();
         Peer b = NewPeer("b");
-        b.Join(port + 1);
-        Assert.True(RunUntil(() => b.stage != MainUI.Stage.MultiplayerJoining, 10f));
+        b.Join(port);
+        b.Frame();
+        Assert.True(RunUntil(() => !b.running, 10f));
         Assert.Equal(MainUI.Stage.BackToMain, b.stage);
     }
 }

@@ -75,7 +75,14 @@ public class MovementTests
     [Fact]
     public void AIMechsPickEnemiesByFactionAndCloseIn()
     {
-        Main main = LoadWorld();
+        // Fixed spawn draws, and no weapons: hits would fell, heat would shut down or destroy the mechs watched here.
+        Main main = Game.Boot();
+        main.DeleteWorld();
+        PlayerLoop.RunFrame();
+        UnityEngine.Random.InitState(11);
+        main.LoadWorld();
+        foreach (Mech m in Mechs(main)) m.weapons.Clear();
+        PlayerLoop.Run(150);
         Mech[] ai = Mechs(main).Where(m => m.controlMode == Mech.ControlMode.AI).ToArray();
         Mech ally = ai.First(m => m.iff == IFF.teams[0]);
         Mech nearAlly = ai.First(m => m.iff == IFF.teams[0] && m != ally);

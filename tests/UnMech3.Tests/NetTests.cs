@@ -53,6 +53,45 @@ public class NetTests : IDisposable
             PlayerLoop.RunFrame();
         }
 
+        // The program as examples/Play starts it: the scene, then the launch button (mission readerm1 on c1).
+        public void Play(string work)
+        {
+            Console.SetError(errors);
+            UnityEngine.Random.InitState(3);
+            Scene.Build(work);
+            net = Scene.netBench;
+            probe = net.gameObject.AddComponent<PacketProbe>();
+            probe.net = net;
+            PlayerLoop.RunFrame();
+        }
+
+        public void Launch() { Scene.main.LoadWorld(); }
+
+        // The launch button, with the chassis picked in the mechlab.
+        public void Launch(Mech.Chassis chassis)
+        {
+            Scene.main.quickSettings.chassis = chassis;
+            Scene.main.LoadWorld();
+        }
+
+        public void Button(string name, bool down) { Input.SetButton(name, down); }
+        public void MouseButton(int button, bool down) { Input.SetMouseButton(button, down); }
+
+        // "chassis criticals z power state fire torsoDamage" of each mech under the given control
+        public string[] Mechs(Mech.ControlMode mode)
+        {
+            return Scene.main.mechs.Where(m => m != null && m.controlMode == mode).Select(m => m.chassis + " " + m.variant.criticals.Count + " " + m.mNode.transform.position.z.ToString("0")
+                + " " + m.power + " " + m.state + " " + m.fireNeed + " " + m.variant.GetDamage_Total(Critical.ArmorPointLocation.TorsoC)).ToArray();
+        }
+
+        // A hit on the centre torso of the mech another player drives, as a weapon's hit reports it.
+        public void HitOnlineMech(float damage)
+        {
+            Mech m = Scene.main.mechs.First(x => x.controlMode == Mech.ControlMode.Networked);
+            UnitColliderPart torso = m.unitColliderManager.parts.First(p => p.part == Critical.MechPart.TorsoC);
+            torso.Damage(damage, 0, Critical.MechPart.TorsoC, torso.center.center);
+        }
+
         public void Frame() { PlayerLoop.RunFrame(); }
         public void Click(string label) { GUILayout.QueueClick(label); }
         public void Type(string label, string text) { GUILayout.Type(label, text); }
@@ -105,6 +144,56 @@ public class NetTests : IDisposable
         p.Boot(Path.Combine(work, folder ?? name), Path.Combine(dir, "stubs", "mech3"));
         peers.Add(p);
         return p;
+    }
+
+    Peer NewPilot(string name)
+    {
+        AppDomain d = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase });
+        domains.Add(d);
+        Peer p = (Peer)d.CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
+        p.Play(Path.Combine(work, name));
+        peers.Add(p);
+        return p;
+    }
+
+    // Each pilot joins from the lobby, then launches the mission (networked: no AI lance) and drives its own mech.
+    [Fact]
+    public void TwoPilotsOnOneWorldFollowEachOthersMechs()
+    {
+        Host();
+        Peer a = NewPilot("a");
+        Peer b = NewPilot("b");
+        Join(a);
+        Join(b);
+        Assert.True(RunUntil(() => a.fullAuthLocal && b.fullAuthLocal));
+        a.Launch(Mech.Chassis.Thor);
+        b.Launch(Mech.Chassis.Owens);
+        Assert.True(RunUntil(() => a.Mechs(Mech.ControlMode.Networked).Length > 0 && b.Mechs(Mech.ControlMode.Networked).Length > 0, 600));
+        RunUntil(() => false, 30);
+        Func<Peer, string[]> mine = p => p.Mechs(Mech.ControlMode.Player)[0].Split(' ');
+        Func<Peer, string[]> seen = p => p.Mechs(Mech.ControlMode.Networked).Single().Split(' ');
+        Assert.Equal(mine(a).Take(2), seen(b).Take(2));
+        Assert.Equal(mine(b).Take(2), seen(a).Take(2));
+        Assert.Equal("Thor -150 False Motion False 0", string.Join(" ", seen(b).Where((x, i) => i != 1)));
+
+        a.Button("StartShut", true);
+        Assert.True(RunUntil(() => seen(b)[3] == "True"));
+        a.Button("StartShut", false);
+        a.Button("CMD_THROTTLE9", true);
+        Assert.True(RunUntil(() => int.Parse(mine(a)[2]) > -120));
+        a.Button("CMD_THROTTLE9", false);
+        Assert.True(RunUntil(() => Math.Abs(int.Parse(seen(b)[2]) - int.Parse(mine(a)[2])) <= 2));
+
+        a.MouseButton(0, true);
+        Assert.True(RunUntil(() => seen(b)[5] == "True"));
+        a.MouseButton(0, false);
+        Assert.True(RunUntil(() => seen(b)[5] == "False"));
+
+        b.HitOnlineMech(2);
+        Assert.True(RunUntil(() => mine(a)[6] == "2"));
+        Assert.True(RunUntil(() => { b.HitOnlineMech(20); return mine(a)[4] == "Destroyed"; }));
+        Assert.True(RunUntil(() => seen(b)[4] == "Destroyed"));
+        Assert.False(a.netFailed || b.netFailed);
     }
 
     // Runs frames on every live peer in turn until the condition holds (or gives up), and returns it.

@@ -54,6 +54,10 @@ public class MainUI : MonoBehaviour
         {
             return;
         }
+        if (stage == Stage.BackToMain && main.network != null && main.network.running && main.network.mode == NetBench.Mode.Client)
+        {
+            stage = Stage.MultiplayerJoining;
+        }
         if (main.world == null)
         {
             if (mechLab == null)

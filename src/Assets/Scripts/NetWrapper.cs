@@ -617,7 +617,7 @@ public class NetWrapper : MonoBehaviour
 									{
 										Variant tempVar = null;
 										incomingVariants.TryGetValue(compileClientData.id, out tempVar);
-										if (tempVar != null)
+										if (tempVar != null && m == null)
 										{
 											GameObject newMech = new GameObject("Online Mech " + compileClientData.id);
 											Mech newMechhh = newMech.AddComponent<Mech>();

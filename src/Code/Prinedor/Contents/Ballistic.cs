@@ -175,7 +175,7 @@ public class Weapon {
 					}
 				}
 				if (deleteOnThisFrame == false) {
-					bullet.Translate (heading, Space.World);
+					bullet.Translate (heading, Space.Self);
 				}
 
 				if (traveled >= owner.def.range || deleteOnThisFrame) {
