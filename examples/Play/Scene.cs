@@ -68,7 +68,7 @@ public static class Scene
         {
             if (m == null) continue;
             Console.WriteLine("  " + m.chassis + " " + m.controlMode + " pos=" + m.mNode.transform.position + " speed=" + m.mNode.speed.ToString("0.0")
-                + " heat=" + m.heat.ToString("0.0") + " target=" + (m.targetMech != null ? m.targetMech.chassis.ToString() : "-"));
+                + " heat=" + m.heat.ToString("0.0") + (m.power ? "" : " off") + " " + m.state + (m.path != null ? " path=" + m.path.currentPath.Count : "") + " target=" + (m.targetMech != null ? m.targetMech.chassis.ToString() : "-"));
         }
     }
 }

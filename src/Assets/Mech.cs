@@ -1596,7 +1596,7 @@ public class Mech : MonoBehaviour {
         }
         if(power <= -0.5f) {
             if(mNode.speedForward > mNode.speedBackward) {
-                mNode.speedTarget = -mNode.topBackwardSpeed;
+                mNode.speedTarget = mNode.topBackwardSpeed;
             }
         }
     }

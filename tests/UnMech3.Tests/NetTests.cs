@@ -53,19 +53,15 @@ public class NetTests : IDisposable
             PlayerLoop.RunFrame();
         }
 
-        // The program as examples/Play starts it: the scene, then the launch button (mission readerm1 on c1).
+        // The program as examples/Play starts it (the scene of mission readerm1 on c1).
         public void Play(string work)
         {
             Console.SetError(errors);
             UnityEngine.Random.InitState(3);
             Scene.Build(work);
             net = Scene.netBench;
-            probe = net.gameObject.AddComponent<PacketProbe>();
-            probe.net = net;
             PlayerLoop.RunFrame();
         }
-
-        public void Launch() { Scene.main.LoadWorld(); }
 
         // The launch button, with the chassis picked in the mechlab.
         public void Launch(Mech.Chassis chassis)
@@ -169,7 +165,7 @@ public class NetTests : IDisposable
         a.Launch(Mech.Chassis.Thor);
         b.Launch(Mech.Chassis.Owens);
         Assert.True(RunUntil(() => a.Mechs(Mech.ControlMode.Networked).Length > 0 && b.Mechs(Mech.ControlMode.Networked).Length > 0, 600));
-        RunUntil(() => false, 30);
+        RunUntil(() => false, 30); // each side answers both shard messages, so every variant arrives twice
         Func<Peer, string[]> mine = p => p.Mechs(Mech.ControlMode.Player)[0].Split(' ');
         Func<Peer, string[]> seen = p => p.Mechs(Mech.ControlMode.Networked).Single().Split(' ');
         Assert.Equal(mine(a).Take(2), seen(b).Take(2));

@@ -667,6 +667,7 @@ public class Main : MonoBehaviour
                         foreach (var item in world.waynet.nodes)
                         {
                             GameObject opPoint = new GameObject("OP Point " + item.name);
+                            opPoint.transform.SetParent(world.nodes[0].unityOb.transform);
                             opPoint.transform.localScale = Vector3.one * 5;
                             opPoint.transform.position = item.position;
                         }
@@ -681,7 +682,7 @@ public class Main : MonoBehaviour
                     world.waynet = new AStar.Net();
                     world.waynet.netType = AStar.Net.NetType.WayNet;
                     world.waynet.nodes.AddLast(new AStar.Node(world.waynet, Vector3.zero) { name = "MSG_WAYNET_START" });
-                    world.waynet.nodes.AddLast(new AStar.Node(world.waynet, Vector3.zero));
+                    world.waynet.nodes.AddLast(new AStar.Node(world.waynet, Vector3.zero) { name = "MSG_WAYNET_END" });
                 }
             }
 
@@ -934,6 +935,7 @@ public class Main : MonoBehaviour
         foreach (Mech item in mechs)
         {
             item.Del();
+            item.enabled = false;
         }
         mechs.Clear();
 
@@ -1718,11 +1720,11 @@ public class Main : MonoBehaviour
                             var li = zn.unityOb.AddComponent<Light>();
                             li.type = LightType.Directional;
                             li.range = zn.light.range.y;
-                            li.color = new Color(zn.light.color.x, zn.light.color.x, zn.light.color.x, 1);
+                            li.color = new Color(zn.light.color.x, zn.light.color.y, zn.light.color.z, 1);
                             li.shadows = LightShadows.Soft;
                             li.shadowResolution = UnityEngine.Rendering.LightShadowResolution.Low;
                             li.shadowStrength = 0.75f;
-                            RenderSettings.ambientLight = new Color(zn.light.color.x, zn.light.color.x, zn.light.color.x, 1) * zn.light.ambient;
+                            RenderSettings.ambientLight = new Color(zn.light.color.x, zn.light.color.y, zn.light.color.z, 1) * zn.light.ambient;
                             Quaternion rotHolder = Quaternion.Euler(-zn.light.direction * Mathf.Rad2Deg);
                             zn.unityOb.transform.rotation = rotHolder;
                         }
