@@ -26,7 +26,7 @@ public class CombatTests : IDisposable
         PlayerLoop.RunFrame();
         UnityEngine.Random.InitState(7);
         Main main = Game.LoadWorld();
-        Press("StartShut");
+        Game.Press("StartShut");
         Assert.True(main.playerMech.power);
         return main.playerMech;
     }
@@ -46,14 +46,6 @@ public class CombatTests : IDisposable
         PlayerLoop.RunFrame();
         File.Delete(LastVariantPath);
         Main.lastMechlabVariant = null;
-    }
-
-    static void Press(string button)
-    {
-        Input.SetButton(button, true);
-        PlayerLoop.RunFrame();
-        Input.SetButton(button, false);
-        PlayerLoop.RunFrame();
     }
 
     // Puts the cursor over a world point, through the main camera's projection.
@@ -107,13 +99,13 @@ public class CombatTests : IDisposable
 
         // Nothing under the cursor (the sky) clears the target.
         Input.SetMousePosition(new Vector3(Screen.width / 2, Screen.height - 1, 0));
-        Press("CMD_TARGET_CURSOR");
+        Game.Press("CMD_TARGET_CURSOR");
         Assert.Null(player.target);
 
-        Press("CMD_TARGET_NEXT_E");
+        Game.Press("CMD_TARGET_NEXT_E");
         Mech first = player.targetMech;
         Assert.Same(player.GetNearestEnemyMech(), first);
-        Press("CMD_TARGET_NEXT_E");
+        Game.Press("CMD_TARGET_NEXT_E");
         Assert.NotNull(player.targetMech);
         Assert.NotSame(first, player.targetMech);
         Assert.True(player.iff.IsEnemy(player.targetMech.iff));
@@ -153,7 +145,7 @@ public class CombatTests : IDisposable
         Assert.Same(lrm, player.currentWeapon);
 
         // Skip the LRM; the Gauss slug spends one round and hits the right arm.
-        Press("NextWeap");
+        Game.Press("NextWeap");
         Assert.Same(gauss, player.currentWeapon);
         int rounds = gauss.crit.usingAmmo.ammoRounds;
         before = Damages(target);
@@ -170,10 +162,10 @@ public class CombatTests : IDisposable
         Mech player = Launch();
         Mech target = TargetInFront(player);
         Run(2, () => target.torso.position);
-        Press("CMD_TARGET_CURSOR");
+        Game.Press("CMD_TARGET_CURSOR");
         Assert.Same(target, player.target);
-        Press("NextWeap");
-        Press("NextWeap");
+        Game.Press("NextWeap");
+        Game.Press("NextWeap");
         Weapon lrm = player.currentWeapon;
         Assert.Equal(104, lrm.crit.blueprint.id);
         int rounds = lrm.crit.usingAmmo.ammoRounds;
@@ -195,7 +187,7 @@ public class CombatTests : IDisposable
     {
         Mech player = Launch();
         Mech target = TargetInFront(player);
-        Press("FireMode");
+        Game.Press("FireMode");
         Assert.Equal(Mech.FireMode.Group, player.fireMode);
         Weapon current = player.currentWeapon;
         int lrmRounds = player.weapons[2].crit.usingAmmo.ammoRounds;
@@ -216,10 +208,10 @@ public class CombatTests : IDisposable
         // NextWeap walks the weapons in order and wraps round.
         foreach (int i in new[] { 1, 2, 3, 0 })
         {
-            Press("NextWeap");
+            Game.Press("NextWeap");
             Assert.Same(player.weapons[i], player.currentWeapon);
         }
-        Press("FireMode");
+        Game.Press("FireMode");
         Assert.Equal(Mech.FireMode.Chain, player.fireMode);
     }
 
@@ -228,11 +220,11 @@ public class CombatTests : IDisposable
     {
         Launch();
         Game.LoadWorld();
-        Press("StartShut");
+        Game.Press("StartShut");
         Mech player = Scene.main.playerMech;
         Assert.Equal(4, player.weapons.Count);
         Assert.True(player.weapons.Values.All(w => w.firePoint != null && w.mechOwner == player));
-        Press("NextWeap");
+        Game.Press("NextWeap");
         Weapon ppc = player.currentWeapon;
         Assert.Equal(101, ppc.crit.blueprint.id);
         Trigger(() => player.aimPoint.position);
@@ -244,12 +236,12 @@ public class CombatTests : IDisposable
     {
         Mech player = Launch();
         Mech target = TargetInFront(player);
-        Press("NextWeap");
+        Game.Press("NextWeap");
         Weapon ppc = player.currentWeapon;
         for (int shot = 0; shot < 30 && target.state != Mech.State.Destroyed; shot++)
         {
             // Back to the PPC, recharged and cool enough to stay powered.
-            while (player.currentWeapon != ppc) Press("NextWeap");
+            while (player.currentWeapon != ppc) Game.Press("NextWeap");
             for (int i = 0; i < 1000 && (ppc.recharge < 1f || player.heat > 100f); i++) Run(1, () => target.torso.position);
             Trigger(() => target.torso.position);
             Run(40, () => target.torso.position);
@@ -269,9 +261,9 @@ public class CombatTests : IDisposable
         AnimDef tower = player.world.world.worldAnimation.First(a => a.anim_name.name == "tower");
         Transform node = tower.defInstance.transform;
         Func<Vector3> aim = () => node.position + Vector3.up * 10f;
-        Press("NextWeap");
-        Press("NextWeap");
-        Press("NextWeap");
+        Game.Press("NextWeap");
+        Game.Press("NextWeap");
+        Game.Press("NextWeap");
         Weapon gauss = player.currentWeapon;
         Assert.Equal(102, gauss.crit.blueprint.id);
 
@@ -281,7 +273,7 @@ public class CombatTests : IDisposable
         Assert.True(node.gameObject.activeSelf);
 
         // One volley of every weapon finishes it.
-        Press("FireMode");
+        Game.Press("FireMode");
         Run(Mathf.CeilToInt(1f / gauss.def.fire_rate / PlayerLoop.frameStep), aim);
         Trigger(aim);
         Run(100, aim);

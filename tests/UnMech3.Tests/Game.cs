@@ -25,4 +25,13 @@ public static class Game
         PlayerLoop.RunFrame();
         return main;
     }
+
+    // Holds an Input Manager button down for the given frames, then releases it for one.
+    public static void Press(string button, int frames = 1)
+    {
+        Input.SetButton(button, true);
+        PlayerLoop.Run(frames);
+        Input.SetButton(button, false);
+        PlayerLoop.RunFrame();
+    }
 }

@@ -34,17 +34,9 @@ public class HeatAndAITests : IDisposable
         Main main = Launch(armed);
         foreach (Mech m in main.mechs.Where(m => m != null && m != main.playerMech).ToList()) m.Del();
         PlayerLoop.Run(250);
-        Press("StartShut");
+        Game.Press("StartShut");
         Assert.True(main.playerMech.power);
         return main.playerMech;
-    }
-
-    static void Press(string button)
-    {
-        Input.SetButton(button, true);
-        PlayerLoop.RunFrame();
-        Input.SetButton(button, false);
-        PlayerLoop.RunFrame();
     }
 
     static void Hit(Mech m, float knockback)
@@ -71,7 +63,7 @@ public class HeatAndAITests : IDisposable
     {
         Mech p = LaunchPlayer(true);
         Assert.Equal(20f, p.heatsinkPower);
-        Press("FireMode");
+        Game.Press("FireMode");
         Input.SetMouseButton(0, true);
         PlayerLoop.Run(2);
         Input.SetMouseButton(0, false);
@@ -83,7 +75,7 @@ public class HeatAndAITests : IDisposable
         PlayerLoop.Run(50);
         Assert.Equal(h - 20f, p.heat, 2);
 
-        Press("CMD_THROTTLE0");
+        Game.Press("CMD_THROTTLE0");
         PlayerLoop.Run(400);
         Assert.Equal(p.mNode.topForwardSpeed, p.mNode.absoluteSpeed, 1);
         h = p.heat;
@@ -103,7 +95,7 @@ public class HeatAndAITests : IDisposable
         PlayerLoop.Run(15);
         Assert.False(p.power);
         Assert.True(p.heat > 300);
-        Press("StartShut");
+        Game.Press("StartShut");
         Assert.False(p.power);
         RunUntil(() => p.power, 500);
         Assert.True(p.power);
@@ -112,16 +104,16 @@ public class HeatAndAITests : IDisposable
         p.heat = 450;
         p.heat = 451;
         PlayerLoop.Run(50);
-        Press("HeatOverride");
+        Game.Press("HeatOverride");
         PlayerLoop.Run(200);
         Assert.True(p.power);
         p.heat = 600;
         p.heat = 610;
         Assert.True(p.power);
 
-        Press("StartShut");
+        Game.Press("StartShut");
         RunUntil(() => p.heat < 300, 500);
-        Press("StartShut");
+        Game.Press("StartShut");
         Assert.True(p.power);
         p.heat = 600;
         p.heat = 610;
@@ -142,18 +134,18 @@ public class HeatAndAITests : IDisposable
         Hit(p, 5);
         Assert.Equal(0f, p.instability);
 
-        Press("GetUp");
+        Game.Press("GetUp");
         Assert.Equal(Mech.State.Fallen, p.state);
-        Press("CMD_THROTTLE0");
+        Game.Press("CMD_THROTTLE0");
         RunUntil(() => p.myAnimator.customTimer >= 1f, 1000);
         Assert.Equal(0f, p.mNode.speed);
         Assert.Equal(0f, p.mNode.speedTarget);
-        Press("GetUp");
+        Game.Press("GetUp");
         Assert.Equal(Mech.State.GetUp, p.state);
         RunUntil(() => p.state != Mech.State.GetUp, 1000);
         Assert.Equal(Mech.State.Motion, p.state);
         Assert.Equal(CustomAnimator.State.Motion, p.myAnimator.state);
-        Press("CMD_THROTTLE0");
+        Game.Press("CMD_THROTTLE0");
         PlayerLoop.Run(50);
         Assert.True(p.mNode.speed > 1f);
     }

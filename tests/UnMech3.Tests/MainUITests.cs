@@ -9,86 +9,9 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using Xunit;
 
-// The UI root: the mechlab diagram and armour screen over the variant in the lab, and the network stages.
-public class MainUITests : IDisposable
+// The UI root: the mechlab diagram and armour screen over the variant in the lab (the network stages: NetTests).
+public class MainUITests
 {
-    // One game process in its own AppDomain: the scene's Main object (Main, NetBench, NetWrapper) and the UI root.
-    public class Peer : MarshalByRefObject
-    {
-        public void Boot(string work)
-        {
-            Scene.Build(work);
-            PlayerLoop.RunFrame();
-        }
-
-        public void Frame() { PlayerLoop.RunFrame(); }
-        public void Quit() { NetworkTransport.Shutdown(); }
-        public void Click(string label) { GUILayout.QueueClick(label); }
-        public MainUI.Stage stage { get { return MainUI.mainUI.stage; } }
-        public bool running { get { return Main.reader.network.running; } }
-
-        public void Host(int port)
-        {
-            GUILayout.Type("Host port:", port.ToString());
-            GUILayout.QueueClick("Host server");
-            PlayerLoop.RunFrame();
-        }
-
-        public void Join(int port)
-        {
-            GUILayout.Type("IP:", "127.0.0.1");
-            GUILayout.Type("Port:", port.ToString());
-            GUILayout.QueueClick("Join server");
-        }
-    }
-
-    static int nextPort = 54700;
-    readonly int port = nextPort++;
-    readonly string work = Path.Combine(Path.GetTempPath(), "unmech3-ui-net-" + Guid.NewGuid().ToString("N"));
-    readonly List<AppDomain> domains = new List<AppDomain>();
-    readonly List<Peer> peers = new List<Peer>();
-
-    Peer NewPeer(string name)
-    {
-        AppDomain d = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase });
-        domains.Add(d);
-        Peer p = (Peer)d.CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
-        p.Boot(Path.Combine(work, name));
-        peers.Add(p);
-        return p;
-    }
-
-    // Runs frames on every peer until the condition holds or the seconds pass, and returns it.
-    bool RunUntil(Func<bool> done, float seconds)
-    {
-        Stopwatch clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed.TotalSeconds < seconds)
-        {
-            foreach (Peer p in peers)
-            {
-                p.Frame();
-            }
-            Thread.Sleep(1);
-        }
-        return done();
-    }
-
-    public void Dispose()
-    {
-        foreach (Peer p in peers)
-        {
-            p.Quit();
-        }
-        foreach (AppDomain d in domains)
-        {
-            AppDomain.Unload(d);
-        }
-        if (Directory.Exists(work))
-        {
-            Directory.Delete(work, true);
-        }
-    }
-
     // The program as examples/Play starts it, back at the menu: the lab opens in the UI's Update, its widgets start in the frame after.
     static MainUI.MechLab Boot()
     {
@@ -185,24 +108,5 @@ public class MainUITests : IDisposable
         ui.head.increase.onClick.Invoke();
         Assert.Equal(head, v.GetArmor_Total(Critical.ArmorPointLocation.Head));
         Assert.Equal(Mathf.CeilToInt(head), ui.head.numValue);
-    }
-
-    [Fact]
-    public void NetworkJoinMovesTheStageToPrepareLaunchAndALostConnectionBackToMain()
-    {
-        Peer host = NewPeer("host");
-        host.Host(port);
-        Peer a = NewPeer("a");
-        a.Join(port);
-        Assert.True(RunUntil(() => a.stage == MainUI.Stage.PrepareLaunch, 10f));
-
-        // The host bans 127.0.0.1: the next join from there is dropped before the client has an id.
-        host.Click("Ban");
-        host.Frame();
-        Peer b = NewPeer("b");
-        b.Join(port);
-        b.Frame();
-        Assert.True(RunUntil(() => !b.running, 10f));
-        Assert.Equal(MainUI.Stage.BackToMain, b.stage);
     }
 }

@@ -14,14 +14,6 @@ public class MovementTests
         return main;
     }
 
-    static void Press(string button, int frames = 1)
-    {
-        Input.SetButton(button, true);
-        PlayerLoop.Run(frames);
-        Input.SetButton(button, false);
-        PlayerLoop.RunFrame();
-    }
-
     static Mech[] Mechs(Main main)
     {
         return main.mechs.Where(m => m != null).ToArray();
@@ -38,9 +30,9 @@ public class MovementTests
         Assert.False(node.airborne);
         float groundY = node.transform.position.y;
 
-        Press("StartShut");
+        Game.Press("StartShut");
         Assert.True(player.power);
-        Press("CMD_THROTTLE0");
+        Game.Press("CMD_THROTTLE0");
         Assert.True(node.constantThrottle);
         Vector3 start = node.transform.position;
         PlayerLoop.Run(400);
@@ -48,22 +40,22 @@ public class MovementTests
         Assert.True(Vector3.Dot(node.transform.position - start, node.transform.forward) > 50);
 
         float heading = node.nodeDirection;
-        Press("CMD_TURN_LEFT", 50);
+        Game.Press("CMD_TURN_LEFT", 50);
         Assert.InRange((node.nodeDirection - heading + 540f) % 360f - 180f, -60f, -10f);
 
-        Press("CMD_THROTTLE_REV");
+        Game.Press("CMD_THROTTLE_REV");
         PlayerLoop.Run(500);
         Assert.InRange(node.speed, node.topBackwardSpeed - 0.01f, node.topBackwardSpeed + 0.5f);
         start = node.transform.position;
         PlayerLoop.Run(50);
         Assert.True(Vector3.Dot(node.transform.position - start, node.transform.forward) < -5);
 
-        Press("CMD_THROTTLE1");
+        Game.Press("CMD_THROTTLE1");
         PlayerLoop.Run(300);
         Assert.Equal(0f, node.speed);
         groundY = node.transform.position.y;
         player.jumpjetFuel = 1;
-        Press("Jump", 25);
+        Game.Press("Jump", 25);
         Assert.True(node.airborne);
         Assert.True(node.transform.position.y > groundY + 1);
         PlayerLoop.Run(300);
@@ -111,7 +103,9 @@ public class MovementTests
     [Fact]
     public void WorldAnimationsStartAtLoadAndAStructureHitToZeroPlaysItsDestruction()
     {
-        Main main = LoadWorld();
+        Main main = Game.LoadWorld();
+        foreach (Mech m in Mechs(main).Where(m => m != main.playerMech)) m.Del();
+        PlayerLoop.Run(150);
         AnimDef start = main.world.worldAnimation.First(a => a.anim_name.name == "start_single_player");
         Assert.True(start.ranAtLeastOnce);
         Assert.Equal(0, start.defInstance.numberOfPendingSequences);

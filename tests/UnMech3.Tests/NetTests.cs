@@ -94,6 +94,7 @@ public class NetTests : IDisposable
         public void Quit() { NetworkTransport.Shutdown(); }
 
         public bool running { get { return net.running; } }
+        public MainUI.Stage stage { get { return MainUI.mainUI.stage; } }
         public int myClientID { get { return net.myClientID; } }
         public bool fullAuthLocal { get { return net.fullAuthLocal; } }
         public int myShardChannel { get { return net.myShardChannel; } }
@@ -254,6 +255,7 @@ public class NetTests : IDisposable
         Join(a);
 
         Assert.True(RunUntil(() => host.clients.Contains("1 127.0.0.1 True 0")));
+        Assert.True(RunUntil(() => a.stage == MainUI.Stage.PrepareLaunch, 5));
         Assert.Equal(1, a.myClientID);
         Assert.True(a.fullAuthLocal);
         Assert.Contains("IDget 1 0", a.seen);
@@ -284,6 +286,7 @@ public class NetTests : IDisposable
         Join(a);
         Assert.True(RunUntil(() => a.seen.Contains("IDget 1 0") && !a.running));
         Assert.False(a.fullAuthLocal);
+        Assert.Equal(MainUI.Stage.BackToMain, a.stage);
         Assert.True(host.running);
         Assert.Empty(host.clients);
     }

@@ -15,14 +15,6 @@ public class PilotingTests
         return player;
     }
 
-    static void Press(string button, int frames = 1)
-    {
-        Input.SetButton(button, true);
-        PlayerLoop.Run(frames);
-        Input.SetButton(button, false);
-        PlayerLoop.RunFrame();
-    }
-
     static void Mouse(float x, float y, int frames)
     {
         for (int i = 0; i < frames; i++)
@@ -44,27 +36,27 @@ public class PilotingTests
         {
             Mech player = Launch();
             MovementNode node = player.mNode;
-            Press("StartShut");
+            Game.Press("StartShut");
             Assert.True(player.power);
-            Press("CMD_THROTTLE5");
+            Game.Press("CMD_THROTTLE5");
             Assert.Equal(node.topForwardSpeed * 0.4f, node.speedTarget, 3);
             PlayerLoop.Run(250);
             Assert.Equal(node.speedTarget, node.speed, 3);
             Assert.Equal(2f, player.jumpjetFuel);
 
             float groundY = node.transform.position.y;
-            Press("Jump", 25);
+            Game.Press("Jump", 25);
             Assert.True(node.airborne);
             Assert.True(node.transform.position.y > groundY + 1);
             Assert.InRange(player.jumpjetFuel, 1.45f, 1.52f);
 
             float top = node.topForwardSpeed;
-            Press("MASC");
+            Game.Press("MASC");
             Assert.True(player.mascEngaged);
             PlayerLoop.Run(100);
             Assert.True(node.topForwardSpeed > top + 1.5f);
 
-            Press("StartShut");
+            Game.Press("StartShut");
             Assert.False(player.power);
             PlayerLoop.Run(300);
             Assert.False(node.airborne);
@@ -85,26 +77,26 @@ public class PilotingTests
         Mech player = Launch();
         MovementNode node = player.mNode;
         float heading = node.nodeDirection;
-        Press("CMD_THROTTLE0");
-        Press("CMD_TURN_LEFT", 20);
-        Press("Jump", 20);
+        Game.Press("CMD_THROTTLE0");
+        Game.Press("CMD_TURN_LEFT", 20);
+        Game.Press("Jump", 20);
         Assert.Equal(0f, node.speedTarget);
         Assert.Equal(heading, node.nodeDirection);
         Assert.False(node.airborne);
 
-        Press("StartShut");
-        Press("Jump", 20);
+        Game.Press("StartShut");
+        Game.Press("Jump", 20);
         Assert.False(node.airborne);
         float top = node.topForwardSpeed;
-        Press("MASC");
+        Game.Press("MASC");
         Assert.False(player.mascEngaged);
         Assert.Equal(top, node.topForwardSpeed);
 
-        Press("CMD_THROTTLE6");
+        Game.Press("CMD_THROTTLE6");
         Assert.Equal(top * 0.5f, node.speedTarget, 3);
-        Press("CMD_THROTTLE_REV");
+        Game.Press("CMD_THROTTLE_REV");
         Assert.Equal(node.topBackwardSpeed * 0.5f, node.speedTarget, 3);
-        Press("CMD_THROTTLE_REV");
+        Game.Press("CMD_THROTTLE_REV");
         Assert.Equal(top * 0.5f, node.speedTarget, 3);
 
         Input.SetButton("CMD_THROTTLE_DN", true);
@@ -120,9 +112,9 @@ public class PilotingTests
     public void MouseTwistsTheLockedTorsoRecentresTheCursorAndXCamCyclesTheViews()
     {
         Mech player = Launch();
-        Press("StartShut");
+        Game.Press("StartShut");
         MouseWrapper.SetMouse(10, 10);
-        Press("CMD_FREELOOK");
+        Game.Press("CMD_FREELOOK");
         Assert.True(player.torsoTwistLock);
         Assert.Equal(new Vector2(Camera.main.pixelWidth / 2, Camera.main.pixelHeight / 2), MouseWrapper.GetMouseOSPosition());
 
@@ -135,19 +127,19 @@ public class PilotingTests
         Assert.Equal(player.variant.mechDefinition.torso_limits.z, player.torsoTwist.y);
 
         Transform body = player.mNode.transform;
-        Press("XCam");
+        Game.Press("XCam");
         Assert.Equal(Mech.CameraMode.ThirdSide, player.cameraMode);
         PlayerLoop.Run(100);
         Vector3 side = Camera.main.transform.position - body.position;
         Assert.True(Vector3.Dot(side, body.forward) < -5);
-        Press("XCam");
+        Game.Press("XCam");
         Assert.Equal(Mech.CameraMode.ThirdHigh, player.cameraMode);
         PlayerLoop.Run(100);
         Assert.True((Camera.main.transform.position - body.position).y > side.y + 5);
-        Press("XCam");
+        Game.Press("XCam");
         Assert.Equal(Mech.CameraMode.First, player.cameraMode);
 
-        Press("CMD_FREELOOK");
+        Game.Press("CMD_FREELOOK");
         Assert.False(player.torsoTwistLock);
         Mouse(-5, 0, 5);
         Assert.Equal(20f, player.torsoTwist.x);
@@ -174,8 +166,8 @@ public class PilotingTests
             Assert.True(Main.invertY);
             Assert.Equal(4f, Main.appliedTorsoTwist);
 
-            Press("StartShut");
-            Press("CMD_FREELOOK");
+            Game.Press("StartShut");
+            Game.Press("CMD_FREELOOK");
             Mouse(1, 1, 5);
             Assert.Equal(new Vector3(15, -15), new Vector3(player.torsoTwist.x, player.torsoTwist.y));
         }

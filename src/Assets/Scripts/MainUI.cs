@@ -58,6 +58,10 @@ public class MainUI : MonoBehaviour
         {
             stage = Stage.MultiplayerJoining;
         }
+        else if (stage == Stage.MultiplayerJoining && !main.network.running)
+        {
+            stage = Stage.BackToMain;
+        }
         if (main.world == null)
         {
             if (mechLab == null)
