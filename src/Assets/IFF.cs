@@ -20,15 +20,11 @@ public class IFF
     public static Dictionary<int, IFF> teams = new Dictionary<int, IFF>();
 
     public int id;
-    public string name;
-    public string nick;
     public TeamType teamType;
     Dictionary<IFF, Belligerance> relations = new Dictionary<IFF, Belligerance>();
 
     public IFF(string name, string nick, TeamType teamType)
     {
-        this.name = name;
-        this.nick = nick;
         this.teamType = teamType;
         id = teams.Count;
         teams[id] = this;

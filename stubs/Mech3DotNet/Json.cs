@@ -26,8 +26,6 @@ namespace Mech3DotNet.Json
 
     public class InterpreterScript
     {
-        public string name;
-        public List<string> lines;
     }
 
     public class Motion<V3, V4>

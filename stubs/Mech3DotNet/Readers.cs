@@ -70,18 +70,13 @@ namespace Mech3DotNet
 
     public static class Interp
     {
-        // each entry is one script's text; keyed by its lower-case name
+        // each entry is one script; keyed by its lower-case name
         public static Dictionary<string, InterpreterScript> ReadAsDict(string path)
         {
             Dictionary<string, InterpreterScript> result = new Dictionary<string, InterpreterScript>();
             foreach (string file in Zbd.Entries(path))
             {
-                string name = Path.GetFileName(file);
-                result[name.ToLowerInvariant()] = new InterpreterScript
-                {
-                    name = name,
-                    lines = new List<string>(File.ReadAllLines(file))
-                };
+                result[Path.GetFileName(file).ToLowerInvariant()] = new InterpreterScript();
             }
             return result;
         }

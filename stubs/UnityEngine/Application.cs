@@ -11,7 +11,6 @@ namespace UnityEngine
         public static string dataPath { get; set; } = Directory.GetCurrentDirectory();
         public static string persistentDataPath { get; set; } = Directory.GetCurrentDirectory();
         public static bool isEditor { get { return false; } }
-        public static bool isPlaying { get { return true; } }
         public static string version { get { return "1.0"; } }
 
         // Read by the host, which ends the run.
@@ -30,7 +29,6 @@ namespace UnityEngine
     {
         public static void Log(object message) { Console.WriteLine(message); }
         public static void LogFormat(string format, params object[] args) { Console.WriteLine(format, args); }
-        public static void LogWarning(object message) { Console.Error.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
         public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
         public static void LogException(Exception exception) { Console.Error.WriteLine(exception); }
@@ -44,10 +42,8 @@ namespace UnityEngine
         readonly byte[] data;
 
         public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text); }
-        public TextAsset(byte[] bytes) { data = bytes; }
 
         public string text { get { return Encoding.UTF8.GetString(data); } }
-        public byte[] bytes { get { return data; } }
         public override string ToString() { return text; }
     }
 

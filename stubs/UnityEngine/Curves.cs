@@ -55,8 +55,6 @@ namespace UnityEngine
 
         public Keyframe this[int index] { get { return k[index]; } }
 
-        public int length { get { return k.Count; } }
-
         // Replaces the key at index; keeps the old time if another key already sits at the new one.
         public int MoveKey(int index, Keyframe key)
         {

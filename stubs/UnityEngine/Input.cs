@@ -26,10 +26,8 @@ namespace UnityEngine
 
         public static bool GetButton(string buttonName) { return held.Contains(buttonName); }
         public static bool GetButtonDown(string buttonName) { return pressed.Contains(buttonName); }
-        public static bool GetButtonUp(string buttonName) { return released.Contains(buttonName); }
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return pressed.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return released.Contains(key); }
         public static bool GetMouseButton(int button) { return held.Contains(button); }
         public static bool GetMouseButtonDown(int button) { return pressed.Contains(button); }
         public static bool GetMouseButtonUp(int button) { return released.Contains(button); }
@@ -60,14 +58,6 @@ namespace UnityEngine
             released.Clear();
             axes.Remove("Mouse X");
             axes.Remove("Mouse Y");
-        }
-
-        internal static void Reset()
-        {
-            EndFrame();
-            held.Clear();
-            axes.Clear();
-            mousePosition = Vector3.zero;
         }
     }
 }

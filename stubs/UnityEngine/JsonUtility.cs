@@ -32,11 +32,6 @@ namespace UnityEngine
             return Fill(Root(json), Create(type));
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (!string.IsNullOrEmpty(json)) Fill(Root(json), objectToOverwrite);
-        }
-
         // Unity's serialised fields: public or [SerializeField], not static/readonly/[NonSerialized], of a supported type; base class first.
         static IEnumerable<FieldInfo> Fields(Type t)
         {

@@ -9,8 +9,6 @@ namespace UnityEngine
 
         static string[] names;
 
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
         public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
         public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
 
@@ -32,8 +30,6 @@ namespace UnityEngine
             }
             return names = n;
         }
-
-        public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? Names()[layer] ?? "" : ""; }
 
         public static int NameToLayer(string layerName) { return System.Array.IndexOf(Names(), layerName); }
 

@@ -175,7 +175,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
-        public bool activeSelf { get { return activeSelfField; } }
 
         public bool activeInHierarchy
         {

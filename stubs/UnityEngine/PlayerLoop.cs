@@ -100,19 +100,6 @@ namespace UnityEngine
             GUILayout.EndFrame();
         }
 
-        // Destroys every object and resets Time and Input (between test cases).
-        public static void ResetScene()
-        {
-            foreach (GameObject g in objects.ToArray()) if (g.transform.parentField == null) DestroyNow(g);
-            objects.Clear();
-            behaviours.Clear();
-            destroys.Clear();
-            invokes.Clear();
-            Time.Reset();
-            Input.Reset();
-            GUILayout.EndFrame();
-        }
-
         static bool Live(Behaviour b) { return !b.destroyed && b.enabled && b.gameObject.activeInHierarchy; }
 
         static void Phase(Behaviour[] list, int hook)

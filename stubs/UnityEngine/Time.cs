@@ -20,13 +20,5 @@ namespace UnityEngine
             fixedDeltaTime = deltaTime;
             frameCount++;
         }
-
-        internal static void Reset()
-        {
-            deltaTime = time = unscaledDeltaTime = unscaledTime = 0f;
-            fixedDeltaTime = 0.02f;
-            frameCount = 0;
-            timeScale = 1f;
-        }
     }
 }

@@ -19,7 +19,6 @@ namespace UnityEngine
         protected Transform() { }
 
         public Transform parent { get { return parentField; } set { SetParent(value); } }
-        public Transform root { get { return parentField == null ? this : parentField.root; } }
 
         public Vector3 position
         {

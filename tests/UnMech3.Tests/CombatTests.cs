@@ -270,7 +270,7 @@ public class CombatTests : IDisposable
         Trigger(aim);
         Run(30, aim);
         Assert.Equal(40f - gauss.crit.usingAmmo.blueprint.customFloat1, tower.health);
-        Assert.True(node.gameObject.activeSelf);
+        Assert.True(node.gameObject.activeInHierarchy);
 
         // One volley of every weapon finishes it.
         Game.Press("FireMode");
@@ -279,6 +279,6 @@ public class CombatTests : IDisposable
         Run(100, aim);
         Assert.Equal(0f, tower.health);
         PlayerLoop.Run(5);
-        Assert.False(node.gameObject.activeSelf);
+        Assert.False(node.gameObject.activeInHierarchy);
     }
 }

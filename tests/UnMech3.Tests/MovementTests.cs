@@ -115,11 +115,11 @@ public class MovementTests
         Weapon.Projectile.Collide(towerNode, 25, 0, towerNode.transform.position, main.playerMech);
         PlayerLoop.Run(5);
         Assert.Equal(15f, tower.health);
-        Assert.True(towerNode.activeSelf);
+        Assert.True(towerNode.activeInHierarchy);
         Weapon.Projectile.Collide(towerNode, 25, 0, towerNode.transform.position, main.playerMech);
         Assert.Equal(0f, tower.health);
         Assert.Equal(1, tower.defInstance.numberOfPendingSequences);
         PlayerLoop.Run(5);
-        Assert.False(towerNode.activeSelf);
+        Assert.False(towerNode.activeInHierarchy);
     }
 }

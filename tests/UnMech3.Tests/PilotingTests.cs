@@ -119,7 +119,7 @@ public class PilotingTests
         Assert.Equal(new Vector2(Camera.main.pixelWidth / 2, Camera.main.pixelHeight / 2), MouseWrapper.GetMouseOSPosition());
 
         Mouse(2, 1, 10);
-        Assert.Equal(new Vector3(20, 10), new Vector3(player.torsoTwist.x, player.torsoTwist.y));
+        Assert.Equal(new Vector3(20, 10, 0), new Vector3(player.torsoTwist.x, player.torsoTwist.y, 0));
         PlayerLoop.Run(100);
         Assert.True(Quaternion.Angle(Quaternion.Euler(10, 20, 0), player.torso.localRotation) < 0.5f);
         Assert.True(Vector3.Angle(-player.torso.forward, Camera.main.transform.forward) < 2);
@@ -169,7 +169,7 @@ public class PilotingTests
             Game.Press("StartShut");
             Game.Press("CMD_FREELOOK");
             Mouse(1, 1, 5);
-            Assert.Equal(new Vector3(15, -15), new Vector3(player.torsoTwist.x, player.torsoTwist.y));
+            Assert.Equal(new Vector3(15, -15, 0), new Vector3(player.torsoTwist.x, player.torsoTwist.y, 0));
         }
         finally
         {

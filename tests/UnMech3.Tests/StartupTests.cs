@@ -85,7 +85,7 @@ public class StartupTests
     {
         Game.Boot();
         IFF mercs = IFF.teams[0], jaguar = IFF.teams[1], falcon = IFF.teams[2], wolf = IFF.teams[3], suns = IFF.teams[5], lyran = IFF.teams[6], comstar = IFF.teams[10];
-        Assert.Equal(new[] { "Eridani Light Horse", "Smoke Jaguar" }, new[] { mercs.name, jaguar.name });
+        Assert.Equal(new[] { IFF.TeamType.Mercenary, IFF.TeamType.Clan }, new[] { mercs.teamType, jaguar.teamType });
         Assert.True(mercs.IsEnemy(jaguar) && jaguar.IsEnemy(mercs));
         Assert.True(suns.IsEnemy(wolf) && comstar.IsEnemy(falcon));
         Assert.False(mercs.IsEnemy(falcon));

@@ -57,7 +57,7 @@ public class WorldTests
             Assert.Null(Node(main, "horizon").GetComponent<MeshFilter>());
 
             Assert.Equal("ground", main.world.materials[0].textured.ztManifest.name);
-            Assert.Equal((Color)new Color32(120, 118, 110, 255), main.world.sceneMaterials[1].color);
+            Assert.Equal((Color)new Color32 { r = 120, g = 118, b = 110, a = 255 }, main.world.sceneMaterials[1].color);
 
             Assert.Equal(AStar.Net.NetType.Region, main.world.reg_ionet.netType);
             Assert.Equal(4, main.world.reg_ionet.connections.Count);

@@ -132,11 +132,8 @@ public class MainUI : MonoBehaviour
 
     public class RadarIcon
     {
-        public Mech owner;
-
         public RadarIcon(Mech owner)
         {
-            this.owner = owner;
         }
     }
 

@@ -12,7 +12,6 @@ public class ZRoot
     static Main cacheOwner;
 
     string worldPath;
-    string _missionName;
     public Dictionary<string, ZTexture> manifestTextures;
     public ZMaterial[] materials;
     public string materialsJS;
@@ -36,10 +35,8 @@ public class ZRoot
     /// </summary>
     public string missionName
     {
-        get { return _missionName; }
         set
         {
-            _missionName = value;
             string path = Path.Combine(worldPath, value + ".zbd");
             Wrapper.RawDataBlock[] mission = Directory.Exists(path) ? Read(path) : new Wrapper.RawDataBlock[0];
             readerMFile = mission.Length > 0 ? mission : null;
