@@ -121,6 +121,12 @@ public class CombatTests : IDisposable
         Weapon laser = player.weapons[0], ppc = player.weapons[1], lrm = player.weapons[2], gauss = player.weapons[3];
         Assert.Same(laser, player.currentWeapon);
 
+        // A one-frame pull, the mission's first shot, lights the beam; the chain moves on and comes back round.
+        Trigger(() => target.torso.position);
+        Assert.NotNull(laser.soloBeam);
+        for (int i = 0; i < 3; i++) Game.Press("NextWeap");
+        Assert.Same(laser, player.currentWeapon);
+
         // The laser beam burns into the centre torso while it lasts, then recharges from zero.
         float[] before = Damages(target);
         Input.SetMouseButton(0, true);
@@ -144,16 +150,24 @@ public class CombatTests : IDisposable
         Assert.Equal(before.Sum() + ppc.def.damage, Damages(target).Sum(), 3);
         Assert.Same(lrm, player.currentWeapon);
 
-        // Skip the LRM; the Gauss slug spends one round and hits the right arm.
+        // Skip the LRM; the Gauss slug spends the bin's last round and hits the right arm.
         Game.Press("NextWeap");
         Assert.Same(gauss, player.currentWeapon);
-        int rounds = gauss.crit.usingAmmo.ammoRounds;
+        Critical bin = gauss.crit.usingAmmo;
+        bin.ammoRounds = 1;
         before = Damages(target);
         Trigger(() => target.rarm.position);
         Run(40, () => target.rarm.position);
-        Assert.Equal(rounds - 1, gauss.crit.usingAmmo.ammoRounds);
-        Assert.Equal(before[(int)Critical.ArmorPointLocation.ArmR] + gauss.crit.usingAmmo.blueprint.customFloat1, Damage(target, Critical.ArmorPointLocation.ArmR));
+        Assert.Equal(0, bin.ammoRounds);
+        Assert.Equal(before[(int)Critical.ArmorPointLocation.ArmR] + bin.blueprint.customFloat1, Damage(target, Critical.ArmorPointLocation.ArmR));
         Assert.Same(laser, player.currentWeapon);
+
+        // Recharged, the empty gun fires nothing.
+        for (int i = 0; i < 3; i++) Game.Press("NextWeap");
+        Run(Mathf.CeilToInt(1f / gauss.def.fire_rate / PlayerLoop.frameStep), () => target.rarm.position);
+        Trigger(() => target.rarm.position);
+        Assert.Empty(gauss.projectiles);
+        Assert.Null(gauss.crit.usingAmmo);
     }
 
     [Fact]

@@ -839,18 +839,20 @@ public class Weapon {
 						if (waitForFullRecharge == false) {
 							//first quickly check if can fire unlimited or has enough ammo.
 							bool allowFire = false;
-							if (crit.unlimitedAmmo) {
+							if (crit.usingAmmo == null && crit.unlimitedAmmo) {
 								allowFire = true;
 							} else {
 								if (crit.unlimitedAmmo == false && crit.usingAmmo != null) {
 									if (crit.usingAmmo.ammoRounds > 0) {
-										crit.usingAmmo.ammoRounds--;
 										allowFire = true;
 									}
 								}
 							}
 							if (allowFire) {
 								BurstFireTask.BurstFire (this);
+								if (crit.usingAmmo != null) {
+									crit.usingAmmo.ammoRounds--;
+								}
 								MainSound ();
 							}
 						}
