@@ -273,7 +273,7 @@ public class MechlabArmorUI : MonoBehaviour
         if (change > 0)
         {
             // Fails if not enough is available
-            if (unassigned < change)
+            if (unassigned < change || fromSlider.numValue > fromSlider.maxValue)
             {
                 doArmorChange = false;
             }
@@ -368,6 +368,7 @@ public class MechlabArmorUI : MonoBehaviour
 
         legRight.numValueRaw = Mathf.CeilToInt(variant.GetArmor_Total(Critical.ArmorPointLocation.LegR));
         legLeft.numValueRaw = Mathf.CeilToInt(variant.GetArmor_Total(Critical.ArmorPointLocation.LegL));
+        UpdateArmorLabel();
     }
 
     // --- Auto Armor place! ---

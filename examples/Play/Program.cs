@@ -1,7 +1,8 @@
 // The start: does the host's part (what Unity and the scene do) and no more.
 // Usage: Play [frames] [input file]. Input lines: "<frame> <action> <args>", actions:
 //   down/up <button>, keydown/keyup <KeyCode>, mousedown/mouseup <n>, mouse <dx> <dy>,
-//   cursor <x> <y>, click <GUI label>, type <label before the field>|<text>, press <Main method, e.g. LoadWorld>.
+//   cursor <x> <y>, click <GUI label>, type <label before the field>|<text>, press <Main method, e.g. LoadWorld>,
+//   uidown/uiup <uGUI object's path under MainUI> (pointer down / up and click), uislide <Slider's path> <value>.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,11 +46,14 @@ static class Program
             case "keyup": Input.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), arg), false); break;
             case "mousedown": Input.SetMouseButton(int.Parse(arg), true); break;
             case "mouseup": Input.SetMouseButton(int.Parse(arg), false); break;
-            case "mouse": Input.SetAxis("Mouse X", float.Parse(p[0])); Input.SetAxis("Mouse Y", float.Parse(p[1])); break;
+            case "mouse": Input.SetAxis("Mouse X", float.Parse(p[0])); Input.SetAxis("Mouse Y", float.Parse(p[1])); Input.SetMousePosition(Input.mousePosition + new Vector3(float.Parse(p[0]), float.Parse(p[1]), 0)); break;
             case "cursor": Input.SetMousePosition(new Vector3(float.Parse(p[0]), float.Parse(p[1]), 0)); break;
             case "click": GUILayout.QueueClick(arg); break;
             case "type": GUILayout.Type(arg.Split('|')[0], arg.Split('|')[1]); break;
             case "press": typeof(global::Main).GetMethod(arg).Invoke(Scene.main, null); break;
+            case "uidown": Scene.Pointer(arg, true); break;
+            case "uiup": Scene.Pointer(arg, false); break;
+            case "uislide": Scene.Slide(arg.Remove(arg.LastIndexOf(' ')), float.Parse(p.Last())); break;
         }
         Console.WriteLine("> " + action + " " + arg);
     }

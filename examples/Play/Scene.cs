@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public static class Scene
@@ -56,9 +57,40 @@ public static class Scene
         return go.AddComponent<T>();
     }
 
+    // The host's uGUI part (Unity's EventSystem) on the object at a path under the UI root: the pointer down, or the pointer up
+    // with the click (a Button's onClick, a Toggle flipped), or a Slider dragged to a value.
+    public static void Pointer(string path, bool down)
+    {
+        GameObject go = mainUI.transform.Find(path).gameObject;
+        if (down)
+        {
+            foreach (IPointerDownHandler h in go.GetComponents<IPointerDownHandler>()) h.OnPointerDown(new PointerEventData());
+            return;
+        }
+        foreach (IPointerUpHandler h in go.GetComponents<IPointerUpHandler>()) h.OnPointerUp(new PointerEventData());
+        Button b = go.GetComponent<Button>();
+        Toggle t = go.GetComponent<Toggle>();
+        if (b != null) b.onClick.Invoke();
+        if (t != null) t.isOn = !t.isOn;
+    }
+
+    public static void Slide(string path, float value)
+    {
+        mainUI.transform.Find(path).GetComponent<Slider>().value = value;
+    }
+
     public static void Print(int frame)
     {
         Console.WriteLine("frame " + frame + " t=" + Time.time.ToString("0.00") + " net=" + (netBench.running ? netBench.mode.ToString() : "off") + " stage=" + mainUI.stage);
+        Console.WriteLine("  DEV appliedTorsoTwist=" + Main.appliedTorsoTwist + " torsoTwistMouseSens=" + Main.torsoTwistMouseSens + " throttleAcc=" + Main.throttleAcc + " invertY=" + Main.invertY);
+        MainUI.MechLab lab = mainUI.mechLab;
+        if (lab != null)
+        {
+            MechlabArmorUI a = lab.armorUI;
+            Console.WriteLine("  armour " + a.armorTonsLabel.text + ", " + a.armorPointsLabel.text + ", unassigned " + a.unassignedPoints.text + ":" + string.Concat(new[] { a.head, a.torsoLeft, a.torsoLeftB,
+                a.torsoCenter, a.torsoCenterB, a.torsoRight, a.torsoRightB, a.armLeft, a.armRight, a.legLeft, a.legRight }.Select(s => " " + s.transform.parent.Find("Location").GetComponent<Text>().text + (s.name == "Rear" ? " rear " : " ") + s.valueLabel.text + "/" + s.maxValue)));
+            foreach (var c in lab.diagram.columns) Console.WriteLine("  " + c.Key + ":" + string.Concat(c.Value.Cast<RectTransform>().Select(i => " " + i.Find("Label").GetComponent<Text>().text + "@" + -i.anchoredPosition.y + "+" + i.rect.height)));
+        }
         if (main.world == null) return;
         Mech p = main.playerMech;
         if (p != null) Console.WriteLine("  player power=" + p.power + " throttle=" + p.mNode.speedTarget.ToString("0.0") + " masc=" + p.mascEngaged + " top=" + p.mNode.topForwardSpeed.ToString("0.0")

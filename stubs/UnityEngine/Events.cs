@@ -6,9 +6,18 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
+    // A listener saved with the event (in a prefab): its target component and the method called on it.
+    [System.Serializable]
+    internal class PersistentCall
+    {
+        public MonoBehaviour m_Target;
+        public string m_MethodName;
+    }
+
     public abstract class UnityEventBase
     {
         internal readonly List<System.Delegate> listeners = new List<System.Delegate>();
+        [SerializeField] internal List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 
         public void RemoveAllListeners()
         {
@@ -25,6 +34,10 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
+            foreach (PersistentCall c in m_PersistentCalls)
+            {
+                c.m_Target.GetType().GetMethod(c.m_MethodName).Invoke(c.m_Target, null);
+            }
             foreach (UnityAction call in listeners.ToArray())
             {
                 call();

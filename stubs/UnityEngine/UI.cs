@@ -68,6 +68,7 @@ namespace UnityEngine.UI
 
     public class Button : MonoBehaviour
     {
+        [System.Serializable]
         public class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick = new ButtonClickedEvent();

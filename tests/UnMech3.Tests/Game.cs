@@ -26,6 +26,13 @@ public static class Game
         return main;
     }
 
+    // A click on the uGUI object at the path under the UI root, as examples/Play's uidown and uiup.
+    public static void Click(string path)
+    {
+        Scene.Pointer(path, true);
+        Scene.Pointer(path, false);
+    }
+
     // Holds an Input Manager button down for the given frames, then releases it for one.
     public static void Press(string button, int frames = 1)
     {

@@ -12,10 +12,13 @@ using Xunit;
 // The UI root: the mechlab diagram and armour screen over the variant in the lab (the network stages: NetTests).
 public class MainUITests
 {
-    // The program as examples/Play starts it, back at the menu: the lab opens in the UI's Update, its widgets start in the frame after.
+    const string Lab = "Mechlab HTAL(Clone)/";
+    const string Centre = Lab + "Parts/Left Torso(Clone)/Front";
+
+    // The program as examples/Play starts it, back at the menu after a launch: a new lab opens in the UI's Update, its widgets start in the frame after.
     static MainUI.MechLab Boot()
     {
-        Game.Boot().DeleteWorld();
+        Game.LoadWorld().DeleteWorld();
         PlayerLoop.Run(2);
         return MainUI.mainUI.mechLab;
     }
@@ -59,10 +62,11 @@ public class MainUITests
         Assert.Equal(cannon.criticals.ToString(), added.crt.text);
         AssertStacked(d, Critical.MechPart.ArmL);
 
-        // The first item of the column animates out; the rest move up into its slots.
-        Critical first = v.criticals.First(c => c.mechPart == Critical.MechPart.ArmL);
+        // A click on the first item of the column takes it out of the variant: it animates out; the rest move up into its slots.
+        Critical first = d.items.First(i => i.main.transform == MainUI.mainUI.transform.Find("Diagram/ArmL/Item")).critical;
         Image removed = ItemOf(d, first, Critical.MechPart.ArmL).main;
-        first.owner = null;
+        Game.Click("Diagram/ArmL/Item");
+        Assert.DoesNotContain(first, v.criticals);
         Assert.Null(ItemOf(d, first, Critical.MechPart.ArmL));
         Assert.NotNull(removed.GetComponent<MechlabItemRemoval>());
         PlayerLoop.RunFrame();
@@ -78,35 +82,44 @@ public class MainUITests
     {
         MechlabArmorUI ui = Boot().armorUI;
         Variant v = ui.variant;
-        Assert.Equal("Center Torso", Main.FindByName(ui.torsoCenter.transform.parent, "Location").GetComponent<Text>().text);
+        Func<Critical.ArmorPointLocation, float> at = v.GetArmor_Total;
+        Assert.Equal(v.armorTons + " Tons", ui.armorTonsLabel.text);
+        Assert.Equal(v.armor.Values.Sum(p => Mathf.CeilToInt(p.total)) + " Pts", ui.armorPointsLabel.text);
 
-        ui.Button_AddArmorTons();
-        float pool = v.GetArmor_Total(Critical.ArmorPointLocation.None);
+        // Auto-distribute empties the pool; an increase is then refused and the slider falls back.
+        Game.Click(Lab + "Labels/Auto Distribute");
+        Assert.Equal("0 Pts", ui.unassignedPoints.text);
+        float centre = at(Critical.ArmorPointLocation.TorsoC);
+        Game.Click(Centre + "/Increase");
+        Assert.Equal(centre, at(Critical.ArmorPointLocation.TorsoC));
+        Assert.Equal(centre, ui.torsoCenter.numValue);
+
+        float tons = v.armorTons;
+        Game.Click(Lab + "Labels/Add Tons");
+        Game.Click(Lab + "Labels/Add Tons");
+        Game.Click(Lab + "Labels/Remove Tons");
+        Assert.Equal(tons + 0.5f + " Tons", ui.armorTonsLabel.text);
+        float pool = at(Critical.ArmorPointLocation.None);
         Assert.True(pool > 0f);
         Assert.Equal(pool + " Pts", ui.unassignedPoints.text);
 
-        float centre = v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC);
-        ui.torsoCenter.increase.onClick.Invoke();
-        Assert.Equal(centre + 1, v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC));
-        Assert.Equal(pool - 1, v.GetArmor_Total(Critical.ArmorPointLocation.None));
-        ui.torsoCenter.decrease.onClick.Invoke();
-        Assert.Equal(centre, v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC));
-        Assert.Equal(pool, v.GetArmor_Total(Critical.ArmorPointLocation.None));
+        // The head at its cap takes no point from the pool.
+        Game.Click(Lab + "Parts/Head/Slider/Increase");
+        Assert.Equal(pool, at(Critical.ArmorPointLocation.None));
+        Assert.Equal(v.MaxAllowedArmorPoints(Critical.ArmorPointLocation.Head), at(Critical.ArmorPointLocation.Head));
+        Assert.Equal(at(Critical.ArmorPointLocation.Head), ui.head.numValue);
 
-        // Front and rear together stay under the location's limit.
-        float rear = v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC_B);
-        for (int i = 0; i < 200; i++)
-        {
-            ui.torsoCenter.increase.onClick.Invoke();
-        }
-        Assert.Equal(v.MaxAllowedArmorPoints(Critical.ArmorPointLocation.TorsoC) - rear, ui.torsoCenter.maxValue);
-        Assert.True(v.GetArmor_Total(Critical.ArmorPointLocation.TorsoC) <= ui.torsoCenter.maxValue);
+        Game.Click(Centre + "/Decrease");
+        Assert.Equal(centre - 1, at(Critical.ArmorPointLocation.TorsoC));
+        Assert.Equal(pool + 1, at(Critical.ArmorPointLocation.None));
 
-        // With the pool empty an increase is refused and the slider falls back.
-        v.SetArmor_Total(Critical.ArmorPointLocation.None, 0f);
-        float head = v.GetArmor_Total(Critical.ArmorPointLocation.Head);
-        ui.head.increase.onClick.Invoke();
-        Assert.Equal(head, v.GetArmor_Total(Critical.ArmorPointLocation.Head));
-        Assert.Equal(Mathf.CeilToInt(head), ui.head.numValue);
+        // A drag of 12 pixels right adds 3 points; front and rear together stay under the location's limit.
+        Scene.Pointer(Centre, true);
+        Input.SetMousePosition(Input.mousePosition + new Vector3(12, 0, 0));
+        PlayerLoop.RunFrame();
+        Scene.Pointer(Centre, false);
+        Assert.Equal(centre + 2, at(Critical.ArmorPointLocation.TorsoC));
+        Assert.Equal(pool - 2, at(Critical.ArmorPointLocation.None));
+        Assert.Equal(v.MaxAllowedArmorPoints(Critical.ArmorPointLocation.TorsoC) - at(Critical.ArmorPointLocation.TorsoC_B), ui.torsoCenter.maxValue);
     }
 }

@@ -158,9 +158,9 @@ public class PilotingTests
         AllebexStuff dev = Scene.dev;
         try
         {
-            dev.torsoTwistMouseSens.value = 3;
-            dev.invertY.isOn = true;
-            dev.appliedTorsoTwist.value = 4;
+            Scene.Slide("DEV tuning/torsoTwistMouseSens", 3);
+            Game.Click("DEV tuning/invertY");
+            Scene.Slide("DEV tuning/appliedTorsoTwist", 4);
             Assert.Equal(3f, Main.torsoTwistMouseSens);
             Assert.Equal("3", dev.torsoTwistMouseSensText.text);
             Assert.True(Main.invertY);

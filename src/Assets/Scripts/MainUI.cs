@@ -242,7 +242,7 @@ public class MainUI : MonoBehaviour
             this.part = part;
             main = NewRect("Item", null).gameObject.AddComponent<Image>();
             main.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 130f);
-            main.gameObject.AddComponent<Button>();
+            main.gameObject.AddComponent<Button>().onClick.AddListener(() => critical.owner = null);
             label = NewRect("Label", main.transform).gameObject.AddComponent<Text>();
             crt = NewRect("Crits", main.transform).gameObject.AddComponent<Text>();
             ton = NewRect("Tons", main.transform).gameObject.AddComponent<Text>();
