@@ -31,6 +31,7 @@ static class Program
             PlayerLoop.RunFrame();
             if (f % 50 == 0) Scene.Print(f);
         }
+        PlayerLoop.Quit();
         return 0;
     }
 

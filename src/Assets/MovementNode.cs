@@ -87,6 +87,8 @@ public class MovementNode : MonoBehaviour
         s = Mathf.MoveTowards(s, target, (speedingUp ? acceleration : deceleration) * dt);
         speedForward = Mathf.Max(s, 0);
         speedBackward = Mathf.Max(-s, 0);
+        // A copy stopping is moved by its pilot's positions only, so it comes to rest where they end
+        if (target == 0 && user.controlMode == Mech.ControlMode.Networked) s = 0;
 
         float turnTop = maxTurningSpeed * (1 - turningDampenByForwardSpeedRatio * absoluteSpeedNormalized);
         bool left = leftNeed && powered, right = rightNeed && powered;

@@ -33,7 +33,7 @@ namespace UnityEngine.Networking
 
     public enum NetworkEventType { DataEvent = 0, ConnectEvent = 1, DisconnectEvent = 2, Nothing = 3 }
 
-    public enum NetworkError { Ok = 0, WrongHost = 1, WrongConnection = 2, WrongChannel = 3, NoResources = 4, Timeout = 6, MessageToLong = 7 }
+    public enum NetworkError { Ok = 0, WrongHost = 1, WrongConnection = 2, WrongChannel = 3, NoResources = 4, Timeout = 6, MessageToLong = 7, DNSFailure = 11 }
 
     public class ConnectionConfig
     {
@@ -129,10 +129,12 @@ namespace UnityEngine.Networking
         public static int Connect(int hostId, string address, int port, int exceptionConnectionId, out byte error)
         {
             Host h = hosts[hostId];
-            Connection c = new Connection { ep = new IPEndPoint(IPAddress.Parse(address), port), heard = now };
+            IPAddress ip;
+            error = (byte)(IPAddress.TryParse(address, out ip) ? NetworkError.Ok : NetworkError.DNSFailure);
+            if (error != 0) return 0;
+            Connection c = new Connection { ep = new IPEndPoint(ip, port), heard = now };
             h.conns.Add(h.nextId, c);
             Raw(h, c, Request, 0, null, 0);
-            error = 0;
             return h.nextId++;
         }
 

@@ -100,6 +100,12 @@ namespace UnityEngine
             GUILayout.EndFrame();
         }
 
+        // Unity's quit: the scene's root objects are destroyed and their OnDestroy runs.
+        public static void Quit()
+        {
+            foreach (GameObject g in objects.Where(o => o.transform.parentField == null).ToArray()) DestroyNow(g);
+        }
+
         static bool Live(Behaviour b) { return !b.destroyed && b.enabled && b.gameObject.activeInHierarchy; }
 
         static void Phase(Behaviour[] list, int hook)

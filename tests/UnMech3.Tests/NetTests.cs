@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using UnityEngine;
-using UnityEngine.Networking;
 using Xunit;
 
 // NetBench's lobby, handshake, moderation and relay over the loopback transport. The host and every client run in
@@ -76,7 +75,7 @@ public class NetTests : IDisposable
         // "chassis criticals z power state fire torsoDamage" of each mech under the given control
         public string[] Mechs(Mech.ControlMode mode)
         {
-            return Scene.main.mechs.Where(m => m != null && m.controlMode == mode).Select(m => m.chassis + " " + m.variant.criticals.Count + " " + m.mNode.transform.position.z.ToString("0")
+            return Scene.main.mechs.Where(m => m != null && m.controlMode == mode).Select(m => m.chassis + " " + m.variant.criticals.Count + " " + m.mNode.transform.position.z.ToString("0.00")
                 + " " + m.power + " " + m.state + " " + m.fireNeed + " " + m.variant.GetDamage_Total(Critical.ArmorPointLocation.TorsoC)).ToArray();
         }
 
@@ -91,7 +90,7 @@ public class NetTests : IDisposable
         public void Frame() { PlayerLoop.RunFrame(); }
         public void Click(string label) { GUILayout.QueueClick(label); }
         public void Type(string label, string text) { GUILayout.Type(label, text); }
-        public void Quit() { NetworkTransport.Shutdown(); }
+        public void Quit() { PlayerLoop.Quit(); }
 
         public bool running { get { return net.running; } }
         public MainUI.Stage stage { get { return MainUI.mainUI.stage; } }
@@ -171,15 +170,24 @@ public class NetTests : IDisposable
         Func<Peer, string[]> seen = p => p.Mechs(Mech.ControlMode.Networked).Single().Split(' ');
         Assert.Equal(mine(a).Take(2), seen(b).Take(2));
         Assert.Equal(mine(b).Take(2), seen(a).Take(2));
-        Assert.Equal("Thor -150 False Motion False 0", string.Join(" ", seen(b).Where((x, i) => i != 1)));
+        Assert.Equal("Thor -150.00 False Motion False 0", string.Join(" ", seen(b).Where((x, i) => i != 1)));
 
         a.Button("StartShut", true);
         Assert.True(RunUntil(() => seen(b)[3] == "True"));
         a.Button("StartShut", false);
-        a.Button("CMD_THROTTLE9", true);
-        Assert.True(RunUntil(() => int.Parse(mine(a)[2]) > -120));
-        a.Button("CMD_THROTTLE9", false);
-        Assert.True(RunUntil(() => Math.Abs(int.Parse(seen(b)[2]) - int.Parse(mine(a)[2])) <= 2));
+        a.Button("CMD_THROTTLE0", true);
+        Assert.True(RunUntil(() => float.Parse(mine(a)[2]) > -120));
+        a.Button("CMD_THROTTLE0", false);
+        a.Button("CMD_THROTTLE1", true);
+        peers.Remove(b); // b runs at half a's frame rate, as a slower process would
+        for (int i = 0; i < 150; i++)
+        {
+            RunUntil(() => false, 2);
+            b.Frame();
+        }
+        peers.Add(b);
+        a.Button("CMD_THROTTLE1", false);
+        Assert.Equal(mine(a)[2], seen(b)[2]);
 
         a.MouseButton(0, true);
         Assert.True(RunUntil(() => seen(b)[5] == "True"));
@@ -299,7 +307,16 @@ public class NetTests : IDisposable
 
         host.Click("Kick");
         Assert.True(RunUntil(() => !a.running && host.clients.Length == 0));
+        Assert.Equal(MainUI.Stage.BackToMain, a.stage);
         Assert.True(host.running);
+        foreach (string ip in new[] { "", "999.1.2.3" })
+        {
+            a.Type("IP:", ip);
+            a.Click("Join server");
+            a.Frame();
+            a.Click("Disconnect");
+            a.Frame();
+        }
         Assert.False(a.netFailed || host.netFailed);
 
         Join(a);
@@ -354,11 +371,10 @@ public class NetTests : IDisposable
         host.AddPdu(new byte[] { 7, 8, 9 });
         Peer a = Joined("a");
 
-        host.Click("Disconnect");
-        Assert.True(RunUntil(() => !host.running && !a.running));
-        Assert.Contains("Night Ops", host.lastSession);
         host.Quit();
         peers.Remove(host);
+        Assert.True(RunUntil(() => !a.running));
+        Assert.Contains("Night Ops", host.lastSession);
 
         Peer again = NewPeer("host2", "host");
         again.Click("Restore previous session");
