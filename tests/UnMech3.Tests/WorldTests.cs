@@ -74,6 +74,28 @@ public class WorldTests
     }
 
     [Fact]
+    public void ANodeSetsIntersectSurfaceAndScrollOnItselfAndOnItsChildrenOnlyWhenRecursive()
+    {
+        Main main = LoadWorld();
+        try
+        {
+            ZNode c1 = main.world.nodes.Single(n => n.name == "c1");
+            ZNode ground = main.world.nodes.Single(n => n.name == "ground");
+            c1.SetIntersectSurface(false, false);
+            Assert.True(Node(main, "ground").GetComponent<MeshCollider>().enabled);
+            ground.SetIntersectSurface(true);
+            Assert.True(ground.object3D.flags.intersect_surface);
+
+            c1.Object3DSetScrollAlways(true, new Vector2(0.5f, 0f), false);
+            Assert.False(Node(main, "ground").GetComponent<MeshRenderer>().sharedMaterials[0].HasProperty("_Scroll"));
+        }
+        finally
+        {
+            main.DeleteWorld();
+        }
+    }
+
+    [Fact]
     public void DeleteWorldUnloadsItAndTheNextLoadReusesTheCachedData()
     {
         Main main = LoadWorld();

@@ -294,13 +294,13 @@ public class ZNode
                     col.enabled = enal;
                 }
 
-                object3D.flags.intersect_surface = false;
+                object3D.flags.intersect_surface = enal;
             }
 
             foreach (Transform ch in unityOb.transform)   //for all child nodes
             {
                 ZNodeInstance zn = ch.gameObject.GetComponent<ZNodeInstance>();
-                if (zn != null)  //call recursively
+                if (zn != null && recursive)  //call recursively
                 {
                     zn.zNode.SetIntersectSurface(enal, recursive);
                 }
@@ -325,7 +325,7 @@ public class ZNode
                 {
                     foreach (Material m in mr.sharedMaterials)
                     {
-                        m.SetVector("_Scroll", UVspeed);
+                        m.SetVector("_Scroll", enal ? UVspeed : Vector2.zero);
                     }
                 }
             }
@@ -333,7 +333,7 @@ public class ZNode
             foreach (Transform ch in this.unityOb.transform)   //for all child nodes
             {
                 ZNodeInstance zn = ch.gameObject.GetComponent<ZNodeInstance>();
-                if (zn != null)  //call recursively
+                if (zn != null && recursive)  //call recursively
                 {
                     zn.zNode.Object3DSetScrollAlways(enal, UVspeed, recursive);
                 }

@@ -38,7 +38,7 @@ public class ZRoot
         set
         {
             string path = Path.Combine(worldPath, value + ".zbd");
-            Wrapper.RawDataBlock[] mission = Directory.Exists(path) ? Read(path) : new Wrapper.RawDataBlock[0];
+            Wrapper.RawDataBlock[] mission = File.Exists(path) || Directory.Exists(path) ? Read(path) : new Wrapper.RawDataBlock[0];
             readerMFile = mission.Length > 0 ? mission : null;
             rawWorldReaderData = worldReaderData.Concat(mission).ToArray();
         }
