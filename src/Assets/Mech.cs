@@ -943,10 +943,10 @@ public class Mech : MonoBehaviour {
                         }
                     }
                 }
-            }
-            _target = value;
-            if(targetMech != null) {
-                targetMech.targetedBy.AddLast(this);
+                _target = value;
+                if(targetMech != null) {
+                    targetMech.targetedBy.AddLast(this);
+                }
             }
         }
     }
@@ -1332,7 +1332,9 @@ public class Mech : MonoBehaviour {
                     break;
                 }
             }
-            target = GetNearestEnemyMech();
+            if(targetMech == null) {
+                target = GetNearestEnemyMech();
+            }
         } else {
             Mech saved = targetMech;
             if(targetMech.targetMech != this) {
@@ -1616,7 +1618,7 @@ public class Mech : MonoBehaviour {
             mNode.speedTarget = mNode.topForwardSpeed;
         }
         if(power <= -0.5f) {
-            mNode.speedTarget = -mNode.topBackwardSpeed;
+            mNode.speedTarget = mNode.topBackwardSpeed;
         }
     }
     void HeatUpdate() {
@@ -3044,7 +3046,7 @@ public class Mech : MonoBehaviour {
         }
 
         if(!mNode.airborne) {//The jumpjets won't charge until the Mech lands
-            if(mNode.absoluteSpeed != 0) {//You don't get the JJ Fuel start up if you move
+            if(mNode.absoluteSpeed == 0) {//You don't get the JJ Fuel start up if you move
                 jumpjetFuel = Mathf.MoveTowards(jumpjetFuel, jumpJetPower, Time.deltaTime * 0.5f);
             } else if(jumpJetPower < jumpjetFuel) {//Updates fuel when damaged
                 jumpjetFuel = Mathf.MoveTowards(jumpjetFuel, jumpJetPower, Time.deltaTime * 4f);

@@ -69,17 +69,17 @@ public class AllebexStuff : MonoBehaviour
             });
         }
 
-        if (appliedTorsoTwistText != null)
+        if (appliedTorsoTwistText != null && appliedTorsoTwist != null)
         {
             appliedTorsoTwistText.text = appliedTorsoTwist.value.ToString();
         }
 
-        if (torsoTwistMouseSensText != null)
+        if (torsoTwistMouseSensText != null && torsoTwistMouseSens != null)
         {
             torsoTwistMouseSensText.text = torsoTwistMouseSens.value.ToString();
         }
 
-        if (inputTorsoTwistText != null)
+        if (inputTorsoTwistText != null && inputTorsoTwist != null)
         {
             inputTorsoTwistText.text = inputTorsoTwist.value.ToString(); 
         }

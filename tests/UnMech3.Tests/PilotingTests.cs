@@ -38,6 +38,7 @@ public class PilotingTests
             MovementNode node = player.mNode;
             Game.Press("StartShut");
             Assert.True(player.power);
+            PlayerLoop.Run(100);
             Game.Press("CMD_THROTTLE5");
             Assert.Equal(node.topForwardSpeed * 0.4f, node.speedTarget, 3);
             PlayerLoop.Run(250);

@@ -86,7 +86,7 @@ public class NumericSlider : MonoBehaviour, IPointerDownHandler, IPointerUpHandl
 				castVal = -Mathf.CeilToInt(Mathf.Abs(val));
 			}
 
-			castVal = Mathf.Clamp(castVal, -maxValue, maxValue);
+			castVal = Mathf.Clamp(castVal, -numValue, maxValue - numValue);
 			numValue += castVal;
 		}
 		_oldMousePosition = Input.mousePosition;
