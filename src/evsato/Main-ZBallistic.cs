@@ -145,8 +145,8 @@ public class ZBallistic {
 							break;
 						}
 					}
-					// Has a model animation
-					if (Main.reader.world.worldAnimation != null) {
+					// Has a model animation, or the real model to instantiate
+					if (Main.reader.world.worldAnimation != null || mainModelNode != null) {
 						if (mainModelNode == null) {
 							// Find node that the anim definition applies to
 							foreach (AnimDef a in Main.reader.world.worldAnimation) {
@@ -178,7 +178,7 @@ public class ZBallistic {
 							mainModel.hideFlags = HideFlags.HideInHierarchy;
 							mainModelNode.unityOb.SetActive(false);
 						}
-						if (animation != null) {
+						if (animation != null && Main.reader.world.worldAnimation != null) {
 							foreach (AnimDef a in Main.reader.world.worldAnimation) {
 								if (a.anim_name.name == animation) {
 									// Get node contained by this animdef

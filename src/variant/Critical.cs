@@ -49,7 +49,7 @@ public class Critical
 		get{return _hits;}
 		set{
 			if (value != _hits){
-				if (value > criticalHitMultiplier && _hits < criticalHitMultiplier && value > criticalHitMultiplier
+				if (value >= criticalHitMultiplier && _hits < criticalHitMultiplier && value >= criticalHitMultiplier
 					 && ownerMech != null && ownerMech.controlMode == Mech.ControlMode.Player && ownerMech.betty != null){
 					ownerMech.betty.Play(ownerMech.betty.snd_criticalHit);
 				}
@@ -157,7 +157,7 @@ public class Critical
 							ownerVariant.gyro = null;
 							break;
 						case CriticalBlueprint.SpecificType.Engine :
-							ownerVariant.engine = this;
+							ownerVariant.engine = null;
 							LinkedList < Critical > HeatsinkDeletion = null;
 							foreach (Critical ci in ownerVariant.criticals) {
 								if (ci.engineHeatsink || ci.extraEngineHeatsink) {
@@ -1080,6 +1080,7 @@ public class Critical
 				}
 				break;
 			case CriticalBlueprint.PlacementType.Fixed:
+			case CriticalBlueprint.PlacementType.SemiFixed:
 
 				bool valid_ = true;
 				MechPart pt = part;
@@ -1134,7 +1135,7 @@ public class Critical
 				if (valid_) {
 					switch (bp.criticalType) {
 					case CriticalBlueprint.CriticalType.Weapon:
-						if ((pt & MechPart.LegL) != 0) {
+						if ((pt & MechPart.LegL) != 0 || (pt & MechPart.LegR) != 0) {
 							valid_ = false;
 						}
 

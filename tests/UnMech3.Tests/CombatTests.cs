@@ -187,8 +187,12 @@ public class CombatTests : IDisposable
 
         // Aimed at the ground 12 m to the side of the target.
         Func<Vector3> beside = () => new Vector3(target.mNode.transform.position.x - 12f, 0f, target.mNode.transform.position.z);
+        float heatIfFired = lrm.heatIfFired;
         Trigger(beside);
-        Run(5, beside);
+        Run(4, beside);
+        // The whole salvo is out and its heat is what heatIfFired foretold.
+        Assert.Equal(heatIfFired, player.heat, 3);
+        Run(1, beside);
         Assert.Equal(rounds - 1, lrm.crit.usingAmmo.ammoRounds);
         Assert.Equal(lrm.shellCount, lrm.projectiles.Count);
         Run(100, beside);
@@ -243,6 +247,14 @@ public class CombatTests : IDisposable
         Assert.Equal(101, ppc.crit.blueprint.id);
         Trigger(() => player.aimPoint.position);
         Assert.Single(ppc.projectiles);
+
+        // In a world without animations a flyout model named by a node is still cached.
+        AnimDef[] animations = Main.reader.world.worldAnimation;
+        Main.reader.world.worldAnimation = null;
+        ZBallistic.Flyout flyout = new ZBallistic.Flyout { model = "ground" };
+        flyout.CacheModels();
+        Main.reader.world.worldAnimation = animations;
+        Assert.NotNull(flyout.mainModel);
     }
 
     [Fact]

@@ -153,6 +153,7 @@ public class MechlabTests
         Variant v = ClanVariant();
 
         Find(v, 507).owner = null;
+        Assert.Null(v.engine);
         Assert.DoesNotContain(v.criticals, c => c.blueprint.specificType == CriticalBlueprint.SpecificType.HeatSink);
 
         Critical xl = Critical.Add(v, Main.vault.GetFromID(508));

@@ -297,7 +297,7 @@ public class CriticalsReader
             }
             catch
             {
-
+                err += "Weapons sheet row " + i + " unreadable, skipped\n";
             }
             if (err != string.Empty)
             {

@@ -479,7 +479,7 @@ public class Weapon {
 	public float heatIfFired {
 		get {
 			if (ammoDef != null) {
-				return mechOwner.heat + def.vHeat (shellCount);
+				return mechOwner.heat + def.vHeat (shellCount) * shellCount;
 			} else {
 				return mechOwner.heat + def.vHeat (1);
 			}
@@ -544,7 +544,7 @@ public class Weapon {
 				gradc [0].color = Color.white;
 				gradc [0].time = 0f;
 				gradc [1].color = Color.white;
-				gradc [0].time = 1f;
+				gradc [1].time = 1f;
 
 				grada [0].alpha = 0f;
 				grada [0].time = 0f;
