@@ -128,6 +128,58 @@ public class WorldTests
         }
     }
 
+    // World animations written here, run on the node "tower" of the loaded world; "nowhere" names no scene node.
+    [Fact]
+    public void WorldAnimationEventsRunOnTheirNodes()
+    {
+        Main main = LoadWorld();
+        try
+        {
+            Transform tower = Node(main, "tower").transform;
+            AnimDef probe = AnimDef.ReadFromJson(SimpleJSON.JSON.Parse(@"{""anim_name"":{""name"":""probe""},""anim_root"":{""name"":""tower""},""name"":""tower"",
+                ""activation"":""OnCall"",""nodes"":[{""name"":""tower""},{""name"":""nowhere""}],""lights"":[{""name"":""lamp""}],""sequences"":[
+                {""name"":""grow"",""activation"":""Initial"",""events"":[
+                    {""data"":{""If"":{""PlayerRange"":10}}},
+                    {""data"":{""If"":{""HwRender"":true}}},
+                    {""data"":{""ObjectScaleState"":{""node"":""tower"",""scale"":[3,3,3]}}},
+                    {""data"":{""Endif"":{}}},
+                    {""data"":{""ObjectScaleState"":{""node"":""tower"",""scale"":[3,3,3]}}},
+                    {""data"":{""Endif"":{}}},
+                    {""data"":{""ObjectMotion"":{""node"":""tower"",""scale"":[[1,1,1],[1,1,1]],""runtime"":0.5}}},
+                    {""start"":[""Event"",1],""data"":{""ObjectMotionFromTo"":{""node"":""tower"",""run_time"":1,""scale"":[[1,1,1],[2,2,2],[1,1,1]],""rotate"":[[0,0,0],[0,1,0],[0,-1,0]]}}}]},
+                {""name"":""hit"",""activation"":""OnCall"",""events"":[
+                    {""data"":{""LightState"":{""name"":""lamp"",""at_node"":{""node"":""nowhere""},""active_state"":true}}},
+                    {""data"":{""ObjectAddChild"":{""parent"":""tower"",""child"":""nowhere""}}},
+                    {""data"":{""ObjectMotionFromTo"":{""node"":""nowhere"",""run_time"":0.1,""scale"":[[1,1,1],[2,2,2],[1,1,1]]}}}]}]}"));
+
+            // The player stands far from the node, so nothing inside the outer If runs, the nested If's events included.
+            // The motion grows the node by 1 a second for 0.5 s; a second later the from-to scales it from 1 to 2 and turns it to 1 rad, its step given negative.
+            probe.Start();
+            PlayerLoop.Run(40);
+            Assert.Equal(1.5f, tower.localScale.y, 1);
+            PlayerLoop.Run(100);
+            Assert.Equal(2f, tower.localScale.y, 1);
+            Assert.Equal(57.3f, tower.localEulerAngles.y, 0);
+            Assert.Equal(0, probe.defInstance.numberOfPendingSequences);
+
+            // Events on nodes that were not found still run through, and the sequence ends.
+            probe.CallAllEventsOfType(AnimDef.SeqActivation.OnCall);
+            Assert.Equal(1, probe.defInstance.numberOfPendingSequences);
+            PlayerLoop.Run(10);
+            Assert.Equal(0, probe.defInstance.numberOfPendingSequences);
+
+            // An animation whose top node is not in the scene has nothing to run on, and its start at load passes.
+            AnimDef lost = AnimDef.ReadFromJson(SimpleJSON.JSON.Parse(@"{""anim_name"":{""name"":""lost""},""anim_root"":{""name"":""lost""},""name"":""lost"",
+                ""activation"":""OnStartup"",""sequences"":[{""name"":""run"",""activation"":""Initial"",""events"":[{""data"":{""ObjectActiveState"":{""node"":""lost"",""state"":false}}}]}]}"));
+            lost.ReInit();
+            Assert.Null(lost.defInstance);
+        }
+        finally
+        {
+            main.DeleteWorld();
+        }
+    }
+
     [Fact]
     public void AStarFindsAPathOverAnAINet()
     {

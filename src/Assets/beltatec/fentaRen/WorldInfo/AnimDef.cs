@@ -192,8 +192,8 @@ public class AnimDef
 						this.currentEventStartOffset = 0.0f;
 					}
 				}else{
-					this.currentEventStartOffset = 0.0f;
-					this.currentEventTime = 0.0f;
+					this.currentEventStartOffset = (value != null && value.start != null) ? value.start.duration : 0.0f;
+					this.currentEventTime = (value != null) ? value.data.runtime : 0.0f;
 					this._currentEventExecution = null;
 				}
 				this._currentEventExecution = value;
@@ -265,9 +265,10 @@ public class AnimDef
 					
 					ifCounter--;
 					
-					CurrentIf = null;
+					if(ifCounter == 0)
+						CurrentIf = null;
 				}
-				if(ifCounter == 1 && CurrentIf != null && !defaultIf){
+				if(ifCounter >= 1 && CurrentIf != null && !defaultIf){
 					CurrentIf.events.AddLast(ve);
 					EventsForward.AddLast(ve);
 				}
@@ -381,7 +382,7 @@ public class AnimDef
 					prereqsReady = this.owner.prereqReady;
 				}
 				
-				if(prereqsReady)
+				if(prereqsReady && this.owner.defInstance != null)
 				{
 					this.currentEventExecution = this.events[0];
 					this.owner.defInstance.AddSequenceExecution(this);
@@ -810,6 +811,12 @@ public class AnimDef
 								if(jSound[0] == dlNode.common.name)
 								{
 									assetFilename = System.IO.Path.GetFileNameWithoutExtension( (string)jSound[1] );
+									foreach(SimpleJSON.JSONNode jFlag in jSound)
+									{
+										if(jFlag == "LOOPED"){
+											looped = true;
+										}
+									}
 									break;
 								}
 							}
@@ -972,7 +979,7 @@ public class AnimDef
 						disp.color = this.color;
 						disp.range = this.range.y*8;
 						
-						if(this.at_node != null)
+						if(this.at_node != null && this.at_node.ptr.node != null)
 						{
 							this.common.actualNode.transform.position = this.at_node.ptr.node.unityOb.transform.position + this.at_node.translation;
 						}
@@ -1206,6 +1213,7 @@ public class AnimDef
 						{
 							Vector3 chScale = this.common.actualNode.transform.localScale;
 							chScale += (Vector3.Lerp(this.scale.a,this.scale.b,this.randomB.x) * Time.deltaTime);
+							this.common.actualNode.transform.localScale = chScale;
 						}
 						
 						if(!ignoreGround)
@@ -1383,6 +1391,12 @@ public class AnimDef
 														odm.translate.from.y,
 														odm.translate.from.z);
 						}
+						if(odm.scale != null)
+						{
+							odm.custom3 = new Vector3(	odm.scale.from.x,
+														odm.scale.from.y,
+														odm.scale.from.z);
+						}
 						
 						odm.common.parentData = owner;
 					}
@@ -1395,7 +1409,8 @@ public class AnimDef
 						this.custom2.x = Mathf.MoveTowards(this.custom2.x, this.translate.to.x, Mathf.Abs(this.translate.delta.x)*Time.deltaTime);
 						this.custom2.y = Mathf.MoveTowards(this.custom2.y, this.translate.to.y, Mathf.Abs(this.translate.delta.y)*Time.deltaTime);
 						this.custom2.z = Mathf.MoveTowards(this.custom2.z, this.translate.to.z, Mathf.Abs(this.translate.delta.z)*Time.deltaTime);
-						this.common.actualNode.transform.localPosition = this.custom2;
+						if(this.common.actualNode != null)
+							this.common.actualNode.transform.localPosition = this.custom2;
 					}
 					
 					if(this.scale != null)
@@ -1403,16 +1418,18 @@ public class AnimDef
 						this.custom3.x = Mathf.MoveTowards(this.custom3.x, this.scale.to.x, Mathf.Abs(this.scale.delta.x)*Time.deltaTime);
 						this.custom3.y = Mathf.MoveTowards(this.custom3.y, this.scale.to.y, Mathf.Abs(this.scale.delta.y)*Time.deltaTime);
 						this.custom3.z = Mathf.MoveTowards(this.custom3.z, this.scale.to.z, Mathf.Abs(this.scale.delta.z)*Time.deltaTime);
-						this.common.actualNode.transform.localScale = this.custom3;
+						if(this.common.actualNode != null)
+							this.common.actualNode.transform.localScale = this.custom3;
 					}
 					
 					if(this.rotate != null)
 					{
-						this.custom1.x = Mathf.MoveTowards(this.custom1.x, this.rotate.to.x, this.rotate.delta.x*Time.deltaTime);
-						this.custom1.y = Mathf.MoveTowards(this.custom1.y, this.rotate.to.y, this.rotate.delta.y*Time.deltaTime);
-						this.custom1.z = Mathf.MoveTowards(this.custom1.z, this.rotate.to.z, this.rotate.delta.z*Time.deltaTime);
+						this.custom1.x = Mathf.MoveTowards(this.custom1.x, this.rotate.to.x, Mathf.Abs(this.rotate.delta.x)*Time.deltaTime);
+						this.custom1.y = Mathf.MoveTowards(this.custom1.y, this.rotate.to.y, Mathf.Abs(this.rotate.delta.y)*Time.deltaTime);
+						this.custom1.z = Mathf.MoveTowards(this.custom1.z, this.rotate.to.z, Mathf.Abs(this.rotate.delta.z)*Time.deltaTime);
 						
-						this.common.actualNode.transform.localEulerAngles = this.custom1;
+						if(this.common.actualNode != null)
+							this.common.actualNode.transform.localEulerAngles = this.custom1;
 					}
 				}
 				
@@ -1815,6 +1832,7 @@ public class AnimDef
 						{
 							this.cachedAnimDef.reset_sequence.activation = SeqActivation.Invalid;
 						}
+						if(this.cachedAnimDef.sequences != null)
 						foreach(SeqDef ccSa in this.cachedAnimDef.sequences)
 						{
 							ccSa.activation = SeqActivation.Invalid;
@@ -2230,7 +2248,7 @@ public class AnimDef
 				
 				public void Execute()
 				{
-					if(this.parent != null && this.child != null && this.parent != this.child){						
+					if(this.parent != null && this.child != null && this.parent != this.child && this.parent.node != null && this.child.node != null){						
 						this.child.node.unityOb.transform.SetParent(this.parent.node.unityOb.transform);
 						this.child.node.unityOb.transform.localPosition = Vector3.zero;
 						this.child.node.unityOb.transform.localRotation = Quaternion.identity;
@@ -2360,7 +2378,7 @@ public class AnimDef
 							foreach(Material matp in mr.materials)
 							{
 								matp.color = new Color(matp.color.r,matp.color.g,matp.color.b,
-									Mathf.Lerp(this.opacity_from.f,this.opacity_to.f,this._runtime/this.runtime));
+									Mathf.Lerp(this.opacity_from.f,this.opacity_to.f,(this.runtime > 0.0f) ? this._runtime/this.runtime : 1.0f));
 							}	
 						}
 					}
@@ -2766,6 +2784,7 @@ public class AnimDef
 	}
 	
 	public void Stop(){
+		if(this.sequences != null)
 		foreach(AnimDef.SeqDef accSa in this.sequences)
 		{
 			accSa.Stop();
@@ -2841,7 +2860,7 @@ public class AnimDef
 			{
 				if(sq.activation == activationType)
 				{
-					sq.Start(SeqActivation.Initial);
+					sq.Start(activationType);
 				}
 			}
 		}
