@@ -5,6 +5,7 @@ using UnityEngine.Networking.Types;
 
 
 using System;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 
@@ -487,6 +488,10 @@ public class NetBench : MonoBehaviour {
 
         NetBenchPacket msg = NetBenchPacket.Inflate(data);
 
+		if (_localConnectionIndex == 0) {
+			msg.from = fromID;	//The server knows who sent it: a client's id is its connection
+		}
+
         switch (msg.msgType)
         {
 		
@@ -553,7 +558,7 @@ public class NetBench : MonoBehaviour {
 
 		case NetBenchPacket.MessageType.PersistentDataPatch:
 
-			if (msg.data1 != null) {
+			if (msg.data1 != null && msg.data1.Length >= 8) {
 				byte[] data1 = msg.data1;
 
 				int from = -1;
@@ -674,7 +679,7 @@ public class NetBench : MonoBehaviour {
 
 				if (o is string) {
 					string s = o as string;
-					if (s == gArray1) {
+					if (s == gArray1 && s != string.Empty) {
 						NetBenchPacket go = new NetBenchPacket ();
 						go.msgType = NetBenchPacket.MessageType.GRarrayConvert;
 
@@ -722,7 +727,7 @@ public class NetBench : MonoBehaviour {
 
 					clients.TryGetValue (msg.from, out from);
 
-					if (from != null) {
+					if (from != null && from.fullAuth) {
 
 						if (msg.to == -2) {
 							foreach (NetBenchClient c in clients.Values) {
@@ -1180,11 +1185,13 @@ public class NetBench : MonoBehaviour {
 					if (GUILayout.Button ("Host server")) {
 						int iPort = 8888;
 
-						int.TryParse (hostPort, out iPort);
+						if (!int.TryParse (hostPort, out iPort)) {
+							iPort = 8888;
+						}
 						NetworkTransport.Init ();
 						ServerStart (iPort);
 
-						int.TryParse (hostPort, out _serverInfo.port);
+						_serverInfo.port = iPort;
 						mode = Mode.Server;
 						_running = true;
 					}
@@ -1450,7 +1457,9 @@ public class NetBench : MonoBehaviour {
 		if (GUILayout.Button ("Join server")) {
 			int iPort = 8888;
 
-			int.TryParse (hostPort, out iPort);
+			if (!int.TryParse (hostPort, out iPort)) {
+				iPort = 8888;
+			}
 			QuickJoin (joinIP, iPort);
 
             customUsed = true;
@@ -1528,6 +1537,7 @@ public class NetBench : MonoBehaviour {
 		{
 			if (_localFormatter == null) {
 				_localFormatter = new BinaryFormatter ();
+				_localFormatter.Binder = new SentTypesBinder ();
 			}
 
 			return _localFormatter;
@@ -1554,5 +1564,20 @@ public class NetBench : MonoBehaviour {
 	{
 		Server,
 		Client
+	}
+
+	//Network data holds only what NetBench sends: a PDU, a shard/PDU id or a password
+	class SentTypesBinder : SerializationBinder
+	{
+		public override Type BindToType (string assemblyName, string typeName)
+		{
+			foreach (Type t in new Type[] { typeof (NetBenchPersistentData), typeof (int), typeof (string) }) {
+				if (t.FullName == typeName) {
+					return t;
+				}
+			}
+
+			throw new SerializationException ("Unexpected type in network data: " + typeName);
+		}
 	}
 }

@@ -58,7 +58,7 @@ public class NetBenchPacket
             int length = r.ReadInt32();
             if (length >= 0)
             {
-                p.data1 = r.ReadBytes(length);
+                p.data1 = r.ReadBytes((int)System.Math.Min(length, r.BaseStream.Length - r.BaseStream.Position));
             }
             return p;
         }

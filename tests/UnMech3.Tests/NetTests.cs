@@ -34,7 +34,8 @@ public class NetTests : IDisposable
         PacketProbe probe;
         StringWriter errors = new StringWriter();
 
-        public void Boot(string work, string mech3)
+        // game false: a NetBench of its own, without the game (it passes no game version check).
+        public void Boot(string work, string mech3, bool game = true)
         {
             Directory.CreateDirectory(Path.Combine(work, "Assets"));
             Directory.CreateDirectory(Path.Combine(work, "persistent"));
@@ -43,12 +44,12 @@ public class NetTests : IDisposable
             Console.SetError(errors);
             PlayerLoop.Initialize();
             GameObject root = new GameObject("Main");
-            root.AddComponent<Main>().mech3GameLocation = mech3;
+            if (game) root.AddComponent<Main>().mech3GameLocation = mech3;
             net = root.AddComponent<NetBench>();
             probe = root.AddComponent<PacketProbe>();
             probe.net = net;
-            root.AddComponent<NetWrapper>();
-            new GameObject("MainUI").AddComponent<MainUI>();
+            if (game) root.AddComponent<NetWrapper>();
+            if (game) new GameObject("MainUI").AddComponent<MainUI>();
             PlayerLoop.RunFrame();
         }
 
@@ -111,7 +112,32 @@ public class NetTests : IDisposable
 
         public void AddPdu(byte[] data0) { net.persistentData.AddLast(new NetBenchPersistentData { id = 1, data0 = data0 }); }
 
-        public void SendStateUpdate() { net.SendUnreliableOnlyLast(new NetBenchPacket { data1 = BitConverter.GetBytes(-1), from = net.myClientID, to = -2 }); }
+        public void SendStateUpdate(bool signed = true) { net.SendUnreliableOnlyLast(new NetBenchPacket { data1 = BitConverter.GetBytes(-1), from = signed ? net.myClientID : 0, to = -2 }); }
+
+        // The network object torn down with the game's scene still up.
+        public void DropNetwork() { UnityEngine.Object.Destroy(net); }
+
+        public void SetShard(int shard) { net.SendReliable(new NetBenchPacket { msgType = NetBenchPacket.MessageType.SetShard, data1 = net.SerializeData(shard).ToArray(), from = net.myClientID, to = -2 }); }
+
+        public void AskAdmin(string password) { net.SendReliable(new NetBenchPacket { msgType = NetBenchPacket.MessageType.RQusConvArray, data1 = net.SerializeData(password).ToArray(), from = net.myClientID }); }
+
+        // Whether NetBench reads the object back from the form it sends it in.
+        public bool ReadsBack(object o)
+        {
+            try { net.DeserializeData(net.SerializeData(o).ToArray()); return true; }
+            catch (System.Runtime.Serialization.SerializationException) { return false; }
+        }
+
+        // A command of the pilot's mech as it sends it (a weapon or a team by number).
+        public void SendCommand(NetWrapper.DataType t, int number) { net.SendReliableFile(Scene.main.playerMech.Network_IntPacket(t, number), 1); }
+
+        // A critical of the pilot's variant as its mech sends it, with the item's number.
+        public void SendCritical(int item)
+        {
+            byte[] critical = new[] { 10, item, (int)Critical.MechPart.ArmL, 0 }.SelectMany(BitConverter.GetBytes).Concat(new byte[11]).ToArray();
+            NBPCustomData data = new NBPCustomData { dType = NetWrapper.DataType.VariantData, data = new SerializedBundle { bundle = new[] { critical } }.sequenced };
+            net.SendReliableFile(new NetBenchPacket { data1 = data.sequenced, from = net.myClientID, to = -2 }, 1);
+        }
     }
 
     readonly int port = FreePort();
@@ -127,7 +153,7 @@ public class NetTests : IDisposable
         }
     }
 
-    Peer NewPeer(string name, string folder = null)
+    Peer NewPeer(string name, string folder = null, bool game = true)
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(dir, "stubs", "mech3")))
@@ -137,7 +163,7 @@ public class NetTests : IDisposable
         AppDomain d = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase });
         domains.Add(d);
         Peer p = (Peer)d.CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
-        p.Boot(Path.Combine(work, folder ?? name), Path.Combine(dir, "stubs", "mech3"));
+        p.Boot(Path.Combine(work, folder ?? name), Path.Combine(dir, "stubs", "mech3"), game);
         peers.Add(p);
         return p;
     }
@@ -172,8 +198,13 @@ public class NetTests : IDisposable
         Assert.Equal(mine(b).Take(2), seen(a).Take(2));
         Assert.Equal("Thor -150.00 False Motion False 0", string.Join(" ", seen(b).Where((x, i) => i != 1)));
 
+        // An item, a weapon and a team that b's data lacks (another build's) are passed over, and what follows still applies.
+        a.SendCritical(9999);
+        a.SendCommand(NetWrapper.DataType.WeapSelect, 3);
+        a.SendCommand(NetWrapper.DataType.IFF, 12);
         a.Button("StartShut", true);
         Assert.True(RunUntil(() => seen(b)[3] == "True"));
+        Assert.False(b.netFailed);
         a.Button("StartShut", false);
         a.Button("CMD_THROTTLE0", true);
         Assert.True(RunUntil(() => float.Parse(mine(a)[2]) > -120));
@@ -277,6 +308,11 @@ public class NetTests : IDisposable
         Assert.Contains("NewClient 2 0", a.seen);
         Assert.Contains("NewClient 1 0", b.seen);
         Assert.Contains("SetShard 2 1", a.seen);
+
+        a.DropNetwork(); // the network object torn down: the UI goes back to the menu
+        a.Frame();
+        a.Frame();
+        Assert.Equal(MainUI.Stage.BackToMain, a.stage);
     }
 
     [Fact]
@@ -304,6 +340,8 @@ public class NetTests : IDisposable
     {
         Peer host = Host();
         Peer a = Joined("a");
+        a.AskAdmin("ember");
+        Assert.True(RunUntil(() => a.seen.Contains("GRarrayConvert 0 0")));
 
         host.Click("Kick");
         Assert.True(RunUntil(() => !a.running && host.clients.Length == 0));
@@ -335,7 +373,7 @@ public class NetTests : IDisposable
     [Fact]
     public void BlockedHostTurnsNewClientsAwayUntilAllowed()
     {
-        Peer host = Host();
+        Peer host = Host("Night Ops", "");
         host.Click("Block new connections");
         host.Frame();
 
@@ -348,12 +386,17 @@ public class NetTests : IDisposable
         host.Click("Allow new connections");
         Join(a);
         Assert.True(RunUntil(() => a.fullAuthLocal && host.clients.Length == 1));
+
+        a.AskAdmin(""); // no admin password set: no one is admin
+        Assert.False(RunUntil(() => a.seen.Contains("GRarrayConvert 0 0"), 30));
     }
 
     [Fact]
     public void StateUpdatesAreRelayedToEveryOtherClientInTheShard()
     {
         Peer host = Host();
+        byte[][] bundle = { new byte[] { 1 }, new byte[0] };
+        Assert.Equal(bundle, SerializedBundle.Unsequence(new SerializedBundle { bundle = bundle }.sequenced));
         Peer a = Joined("a");
         Peer b = Joined("b");
         Peer c = Joined("c");
@@ -362,6 +405,17 @@ public class NetTests : IDisposable
         a.SendStateUpdate();
         Assert.True(RunUntil(() => b.seen.Contains("Data 1 2") && c.seen.Contains("Data 1 3")));
         Assert.DoesNotContain(a.seen, s => s.StartsWith("Data"));
+
+        // The host tells who sent it; a client that passed no version check is not relayed.
+        c.SendStateUpdate(false);
+        Assert.True(RunUntil(() => a.seen.Contains("Data 3 1")));
+        Peer d = NewPeer("d", null, false);
+        Join(d);
+        Assert.True(RunUntil(() => d.myClientID == 4));
+        d.SetShard(0);
+        Assert.True(RunUntil(() => host.clients.Contains("4 127.0.0.1 False 0")));
+        d.SendStateUpdate();
+        Assert.False(RunUntil(() => a.seen.Contains("Data 4 1"), 30));
     }
 
     [Fact]
@@ -386,5 +440,8 @@ public class NetTests : IDisposable
         Peer b = Joined("b");
         Assert.Contains("CompletePersistentData 1 0", b.seen);
         Assert.Equal(new byte[] { 7, 8, 9 }, b.pdu);
+        // NetBench reads back what it sends (a PDU, an id, a password) and no other type.
+        Assert.True(b.ReadsBack(new NetBenchPersistentData { id = 2 }) && b.ReadsBack(1) && b.ReadsBack("ember"));
+        Assert.False(b.ReadsBack(new List<int>()));
     }
 }

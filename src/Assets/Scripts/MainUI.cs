@@ -58,7 +58,7 @@ public class MainUI : MonoBehaviour
         {
             stage = Stage.MultiplayerJoining;
         }
-        else if (stage != Stage.BackToMain && !main.network.running)
+        else if (stage != Stage.BackToMain && (main.network == null || !main.network.running))
         {
             stage = Stage.BackToMain;
         }

@@ -497,7 +497,11 @@ public class NetWrapper : MonoBehaviour
 																		index += 4;
 																		float cFL2 = BitConverter.ToSingle(b, index);
 																		index += 4;
-																		CriticalBlueprint newBlueprint = Main.vault.stockpile[critNumber];
+																		CriticalBlueprint newBlueprint = null;
+																		if (!Main.vault.stockpile.TryGetValue(critNumber, out newBlueprint))
+																		{
+																			break;
+																		}
 
 																		Debug.Log(newBlueprint.name + " added to client " + pack.from);
 																		Critical newcrit = new Critical();
@@ -662,10 +666,18 @@ public class NetWrapper : MonoBehaviour
 										m.state = Mech.State.Destroyed;
 										break;
 									case DataType.WeapSelect:
-										m.currentWeapon = m.weapons[BitConverter.ToInt32(data.data, 0)];
+										Weapon selected = null;
+										if (data.data.Length >= 4 && m.weapons.TryGetValue(BitConverter.ToInt32(data.data, 0), out selected))
+										{
+											m.currentWeapon = selected;
+										}
 										break;
 									case DataType.IFF:
-										m.iff = IFF.teams[BitConverter.ToInt32(data.data, 0)];
+										IFF team = null;
+										if (data.data.Length >= 4 && IFF.teams.TryGetValue(BitConverter.ToInt32(data.data, 0), out team))
+										{
+											m.iff = team;
+										}
 										break;
 								}
 							}

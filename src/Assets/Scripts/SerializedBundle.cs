@@ -78,7 +78,7 @@ public class SerializedBundle
 		byte[] lenbytes = new byte[4];
 		int maxCycler = 10000;
 		bool welsh = false;
-		while (dataBuild.Count > 4)
+		while (dataBuild.Count >= 4)
 		{
 			if (welsh == false)
 			{
