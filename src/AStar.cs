@@ -103,7 +103,7 @@ public class AStar
 
 			if (start == goal) return;
 
-			SortedList<float, AStar.Node> nodeQueue = new SortedList<float, AStar.Node>();
+			SortedList<float, AStar.Node> nodeQueue = new SortedList<float, AStar.Node>(Comparer<float>.Create((x, y) => x > y ? 1 : -1));
 			List<AStar.Node> visited				= new List<AStar.Node>();
 
 			nodeQueue.Add(0, start);
@@ -129,8 +129,10 @@ public class AStar
 					{
 						if (neighbor.hasCoordinates)
 						{
-							if (!visited.Contains(neighbor) && !nodeQueue.ContainsValue(neighbor))
+							int queued = nodeQueue.IndexOfValue(neighbor);
+							if (!visited.Contains(neighbor) && (queued < 0 || theDist + (neighbor.position - start.position).magnitude < neighbor.temp_distance))
 							{
+								if (queued >= 0) nodeQueue.RemoveAt(queued);
 
 								neighbor.temp_previousOnPathFind	= start;
 

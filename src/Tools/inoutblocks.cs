@@ -40,11 +40,11 @@ public class InOut
                 {
                     meshList.AddLast(t);
                 }
+            }
 
-                foreach (Transform x in t)
-                {
-                    ReadHierarchy(x, meshList);
-                }
+            foreach (Transform x in t)
+            {
+                ReadHierarchy(x, meshList);
             }
         }
     }
@@ -98,7 +98,7 @@ public class InOut
                         // add every vertex once.
                         for (int i = 0; i < mf.sharedMesh.vertices.Length; i++)
                         {
-                            Vector3 v = mf.sharedMesh.vertices[i];
+                            Vector3 v = mf.sharedMesh.vertices[i] + t.gameObject.transform.position;
                             if (!vectorList.Contains(v))
                             {
                                 vectorList.AddLast(v);
@@ -132,7 +132,7 @@ public class InOut
                             // add every vertex once.
                             for (int i = 0; i < mf.sharedMesh.vertices.Length; i++)
                             {
-                                Vector3 v = mf.sharedMesh.vertices[i];
+                                Vector3 v = mf.sharedMesh.vertices[i] + t.gameObject.transform.position;
                                 if ((!vectorList.Contains(v)) && v != Vector3.zero)
                                 {
                                     vectorList.AddLast(v);

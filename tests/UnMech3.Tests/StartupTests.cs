@@ -38,6 +38,7 @@ public class StartupTests
         Assert.NotNull(Main.vault.GetFromID(502));
         Assert.Equal(1 << 8, (int)Main.layer_noWalk);
         Assert.Equal(1 << 10 | 1, (int)Main.layer_WeaponCollidees);
+        Assert.Equal(~(1 << 8 | 1 << 9 | 1 << 10), (int)Main.layer_noWalknoDamage);
     }
 
     [Fact]

@@ -144,6 +144,52 @@ public class WorldTests
             follower.transform.position = net.sortedNodes["ai_0"].position;
             path.Update();
             Assert.Equal("ai_1", path.currentPath.Last.Value.name);
+
+            // Two neighbours with the same estimate, the goal behind the second.
+            AStar.Net even = HandNet("01 02 23", Vector3.zero, new Vector3(0, 0, 10), new Vector3(0, 0, -10), new Vector3(20, 0, 0));
+            path.BuildPath(Vector3.zero, new Vector3(20, 0, 0), even);
+            Assert.Equal(new[] { "n3", "n2", "n0" }, path.currentPath.Select(n => n.name));
+
+            // n3 queued first through n1, reached shorter through n2 later.
+            AStar.Net detour = HandNet("01 02 13 23 34", Vector3.zero, new Vector3(10, 0, 0), new Vector3(0, 0, 10), new Vector3(0, 0, 20), new Vector3(40, 0, 0));
+            path.BuildPath(Vector3.zero, new Vector3(40, 0, 0), detour);
+            Assert.Equal(new[] { "n4", "n3", "n2", "n0" }, path.currentPath.Select(n => n.name));
+        }
+        finally
+        {
+            main.DeleteWorld();
+        }
+    }
+
+    // Nodes n0, n1, ... at the points; "01 12" links n0 with n1 and n1 with n2.
+    static AStar.Net HandNet(string links, params Vector3[] points)
+    {
+        AStar.Net net = new AStar.Net();
+        foreach (Vector3 p in points) net.nodes.AddLast(new AStar.Node(net, p) { name = "n" + net.nodes.Count, hasCoordinates = true });
+        AStar.Node[] nodes = net.nodes.ToArray();
+        foreach (string l in links.Split(' '))
+        {
+            nodes[l[0] - '0'].neighbors.AddLast(nodes[l[1] - '0']);
+            nodes[l[1] - '0'].neighbors.AddLast(nodes[l[0] - '0']);
+        }
+        return net;
+    }
+
+    [Fact]
+    public void InOutBuildsAnAINetFromTheMeshesUnderAnEmptyRoot()
+    {
+        Main main = LoadWorld();
+        try
+        {
+            GameObject block = new GameObject("block");
+            block.transform.SetParent(new GameObject("inoutx").transform);
+            block.transform.position = new Vector3(200, 0, 200);
+            block.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, new Vector3(40, 0, 0), new Vector3(0, 0, 40) }, triangles = new[] { 0, 1, 2 } };
+
+            AStar.Net net = InOut.Compute(block.transform.parent);
+
+            Assert.Contains(net, main.world.aiNets);
+            Assert.Equal(new[] { new Vector3(200, 0, 200), new Vector3(240, 0, 200), new Vector3(200, 0, 240) }, net.nodes.Select(n => n.position));
         }
         finally
         {

@@ -92,12 +92,12 @@ public class Main : MonoBehaviour
     public static LayerMask layer_noWalknoDamage
     {
         get {
-            int noWalk = 1 << (int)layer_noWalk;
-            int damageCollider = 11 << (int)layer_damageCollider;
-            int mech = 44;
+            int noWalk = layer_noWalk;
+            int damageCollider = layer_damageCollider;
+            int mech = layer_mech;
             int combinedMask = noWalk | mech | damageCollider;
             int invert = ~combinedMask;
-            return ~invert;
+            return invert;
         }
     }
     public static LayerMask layer_damageCollider;
@@ -638,7 +638,7 @@ public class Main : MonoBehaviour
                             case "ia":
                             case "mp":
                                 int num1 = -1;
-                                int.TryParse(cMapNumber.Substring(2), out num1);
+                                if (!int.TryParse(cMapNumber.Substring(2), out num1)) num1 = -1;
                                 if (num1 != -1)
                                 {
                                     suffix = cMapA + num1;
@@ -648,7 +648,7 @@ public class Main : MonoBehaviour
                                 if (cMapNumber.Substring(0, 1) == "m") // == "m" will not capture ia or mp suffixes.
                                 {
                                     int num2 = -1;
-                                    int.TryParse(cMapNumber.Substring(1), out num2);
+                                    if (!int.TryParse(cMapNumber.Substring(1), out num2)) num2 = -1;
                                     if (num2 != -1)
                                     {
                                         suffix = "" + num2;
@@ -1279,7 +1279,7 @@ public class Main : MonoBehaviour
             }
             foreach (Transform child in obj.transform)
             {
-                ConvertToNonWalkable(child.gameObject, 8f);
+                ConvertToNonWalkable(child.gameObject, volumeLimit);
             }
         }
     }
