@@ -77,10 +77,10 @@ public class SerializedBundle
 
 		byte[] lenbytes = new byte[4];
 		int maxCycler = 10000;
-		bool welsh = false;
+		bool truncated = false;
 		while (dataBuild.Count >= 4)
 		{
-			if (welsh == false)
+			if (truncated == false)
 			{
 				lenbytes[0] = dataBuild[0];
 				lenbytes[1] = dataBuild[1];
@@ -97,7 +97,7 @@ public class SerializedBundle
 					}
 					else
 					{
-						welsh = true;
+						truncated = true;
 					}
 				}
 
@@ -107,12 +107,12 @@ public class SerializedBundle
 				}
 				else
 				{
-					welsh = true;
+					truncated = true;
 				}
 
 				unSeqBuilder.Add(dataCapture);
 
-				if (!welsh)
+				if (!truncated)
 				{
 					maxCycler--;
 					if (maxCycler < 0)
