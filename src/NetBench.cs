@@ -625,10 +625,10 @@ public class NetBench : MonoBehaviour {
 		case NetBenchPacket.MessageType.PersistentDataRemove:
 			
 			if (msg.data1 != null) {
-				object golem = DeserializeData (msg.data1);
+				object boxedId = DeserializeData (msg.data1);
 
-				if (golem != null) {
-					int deletionID = (int)golem;
+				if (boxedId != null) {
+					int deletionID = (int)boxedId;
 
 					NetBenchPersistentData pDU = null;
 
