@@ -336,7 +336,7 @@ public class NetBench : MonoBehaviour {
 		}
     }
 
-	public string gArray1 { get { return byteStreamAsString; } }
+	public string requiredAdminPassword { get { return adminPassword; } }
     
 	void LateUpdate()
 	{
@@ -679,7 +679,7 @@ public class NetBench : MonoBehaviour {
 
 				if (o is string) {
 					string s = o as string;
-					if (s == gArray1 && s != string.Empty) {
+					if (s == requiredAdminPassword && s != string.Empty) {
 						NetBenchPacket go = new NetBenchPacket ();
 						go.msgType = NetBenchPacket.MessageType.GRarrayConvert;
 
@@ -1434,7 +1434,7 @@ public class NetBench : MonoBehaviour {
 		}
 	}
 
-	public string byteStreamAsString
+	public string adminPassword
 	{
 		get
 		{
