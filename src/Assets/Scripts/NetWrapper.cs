@@ -624,13 +624,13 @@ public class NetWrapper : MonoBehaviour
 										if (tempVar != null && m == null)
 										{
 											GameObject newMech = new GameObject("Online Mech " + compileClientData.id);
-											Mech newMechhh = newMech.AddComponent<Mech>();
-											newMechhh.variant = tempVar;
-											newMechhh.controlMode = Mech.ControlMode.Networked;
-											newMechhh.iff = IFF.teams[1];
+											Mech onlineMech = newMech.AddComponent<Mech>();
+											onlineMech.variant = tempVar;
+											onlineMech.controlMode = Mech.ControlMode.Networked;
+											onlineMech.iff = IFF.teams[1];
 
-											newMechhh.myNetworkController.myClientData = compileClientData;
-											newMechhh.SetUp();
+											onlineMech.myNetworkController.myClientData = compileClientData;
+											onlineMech.SetUp();
 											//you don't need to reset this - setup takes care of it
 										}
 									}
