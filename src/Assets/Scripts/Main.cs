@@ -342,8 +342,7 @@ public class Main : MonoBehaviour
     
     static ZInterp LoadInterp(string zbdPath)
     {
-        var blah = Mech3DotNet.Interp.ReadAsDict(Path.Combine(zbdPath, "interp.zbd"));
-        return new ZInterp(blah);
+        return new ZInterp(Mech3DotNet.Interp.ReadAsDict(Path.Combine(zbdPath, "interp.zbd")));
     }
 
     [Space]
@@ -1296,9 +1295,7 @@ public class Main : MonoBehaviour
                     if (item is ZNode)
                     {
                         ind++;
-                        int temp = 0;
-                        temp = GenerateObject3DNodeIndices(item as ZNode, ind);
-                        ind = temp;
+                        ind = GenerateObject3DNodeIndices(item as ZNode, ind);
                     }
                 }
             }

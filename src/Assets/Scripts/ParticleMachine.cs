@@ -60,8 +60,7 @@ public class ParticleMachine
 	}
 	public static GameObject QuickPPCSparks()
 	{
-		GameObject g = ppcSparkTrailTemplate;
-		return g;
+		return ppcSparkTrailTemplate;
 	}
 	public Main reader
 	{
