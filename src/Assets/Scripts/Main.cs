@@ -324,8 +324,8 @@ public class Main : MonoBehaviour
         Mech3DotNet.Sounds.ReadWaveCb callback = (string filename, int channels, int frequency, float[] samples) =>
         {
             string key = Path.GetFileNameWithoutExtension(filename);
-            int num2 = samples.Length / channels;
-            AudioClip clip = AudioClip.Create(key, num2, channels, frequency, false);
+            int lengthSamples = samples.Length / channels;
+            AudioClip clip = AudioClip.Create(key, lengthSamples, channels, frequency, false);
             clip.SetData(samples, 0);
             sounds[key] = new ZSound() { name = key, clip = clip, looped = false };
         };
@@ -974,11 +974,11 @@ public class Main : MonoBehaviour
         {
             if (Input.GetKeyDown(KeyCode.U) && playerMech.path == null)
             {
-                AStar.Net temp2 = AStar.ClosestToPoint(world.aiNets, Camera.main.transform.position);
-                if (temp2 != null)
+                AStar.Net closestNet = AStar.ClosestToPoint(world.aiNets, Camera.main.transform.position);
+                if (closestNet != null)
                 {
                     playerMech.path = new AStar.Path(playerMech.mNode.gameObject, 20);
-                    playerMech.path.BuildPath(playerMech.mNode.gameObject.transform.position, Vector3.zero, temp2);
+                    playerMech.path.BuildPath(playerMech.mNode.gameObject.transform.position, Vector3.zero, closestNet);
                 }
             }
         }
@@ -1036,19 +1036,19 @@ public class Main : MonoBehaviour
         clip.legacy = true;
         foreach (var part in motion.parts)
         {
-            Transform lovelyModel = FindByName(hierarchy, part.name);
-            if (lovelyModel == null) continue;
+            Transform partTransform = FindByName(hierarchy, part.name);
+            if (partTransform == null) continue;
             string relativePath = string.Empty;
-            if (lovelyModel != hierarchy)
+            if (partTransform != hierarchy)
             {
                 List<string> reverseChain = new List<string>();
-                Transform pitcher = lovelyModel;
-                reverseChain.Add(pitcher.name);
-                while (pitcher.parent != null)
+                Transform current = partTransform;
+                reverseChain.Add(current.name);
+                while (current.parent != null)
                 {
-                    if (pitcher.parent == hierarchy) break;
-                    pitcher = pitcher.parent;
-                    reverseChain.Add(pitcher.name);
+                    if (current.parent == hierarchy) break;
+                    current = current.parent;
+                    reverseChain.Add(current.name);
                 }
                 reverseChain.Reverse();
                 relativePath = string.Join("/", reverseChain.ToArray());
@@ -1267,12 +1267,12 @@ public class Main : MonoBehaviour
         if (obj != null)
         {
             Renderer rn = obj.GetComponent<Renderer>();
-            float mesh = Mathf.Infinity;
+            float volume = Mathf.Infinity;
             if (rn != null)
             {
-                mesh = rn.bounds.size.x * rn.bounds.size.y * rn.bounds.size.z;
+                volume = rn.bounds.size.x * rn.bounds.size.y * rn.bounds.size.z;
             }
-            if (mesh < volumeLimit)
+            if (volume < volumeLimit)
             {
                 obj.layer = 8;
             }
@@ -1784,8 +1784,8 @@ public class Main : MonoBehaviour
             {
                 if (world.meshes == null)
                 {
-                    JSONNode querygo = JSON.Parse(world.meshesJS);
-                    Dictionary<int, ZMesh> preMeshes = RawJsonZMeshes(querygo);
+                    JSONNode meshesJson = JSON.Parse(world.meshesJS);
+                    Dictionary<int, ZMesh> preMeshes = RawJsonZMeshes(meshesJson);
                     world.meshes = preMeshes.Values.ToArray();
                     CleanupRawMeshes(world.meshes);
                 }
@@ -2051,7 +2051,7 @@ public class Main : MonoBehaviour
                 }
                 tempMesh.vertices = tverts;
 
-                LinkedList<int> matIndexListList = new LinkedList<int>();
+                LinkedList<int> materialIndices = new LinkedList<int>();
 
                 int submeshIndexAssign = 0;
 
@@ -2065,12 +2065,12 @@ public class Main : MonoBehaviour
                         matIndex = p.texture_index;
                         if (p.vertex_indices.Length <= 8)
                         {
-                            int bbcCount = 0;
+                            int vertexCount = 0;
                             for (int v = 0; v < p.vertex_indices.Length; v++)
                             {
                                 preTriangleCollection.AddLast(item.vertices[p.vertex_indices[v]]);
-                                bbcCount++;
-                                if (bbcCount >= 3 && bbcCount < p.vertex_indices.Length)
+                                vertexCount++;
+                                if (vertexCount >= 3 && vertexCount < p.vertex_indices.Length)
                                 {
                                     preTriangleCollection.AddLast(item.vertices[p.vertex_indices[0]]);
                                     preTriangleCollection.AddLast(item.vertices[p.vertex_indices[v]]);
@@ -2086,11 +2086,11 @@ public class Main : MonoBehaviour
                             }
                             Triangulator contourTriangulator = new Triangulator(zarray);
 
-                            var zb = contourTriangulator.Triangulate().Reverse().ToArray();
+                            var triangleIndices = contourTriangulator.Triangulate().Reverse().ToArray();
 
-                            foreach (int zax in zb)
+                            foreach (int index in triangleIndices)
                             {
-                                preTriangleCollection.AddLast(zarray[zax]);
+                                preTriangleCollection.AddLast(zarray[index]);
                             }
                         }
 
@@ -2104,16 +2104,16 @@ public class Main : MonoBehaviour
                         }
                     }
 
-                    if (matIndex != -1) matIndexListList.AddLast(matIndex);
+                    if (matIndex != -1) materialIndices.AddLast(matIndex);
 
                     int[] tList = new int[preTriangleCollection.Count];
 
                     //CCW rule
-                    int debCount = 0;
+                    int tListIndex = 0;
                     foreach (var pt in preTriangleCollection)
                     {
-                        tList[debCount] = pt.myIndex;
-                        debCount++;
+                        tList[tListIndex] = pt.myIndex;
+                        tListIndex++;
                     }
                     if (mirrorData)
                     {
@@ -2127,7 +2127,7 @@ public class Main : MonoBehaviour
                     }
                     else tempMesh.subMeshCount -= 1;
                 }
-                item.subMeshMaterialIndices = matIndexListList;
+                item.subMeshMaterialIndices = materialIndices;
 
                 tempMesh.uv = meshuv;
 
