@@ -335,10 +335,10 @@ public class AStar
 							{
 								Vector3 pD			= oClsD.ClosestToPoint(target, false);
 								Vector3 pC			= conn.ClosestToPoint(target, false);
-								float dToOClsD		= Vector3.Distance(target, pC);
-								float dToConn		= Vector3.Distance(target, pD);
+								float dToConn		= Vector3.Distance(target, pC);
+								float dToOClsD		= Vector3.Distance(target, pD);
 
-								if (dToOClsD < dToConn)
+								if (dToConn < dToOClsD)
 								{
 									oClsD = conn;
 								}
