@@ -60,7 +60,7 @@ public class InOut
             ReadHierarchy(inout, meshList);
 
             // Form every possible edge from every triangle from every submesh.
-            LinkedList<Edge> ice = null;
+            LinkedList<Edge> triangleEdges = null;
             LinkedList<Vector3> vectorList = null;
             LinkedList<Vector3> holder = null;
 
@@ -70,7 +70,7 @@ public class InOut
 
                 if (mf != null)
                 {
-                    if (ice == null) { ice = new LinkedList<Edge>(); }
+                    if (triangleEdges == null) { triangleEdges = new LinkedList<Edge>(); }
                     if (vectorList == null) { vectorList = new LinkedList<Vector3>(); }
                     if (holder == null) { holder = new LinkedList<Vector3>(); }
 
@@ -90,9 +90,9 @@ public class InOut
 
                             // Its not quaranteed these indices are unique across the mesh or across the other meshes!
                             // It means de have to cut tringle edges that overlap, based upon the float precise positions.
-                            ice.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i1] + t.gameObject.transform.position, mf.sharedMesh.vertices[i2] + t.gameObject.transform.position));
-                            ice.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i3] + t.gameObject.transform.position, mf.sharedMesh.vertices[i4] + t.gameObject.transform.position));
-                            ice.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i5] + t.gameObject.transform.position, mf.sharedMesh.vertices[i6] + t.gameObject.transform.position));
+                            triangleEdges.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i1] + t.gameObject.transform.position, mf.sharedMesh.vertices[i2] + t.gameObject.transform.position));
+                            triangleEdges.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i3] + t.gameObject.transform.position, mf.sharedMesh.vertices[i4] + t.gameObject.transform.position));
+                            triangleEdges.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i5] + t.gameObject.transform.position, mf.sharedMesh.vertices[i6] + t.gameObject.transform.position));
                         }
 
                         // add every vertex once.
@@ -124,9 +124,9 @@ public class InOut
 
                                 // Its not quaranteed these indices are unique across the mesh or across the other meshes!
                                 // It means de have to cut tringle edges that overlap, based upon the float precise positions.
-                                ice.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i1] + t.gameObject.transform.position, mf.sharedMesh.vertices[i2] + t.gameObject.transform.position));
-                                ice.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i3] + t.gameObject.transform.position, mf.sharedMesh.vertices[i4] + t.gameObject.transform.position));
-                                ice.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i5] + t.gameObject.transform.position, mf.sharedMesh.vertices[i6] + t.gameObject.transform.position));
+                                triangleEdges.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i1] + t.gameObject.transform.position, mf.sharedMesh.vertices[i2] + t.gameObject.transform.position));
+                                triangleEdges.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i3] + t.gameObject.transform.position, mf.sharedMesh.vertices[i4] + t.gameObject.transform.position));
+                                triangleEdges.AddLast(Edge.FromVec3(mf.sharedMesh.vertices[i5] + t.gameObject.transform.position, mf.sharedMesh.vertices[i6] + t.gameObject.transform.position));
                             }
 
                             // add every vertex once.
@@ -165,7 +165,7 @@ public class InOut
                     nodes.AddLast(n);
                 }
 
-                Ugh(nodes, ice, net);
+                ConnectNodes(nodes, triangleEdges, net);
             }
 
             if (net != null)
@@ -177,12 +177,12 @@ public class InOut
         return net;
     }
 
-    public static void Ugh(LinkedList<Node> veclist, LinkedList<Edge> edges, Net theNet)
+    public static void ConnectNodes(LinkedList<Node> veclist, LinkedList<Edge> edges, Net theNet)
     {
         if (theNet != null)
         {
             LinkedList<Edge> badConnections = new LinkedList<Edge>();
-            LinkedList<Edge> discardEdges = new LinkedList<Edge>();
+            LinkedList<Edge> connectionEdges = new LinkedList<Edge>();
 
             do
             {
@@ -233,7 +233,7 @@ public class InOut
                                 // Goes through every connection at all, because it may distort one or delete/
                                 // update a connection.
                                 restart = false;
-                                foreach (Edge excon in discardEdges)
+                                foreach (Edge excon in connectionEdges)
                                 {
                                     if (ALI(e, excon))
                                     {
@@ -258,7 +258,7 @@ public class InOut
                                     {
                                         if (bad.representedAstarConnection != null)
                                         {
-                                            discardEdges.Remove(bad);
+                                            connectionEdges.Remove(bad);
                                             theNet.connections.Remove(bad.representedAstarConnection);
                                             bad.representedAstarConnection.Disconnect();
                                         }
@@ -277,7 +277,7 @@ public class InOut
                                 e.representedAstarConnection = new Connection() { a = cur, b = other };
                                 theNet.connections.AddLast(e.representedAstarConnection);
 
-                                discardEdges.AddLast(e);
+                                connectionEdges.AddLast(e);
                             }
                         }
                     }
