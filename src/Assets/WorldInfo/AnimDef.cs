@@ -201,7 +201,7 @@ public class AnimDef
 		}
 		
 		
-		public static void ThisIsStupid(LinkedList<Event> nEvents){
+		public static void NestIfBlocks(LinkedList<Event> nEvents){
 			LinkedList<Event> EventsForward = new LinkedList<Event>();
 			LinkedList<Event> itemsForRemoval = new LinkedList<Event>();
 			Event.EventData.If CurrentIf = null;
@@ -225,7 +225,7 @@ public class AnimDef
 					if(ifCounter == 1 && CurrentIf != null){
 						
 						if(ifC2 > 1)
-							ThisIsStupid(CurrentIf.events);
+							NestIfBlocks(CurrentIf.events);
 						
 						//we found the last else with no condition here
 						LinkedList<Event> elseEvents = new LinkedList<Event>();
@@ -258,7 +258,7 @@ public class AnimDef
 								CurrentIf.events.Remove(ele);
 							}
 							
-							ThisIsStupid(CurrentIf.finalElse.events);
+							NestIfBlocks(CurrentIf.finalElse.events);
 						}
 						
 					}
@@ -311,7 +311,7 @@ public class AnimDef
 						evls.AddLast(ae);
 					}
 					
-					ThisIsStupid(evls);
+					NestIfBlocks(evls);
 					
 					sq.events = new Event[evls.Count];
 					evls.CopyTo(sq.events,0);
