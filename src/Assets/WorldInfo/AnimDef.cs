@@ -234,10 +234,10 @@ public class AnimDef
 							Event.EventData.If.Else currentElse = null;
 							foreach(Event ie0 in CurrentIf.events)
 							{
-								bool randomIntro = false;
+								bool isElseMarker = false;
 								if(ie0.data.elseC != null && ie0.data.elseC != currentElse)
 								{
-									randomIntro = true;
+									isElseMarker = true;
 									if(elseCounter == 0)
 									{
 										currentElse = ie0.data.elseC;
@@ -245,7 +245,7 @@ public class AnimDef
 									elseCounter++;
 								}
 								
-								if(elseCounter == 1 && !randomIntro && currentElse != null)
+								if(elseCounter == 1 && !isElseMarker && currentElse != null)
 								{
 									CurrentIf.finalElse.events.AddLast(ie0);
 									elseEvents.AddLast(ie0);
