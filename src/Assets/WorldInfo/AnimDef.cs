@@ -783,7 +783,7 @@ public class AnimDef
 										
 										ZNode zn = new ZNode();
 										zn.abstractNodeType = ZNode.NodeType.Empty;
-										zn.obj = (AbstractStructure)empty;
+										zn.obj = empty;
 										zn.name = np.name;
 										
 										zn.unityOb = new GameObject(zn.name);
@@ -1620,7 +1620,7 @@ public class AnimDef
 													
 													ZNode zn = new ZNode();
 													zn.abstractNodeType = ZNode.NodeType.Empty;
-													zn.obj = (AbstractStructure)empty;
+													zn.obj = empty;
 													zn.name = xp.name;
 													
 													zn.unityOb = new GameObject(zn.name);
