@@ -1319,7 +1319,7 @@ public class AnimDef
 					return inputVector;
 				}
 
-				public Vector3 custom1,custom2,custom3;
+				public Vector3 currentRotation,currentTranslation,currentScale;
 
 
 				public static ObjectMotionFromTo FromJson(SimpleJSON.JSONNode data, EventData owner)
@@ -1381,19 +1381,19 @@ public class AnimDef
 						
 						if(odm.rotate != null)
 						{
-							odm.custom1 = new Vector3(	odm.rotate.from.x,
+							odm.currentRotation = new Vector3(	odm.rotate.from.x,
 														odm.rotate.from.y,
 														odm.rotate.from.z);
 						}
 						if(odm.translate != null)
 						{
-							odm.custom2 = new Vector3(	odm.translate.from.x,
+							odm.currentTranslation = new Vector3(	odm.translate.from.x,
 														odm.translate.from.y,
 														odm.translate.from.z);
 						}
 						if(odm.scale != null)
 						{
-							odm.custom3 = new Vector3(	odm.scale.from.x,
+							odm.currentScale = new Vector3(	odm.scale.from.x,
 														odm.scale.from.y,
 														odm.scale.from.z);
 						}
@@ -1406,30 +1406,30 @@ public class AnimDef
 				public void Execute(){
 					if(this.translate != null)
 					{
-						this.custom2.x = Mathf.MoveTowards(this.custom2.x, this.translate.to.x, Mathf.Abs(this.translate.delta.x)*Time.deltaTime);
-						this.custom2.y = Mathf.MoveTowards(this.custom2.y, this.translate.to.y, Mathf.Abs(this.translate.delta.y)*Time.deltaTime);
-						this.custom2.z = Mathf.MoveTowards(this.custom2.z, this.translate.to.z, Mathf.Abs(this.translate.delta.z)*Time.deltaTime);
+						this.currentTranslation.x = Mathf.MoveTowards(this.currentTranslation.x, this.translate.to.x, Mathf.Abs(this.translate.delta.x)*Time.deltaTime);
+						this.currentTranslation.y = Mathf.MoveTowards(this.currentTranslation.y, this.translate.to.y, Mathf.Abs(this.translate.delta.y)*Time.deltaTime);
+						this.currentTranslation.z = Mathf.MoveTowards(this.currentTranslation.z, this.translate.to.z, Mathf.Abs(this.translate.delta.z)*Time.deltaTime);
 						if(this.common.actualNode != null)
-							this.common.actualNode.transform.localPosition = this.custom2;
+							this.common.actualNode.transform.localPosition = this.currentTranslation;
 					}
 					
 					if(this.scale != null)
 					{
-						this.custom3.x = Mathf.MoveTowards(this.custom3.x, this.scale.to.x, Mathf.Abs(this.scale.delta.x)*Time.deltaTime);
-						this.custom3.y = Mathf.MoveTowards(this.custom3.y, this.scale.to.y, Mathf.Abs(this.scale.delta.y)*Time.deltaTime);
-						this.custom3.z = Mathf.MoveTowards(this.custom3.z, this.scale.to.z, Mathf.Abs(this.scale.delta.z)*Time.deltaTime);
+						this.currentScale.x = Mathf.MoveTowards(this.currentScale.x, this.scale.to.x, Mathf.Abs(this.scale.delta.x)*Time.deltaTime);
+						this.currentScale.y = Mathf.MoveTowards(this.currentScale.y, this.scale.to.y, Mathf.Abs(this.scale.delta.y)*Time.deltaTime);
+						this.currentScale.z = Mathf.MoveTowards(this.currentScale.z, this.scale.to.z, Mathf.Abs(this.scale.delta.z)*Time.deltaTime);
 						if(this.common.actualNode != null)
-							this.common.actualNode.transform.localScale = this.custom3;
+							this.common.actualNode.transform.localScale = this.currentScale;
 					}
 					
 					if(this.rotate != null)
 					{
-						this.custom1.x = Mathf.MoveTowards(this.custom1.x, this.rotate.to.x, Mathf.Abs(this.rotate.delta.x)*Time.deltaTime);
-						this.custom1.y = Mathf.MoveTowards(this.custom1.y, this.rotate.to.y, Mathf.Abs(this.rotate.delta.y)*Time.deltaTime);
-						this.custom1.z = Mathf.MoveTowards(this.custom1.z, this.rotate.to.z, Mathf.Abs(this.rotate.delta.z)*Time.deltaTime);
+						this.currentRotation.x = Mathf.MoveTowards(this.currentRotation.x, this.rotate.to.x, Mathf.Abs(this.rotate.delta.x)*Time.deltaTime);
+						this.currentRotation.y = Mathf.MoveTowards(this.currentRotation.y, this.rotate.to.y, Mathf.Abs(this.rotate.delta.y)*Time.deltaTime);
+						this.currentRotation.z = Mathf.MoveTowards(this.currentRotation.z, this.rotate.to.z, Mathf.Abs(this.rotate.delta.z)*Time.deltaTime);
 						
 						if(this.common.actualNode != null)
-							this.common.actualNode.transform.localEulerAngles = this.custom1;
+							this.common.actualNode.transform.localEulerAngles = this.currentRotation;
 					}
 				}
 				
