@@ -1059,7 +1059,7 @@ public class AnimDef
 
 				public CommonExt common;
 
-				public Vector3 custom1,custom2,custom3;
+				public Vector3 velocity,custom2,custom3;
 				Vector3 randomA,randomB,randomC;
 
 				public static ObjectMotion FromJson(SimpleJSON.JSONNode data, EventData owner)
@@ -1163,14 +1163,14 @@ public class AnimDef
 							{
 								case GravityMode.Local:
 								case GravityMode.Complex:
-									this.custom1 += (Vector3.up * this.gravity.value) * Time.deltaTime;
+									this.velocity += (Vector3.up * this.gravity.value) * Time.deltaTime;
 									
-									this.common.actualNode.transform.Translate(this.custom1*Time.deltaTime, Space.World);
+									this.common.actualNode.transform.Translate(this.velocity*Time.deltaTime, Space.World);
 									break;
 								case GravityMode.NoAltitude:
-									this.custom1 += (Vector3.up * this.gravity.value) * Time.deltaTime;
+									this.velocity += (Vector3.up * this.gravity.value) * Time.deltaTime;
 									
-									this.common.actualNode.transform.Translate(this.custom1*Time.deltaTime, Space.World);
+									this.common.actualNode.transform.Translate(this.velocity*Time.deltaTime, Space.World);
 									
 									ignoreGround = true;
 									break;
