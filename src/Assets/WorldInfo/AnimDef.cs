@@ -412,25 +412,25 @@ public class AnimDef
 				
 				if(!pendingAnimation)
 				{
-					bool waitingToRun = false;
+					bool readyToRun = false;
 					if(this.currentEventExecution.start != null)
 					{
 						switch(this.currentEventExecution.start.startOffset)
 						{
 							case Event.StartOffset.Event:
 								this.currentEventStartOffset = Mathf.MoveTowards(this.currentEventStartOffset,0,Time.deltaTime);
-								waitingToRun = this.currentEventStartOffset <= 0;
+								readyToRun = this.currentEventStartOffset <= 0;
 								break;
 							case Event.StartOffset.Animation:
 							case Event.StartOffset.Sequence:
-								waitingToRun = this.sequenceEllapsedTime >= this.currentEventExecution.start.duration;
+								readyToRun = this.sequenceEllapsedTime >= this.currentEventExecution.start.duration;
 								break;
 						}
 					}else{
-						waitingToRun = true;
+						readyToRun = true;
 					}
 	
-					if(waitingToRun)
+					if(readyToRun)
 					{
 						this.currentEventTime = Mathf.MoveTowards(this.currentEventTime,0,Time.deltaTime);
 						this.currentEventExecution.ExecuteEventData();
