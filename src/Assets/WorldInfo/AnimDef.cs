@@ -201,7 +201,7 @@ public class AnimDef
 		}
 		
 		
-		public static void ThisIsStupid(LinkedList<Event> nEvents){
+		public static void NestIfBlocks(LinkedList<Event> nEvents){
 			LinkedList<Event> EventsForward = new LinkedList<Event>();
 			LinkedList<Event> itemsForRemoval = new LinkedList<Event>();
 			Event.EventData.If CurrentIf = null;
@@ -225,7 +225,7 @@ public class AnimDef
 					if(ifCounter == 1 && CurrentIf != null){
 						
 						if(ifC2 > 1)
-							ThisIsStupid(CurrentIf.events);
+							NestIfBlocks(CurrentIf.events);
 						
 						//we found the last else with no condition here
 						LinkedList<Event> elseEvents = new LinkedList<Event>();
@@ -234,10 +234,10 @@ public class AnimDef
 							Event.EventData.If.Else currentElse = null;
 							foreach(Event ie0 in CurrentIf.events)
 							{
-								bool randomIntro = false;
+								bool isElseMarker = false;
 								if(ie0.data.elseC != null && ie0.data.elseC != currentElse)
 								{
-									randomIntro = true;
+									isElseMarker = true;
 									if(elseCounter == 0)
 									{
 										currentElse = ie0.data.elseC;
@@ -245,7 +245,7 @@ public class AnimDef
 									elseCounter++;
 								}
 								
-								if(elseCounter == 1 && !randomIntro && currentElse != null)
+								if(elseCounter == 1 && !isElseMarker && currentElse != null)
 								{
 									CurrentIf.finalElse.events.AddLast(ie0);
 									elseEvents.AddLast(ie0);
@@ -258,7 +258,7 @@ public class AnimDef
 								CurrentIf.events.Remove(ele);
 							}
 							
-							ThisIsStupid(CurrentIf.finalElse.events);
+							NestIfBlocks(CurrentIf.finalElse.events);
 						}
 						
 					}
@@ -311,7 +311,7 @@ public class AnimDef
 						evls.AddLast(ae);
 					}
 					
-					ThisIsStupid(evls);
+					NestIfBlocks(evls);
 					
 					sq.events = new Event[evls.Count];
 					evls.CopyTo(sq.events,0);
@@ -412,25 +412,25 @@ public class AnimDef
 				
 				if(!pendingAnimation)
 				{
-					bool waitingToRun = false;
+					bool readyToRun = false;
 					if(this.currentEventExecution.start != null)
 					{
 						switch(this.currentEventExecution.start.startOffset)
 						{
 							case Event.StartOffset.Event:
 								this.currentEventStartOffset = Mathf.MoveTowards(this.currentEventStartOffset,0,Time.deltaTime);
-								waitingToRun = this.currentEventStartOffset <= 0;
+								readyToRun = this.currentEventStartOffset <= 0;
 								break;
 							case Event.StartOffset.Animation:
 							case Event.StartOffset.Sequence:
-								waitingToRun = this.sequenceEllapsedTime >= this.currentEventExecution.start.duration;
+								readyToRun = this.sequenceEllapsedTime >= this.currentEventExecution.start.duration;
 								break;
 						}
 					}else{
-						waitingToRun = true;
+						readyToRun = true;
 					}
 	
-					if(waitingToRun)
+					if(readyToRun)
 					{
 						this.currentEventTime = Mathf.MoveTowards(this.currentEventTime,0,Time.deltaTime);
 						this.currentEventExecution.ExecuteEventData();
@@ -783,7 +783,7 @@ public class AnimDef
 										
 										ZNode zn = new ZNode();
 										zn.abstractNodeType = ZNode.NodeType.Empty;
-										zn.obj = (AbstractStructure)empty;
+										zn.obj = empty;
 										zn.name = np.name;
 										
 										zn.unityOb = new GameObject(zn.name);
@@ -1059,7 +1059,7 @@ public class AnimDef
 
 				public CommonExt common;
 
-				public Vector3 custom1,custom2,custom3;
+				public Vector3 velocity,custom2,custom3;
 				Vector3 randomA,randomB,randomC;
 
 				public static ObjectMotion FromJson(SimpleJSON.JSONNode data, EventData owner)
@@ -1163,14 +1163,14 @@ public class AnimDef
 							{
 								case GravityMode.Local:
 								case GravityMode.Complex:
-									this.custom1 += (Vector3.up * this.gravity.value) * Time.deltaTime;
+									this.velocity += (Vector3.up * this.gravity.value) * Time.deltaTime;
 									
-									this.common.actualNode.transform.Translate(this.custom1*Time.deltaTime, Space.World);
+									this.common.actualNode.transform.Translate(this.velocity*Time.deltaTime, Space.World);
 									break;
 								case GravityMode.NoAltitude:
-									this.custom1 += (Vector3.up * this.gravity.value) * Time.deltaTime;
+									this.velocity += (Vector3.up * this.gravity.value) * Time.deltaTime;
 									
-									this.common.actualNode.transform.Translate(this.custom1*Time.deltaTime, Space.World);
+									this.common.actualNode.transform.Translate(this.velocity*Time.deltaTime, Space.World);
 									
 									ignoreGround = true;
 									break;
@@ -1319,7 +1319,7 @@ public class AnimDef
 					return inputVector;
 				}
 
-				public Vector3 custom1,custom2,custom3;
+				public Vector3 currentRotation,currentTranslation,currentScale;
 
 
 				public static ObjectMotionFromTo FromJson(SimpleJSON.JSONNode data, EventData owner)
@@ -1381,19 +1381,19 @@ public class AnimDef
 						
 						if(odm.rotate != null)
 						{
-							odm.custom1 = new Vector3(	odm.rotate.from.x,
+							odm.currentRotation = new Vector3(	odm.rotate.from.x,
 														odm.rotate.from.y,
 														odm.rotate.from.z);
 						}
 						if(odm.translate != null)
 						{
-							odm.custom2 = new Vector3(	odm.translate.from.x,
+							odm.currentTranslation = new Vector3(	odm.translate.from.x,
 														odm.translate.from.y,
 														odm.translate.from.z);
 						}
 						if(odm.scale != null)
 						{
-							odm.custom3 = new Vector3(	odm.scale.from.x,
+							odm.currentScale = new Vector3(	odm.scale.from.x,
 														odm.scale.from.y,
 														odm.scale.from.z);
 						}
@@ -1406,30 +1406,30 @@ public class AnimDef
 				public void Execute(){
 					if(this.translate != null)
 					{
-						this.custom2.x = Mathf.MoveTowards(this.custom2.x, this.translate.to.x, Mathf.Abs(this.translate.delta.x)*Time.deltaTime);
-						this.custom2.y = Mathf.MoveTowards(this.custom2.y, this.translate.to.y, Mathf.Abs(this.translate.delta.y)*Time.deltaTime);
-						this.custom2.z = Mathf.MoveTowards(this.custom2.z, this.translate.to.z, Mathf.Abs(this.translate.delta.z)*Time.deltaTime);
+						this.currentTranslation.x = Mathf.MoveTowards(this.currentTranslation.x, this.translate.to.x, Mathf.Abs(this.translate.delta.x)*Time.deltaTime);
+						this.currentTranslation.y = Mathf.MoveTowards(this.currentTranslation.y, this.translate.to.y, Mathf.Abs(this.translate.delta.y)*Time.deltaTime);
+						this.currentTranslation.z = Mathf.MoveTowards(this.currentTranslation.z, this.translate.to.z, Mathf.Abs(this.translate.delta.z)*Time.deltaTime);
 						if(this.common.actualNode != null)
-							this.common.actualNode.transform.localPosition = this.custom2;
+							this.common.actualNode.transform.localPosition = this.currentTranslation;
 					}
 					
 					if(this.scale != null)
 					{
-						this.custom3.x = Mathf.MoveTowards(this.custom3.x, this.scale.to.x, Mathf.Abs(this.scale.delta.x)*Time.deltaTime);
-						this.custom3.y = Mathf.MoveTowards(this.custom3.y, this.scale.to.y, Mathf.Abs(this.scale.delta.y)*Time.deltaTime);
-						this.custom3.z = Mathf.MoveTowards(this.custom3.z, this.scale.to.z, Mathf.Abs(this.scale.delta.z)*Time.deltaTime);
+						this.currentScale.x = Mathf.MoveTowards(this.currentScale.x, this.scale.to.x, Mathf.Abs(this.scale.delta.x)*Time.deltaTime);
+						this.currentScale.y = Mathf.MoveTowards(this.currentScale.y, this.scale.to.y, Mathf.Abs(this.scale.delta.y)*Time.deltaTime);
+						this.currentScale.z = Mathf.MoveTowards(this.currentScale.z, this.scale.to.z, Mathf.Abs(this.scale.delta.z)*Time.deltaTime);
 						if(this.common.actualNode != null)
-							this.common.actualNode.transform.localScale = this.custom3;
+							this.common.actualNode.transform.localScale = this.currentScale;
 					}
 					
 					if(this.rotate != null)
 					{
-						this.custom1.x = Mathf.MoveTowards(this.custom1.x, this.rotate.to.x, Mathf.Abs(this.rotate.delta.x)*Time.deltaTime);
-						this.custom1.y = Mathf.MoveTowards(this.custom1.y, this.rotate.to.y, Mathf.Abs(this.rotate.delta.y)*Time.deltaTime);
-						this.custom1.z = Mathf.MoveTowards(this.custom1.z, this.rotate.to.z, Mathf.Abs(this.rotate.delta.z)*Time.deltaTime);
+						this.currentRotation.x = Mathf.MoveTowards(this.currentRotation.x, this.rotate.to.x, Mathf.Abs(this.rotate.delta.x)*Time.deltaTime);
+						this.currentRotation.y = Mathf.MoveTowards(this.currentRotation.y, this.rotate.to.y, Mathf.Abs(this.rotate.delta.y)*Time.deltaTime);
+						this.currentRotation.z = Mathf.MoveTowards(this.currentRotation.z, this.rotate.to.z, Mathf.Abs(this.rotate.delta.z)*Time.deltaTime);
 						
 						if(this.common.actualNode != null)
-							this.common.actualNode.transform.localEulerAngles = this.custom1;
+							this.common.actualNode.transform.localEulerAngles = this.currentRotation;
 					}
 				}
 				
@@ -1620,7 +1620,7 @@ public class AnimDef
 													
 													ZNode zn = new ZNode();
 													zn.abstractNodeType = ZNode.NodeType.Empty;
-													zn.obj = (AbstractStructure)empty;
+													zn.obj = empty;
 													zn.name = xp.name;
 													
 													zn.unityOb = new GameObject(zn.name);
