@@ -1177,7 +1177,7 @@ public class Mech : MonoBehaviour {
     ZSound sound_powerup;
     ZSound sound_shutDown;
 
-    float _adafa;
+    float _animation_Translation_Run;
 
     #region Mech Animation related
     /// <summary>
@@ -1185,10 +1185,10 @@ public class Mech : MonoBehaviour {
     /// </summary>
     public float animation_Translation_Run {
         get {
-            return _adafa;
+            return _animation_Translation_Run;
         }
         set {
-            _adafa = value;
+            _animation_Translation_Run = value;
         }
     }
     #endregion
