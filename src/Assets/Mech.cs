@@ -128,7 +128,7 @@ public class Mech : MonoBehaviour {
         LinkedList<byte[]> bundleOfDoom = new LinkedList<byte[]>();//Each byte[] is a different unit of bytes, joined at the end by JoinArray
         int fullBundleLength = 0;//Total amount of bytes, used to create the amalgamation of everyone :D
         stateBundleList.Clear();
-        stateBundleList.AddLast(BitConverter.GetBytes(9));
+        stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.VariantHeader));
         stateBundleList.AddLast(BitConverter.GetBytes((int)variant.chassis));
         {
             byte[] nameFolder = JoinArray(stateBundleList);
@@ -215,7 +215,7 @@ public class Mech : MonoBehaviour {
                 LinkedList<byte[]> bundleOfDoom = new LinkedList<byte[]>();//Each byte[] is a different unit of bytes, joined at the end by JoinArray
                 int fullBundleLength = 0;//Total amount of bytes, used to create the amalgamation of everyone :D
                 stateBundleList.Clear();
-                stateBundleList.AddLast(BitConverter.GetBytes(10));
+                stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.Critical));
                 {
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.blueprint.id));
                     stateBundleList.AddLast(BitConverter.GetBytes((int)critical.mechPart));
@@ -259,7 +259,7 @@ public class Mech : MonoBehaviour {
 
         if(mNode.speedTarget != netVars.oldSpeedTarget || mNode.leftNeed != netVars.oldTurningSpeed_L || mNode.rightNeed != netVars.oldTurningSpeed_R || nodeDirection != netVars.oldNodeDirection) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(1));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.MovementVectors));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.speedTarget));
             stateBundleList.AddLast(BitConverter.GetBytes(nodeDirection));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.leftNeed));
@@ -279,7 +279,7 @@ public class Mech : MonoBehaviour {
 
         if(torsoTwist.x != netVars.oldTorsoX || torsoTwist.y != netVars.oldTorsoY) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(8));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.TorsoTwist));
             stateBundleList.AddLast(BitConverter.GetBytes(torsoTwist.x));
             stateBundleList.AddLast(BitConverter.GetBytes(torsoTwist.y));
             {
@@ -295,7 +295,7 @@ public class Mech : MonoBehaviour {
         if(netVars.oldAimPoint != aimPoint.position) {
             stateBundleList.Clear();
 
-            stateBundleList.AddLast(BitConverter.GetBytes(2));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.AimPoint));
             stateBundleList.AddLast(BitConverter.GetBytes(aimPoint.position.x));
             stateBundleList.AddLast(BitConverter.GetBytes(aimPoint.position.y));
             stateBundleList.AddLast(BitConverter.GetBytes(aimPoint.position.z));
@@ -313,7 +313,7 @@ public class Mech : MonoBehaviour {
             {
                 stateBundleList.Clear();
 
-                stateBundleList.AddLast(BitConverter.GetBytes(3));
+                stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.VerticalSpeed));
                 stateBundleList.AddLast(BitConverter.GetBytes(mNode.speedVertical));
                 {
                     byte[] vertSpeed = JoinArray(stateBundleList);
@@ -331,7 +331,7 @@ public class Mech : MonoBehaviour {
         if(netVars.oldHeat != heat || forceUpdate) {
             stateBundleList.Clear();
 
-            stateBundleList.AddLast(BitConverter.GetBytes(7));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.Heat));
             stateBundleList.AddLast(BitConverter.GetBytes(heat));
             {
                 byte[] heat = JoinArray(stateBundleList);
@@ -343,7 +343,7 @@ public class Mech : MonoBehaviour {
 
         if(mNode.transform.position.x != netVars.oldPosX || forceUpdate) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(4));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.PositionX));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.transform.position.x));
             {
                 byte[] positionx = JoinArray(stateBundleList);
@@ -354,7 +354,7 @@ public class Mech : MonoBehaviour {
         }
         if(mNode.transform.position.y != netVars.oldPosY || forceUpdate) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(5));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.PositionY));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.transform.position.y));
             {
                 byte[] positiony = JoinArray(stateBundleList);
@@ -365,7 +365,7 @@ public class Mech : MonoBehaviour {
         }
         if(mNode.transform.position.z != netVars.oldPosZ || forceUpdate) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(6));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.PositionZ));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.transform.position.z));
             {
                 byte[] positionz = JoinArray(stateBundleList);
