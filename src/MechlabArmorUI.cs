@@ -55,7 +55,7 @@ public class MechlabArmorUI : MonoBehaviour
         if (!_began)
         {
             // === Center Torso prep ===
-            GameObject centerT = (GameObject)Instantiate(partTorso.gameObject, partTorso.parent);
+            GameObject centerT = Instantiate(partTorso.gameObject, partTorso.parent);
             torsoCenter = Main.FindByName(centerT.transform, "Front").gameObject.GetComponent<NumericSlider>();
             torsoCenterB = Main.FindByName(centerT.transform, "Rear").gameObject.GetComponent<NumericSlider>();
 
@@ -65,7 +65,7 @@ public class MechlabArmorUI : MonoBehaviour
             cLoc.text = "Center Torso";
 
             // === Right Torso prep ===
-            GameObject rightT = (GameObject)Instantiate(partTorso.gameObject, partTorso.parent);
+            GameObject rightT = Instantiate(partTorso.gameObject, partTorso.parent);
 
             torsoRight = Main.FindByName(rightT.transform, "Front").gameObject.GetComponent<NumericSlider>();
             torsoRightB = Main.FindByName(rightT.transform, "Rear").gameObject.GetComponent<NumericSlider>();
@@ -76,7 +76,7 @@ public class MechlabArmorUI : MonoBehaviour
             rLoc.text = "Right Torso";
 
             // === Left Arm prep ===
-            GameObject lArm = (GameObject)Instantiate(partSimple.gameObject, partTorso.parent);
+            GameObject lArm = Instantiate(partSimple.gameObject, partTorso.parent);
 
             armLeft = Main.FindByName(lArm.transform, "Slider").gameObject.GetComponent<NumericSlider>();
 
@@ -86,7 +86,7 @@ public class MechlabArmorUI : MonoBehaviour
             laLoc.text = "Left Arm";
 
             // === Right Arm prep ===
-            GameObject rArm = (GameObject)Instantiate(partSimple.gameObject, partTorso.parent);
+            GameObject rArm = Instantiate(partSimple.gameObject, partTorso.parent);
 
             armRight = Main.FindByName(rArm.transform, "Slider").gameObject.GetComponent<NumericSlider>();
 
@@ -96,7 +96,7 @@ public class MechlabArmorUI : MonoBehaviour
             raLoc.text = "Right Arm";
 
             // === Left Leg prep ===
-            GameObject lLeg = (GameObject)Instantiate(partSimple.gameObject, partTorso.parent);
+            GameObject lLeg = Instantiate(partSimple.gameObject, partTorso.parent);
 
             legLeft = Main.FindByName(lLeg.transform, "Slider").gameObject.GetComponent<NumericSlider>();
 
@@ -106,7 +106,7 @@ public class MechlabArmorUI : MonoBehaviour
             llLoc.text = "Left Leg";
 
             // === Right Leg prep ===
-            GameObject rLeg = (GameObject)Instantiate(partSimple.gameObject, partTorso.parent);
+            GameObject rLeg = Instantiate(partSimple.gameObject, partTorso.parent);
 
             legRight = Main.FindByName(rLeg.transform, "Slider").gameObject.GetComponent<NumericSlider>();
 

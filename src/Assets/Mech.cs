@@ -350,7 +350,7 @@ public class Mech : MonoBehaviour {
                 bundleOfDoom.AddLast(positionx);
                 fullBundleLength += positionx.Length;
             }
-            netVars.oldPosX = (float)mNode.transform.position.x;
+            netVars.oldPosX = mNode.transform.position.x;
         }
         if(mNode.transform.position.y != netVars.oldPosY || forceUpdate) {
             stateBundleList.Clear();
@@ -361,7 +361,7 @@ public class Mech : MonoBehaviour {
                 bundleOfDoom.AddLast(positiony);
                 fullBundleLength += positiony.Length;
             }
-            netVars.oldPosY = (float)mNode.transform.position.y;
+            netVars.oldPosY = mNode.transform.position.y;
         }
         if(mNode.transform.position.z != netVars.oldPosZ || forceUpdate) {
             stateBundleList.Clear();
@@ -372,7 +372,7 @@ public class Mech : MonoBehaviour {
                 bundleOfDoom.AddLast(positionz);
                 fullBundleLength += positionz.Length;
             }
-            netVars.oldPosZ = (float)mNode.transform.position.z;
+            netVars.oldPosZ = mNode.transform.position.z;
         }
         if(bundleOfDoom.Count != 0) {
 
@@ -1022,7 +1022,7 @@ public class Mech : MonoBehaviour {
             case Chassis.Puma:
                 return 35;
             default:
-                if ((object)dfn != null)
+                if (dfn != null)
                 {
                     return dfn.max_mass;
                 }

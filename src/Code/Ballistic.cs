@@ -93,7 +93,7 @@ public class Weapon {
 					//restrain the LookAt to maximum degree of allowed turn
 					pursueTgt = owner.ClampFinalPoint (pursueTgt, 90f);
 					RaycastHit rch;
-					bool didRCH = Physics.Raycast (owner.firePoint.gun.position, (pursueTgt-owner.firePoint.gun.position).normalized, out rch, (pursueTgt-owner.firePoint.gun.position).magnitude + 1f, (int)Main.layer_WeaponCollidees);
+					bool didRCH = Physics.Raycast (owner.firePoint.gun.position, (pursueTgt-owner.firePoint.gun.position).normalized, out rch, (pursueTgt-owner.firePoint.gun.position).magnitude + 1f, Main.layer_WeaponCollidees);
 					if (didRCH) {
 						pursueTgt = rch.point;
 						Collide (rch.collider.gameObject, owner.def.damage * Time.deltaTime, owner.impactForce, rch.point, mechOwner);
@@ -148,7 +148,7 @@ public class Weapon {
 				bool deleteOnThisFrame = false;
 				if (mechOwner != null) {
 					RaycastHit rch;
-					bool didRCH = Physics.Raycast (bullet.position, -bullet.forward, out rch, heading.magnitude + 1f, (int)Main.layer_WeaponCollidees);
+					bool didRCH = Physics.Raycast (bullet.position, -bullet.forward, out rch, heading.magnitude + 1f, Main.layer_WeaponCollidees);
 					Debug.DrawRay (bullet.position, -bullet.forward * heading.magnitude, Color.red);
 					if (didRCH) {
 						//check to see if it's hitting on layer 10 (unit colliders) and not one's own
@@ -583,7 +583,7 @@ public class Weapon {
 	public float recoil {
 		get {
 			if (ammoDef != null) {
-				return ammoDef.blueprint.recoil/Mathf.Max (1f, (float)ammoDef.blueprint.projectilesPerShot);
+				return ammoDef.blueprint.recoil/Mathf.Max (1f, ammoDef.blueprint.projectilesPerShot);
 			} else {
 				return def.recoil;
 			}
@@ -593,7 +593,7 @@ public class Weapon {
 	public float impactForce {
 		get {
 			if (ammoDef != null) {
-				return ammoDef.blueprint.impactForce/Mathf.Max (1f, (float)ammoDef.blueprint.projectilesPerShot);
+				return ammoDef.blueprint.impactForce/Mathf.Max (1f, ammoDef.blueprint.projectilesPerShot);
 			} else {
 				return def.impact_force;
 			}

@@ -1199,6 +1199,6 @@ public class Critical
 		if (c != null){
 			return (new CriticalMini{id = c.blueprint.id, mechPart =(int)c.mechPart, customFlag1 = c.customFlag1, customFlag2 = c.customFlag2, customFlag3 = c.customFlag3, customInt1 = c.customInt1, customFloat1 = c.customFloat1, customFloat2 = c.customFloat2});	
 		}
-		return (CriticalMini)null;
+		return null;
 	}
 }

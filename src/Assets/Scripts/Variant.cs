@@ -608,7 +608,7 @@ public class Variant {
 			
 			int i = 0;
 			foreach (Critical c in v.criticals) {
-				vmini.criticals[i] = (CriticalMini) c;
+				vmini.criticals[i] = c;
 				i++;
 			}
 			

@@ -30,7 +30,7 @@ public class VariantMini
             variant.criticals.Clear();
             foreach (CriticalMini cm in vm.criticals)
             {
-                Critical c = (Critical)cm;
+                Critical c = cm;
                 c.ownerForced = variant;
                 c.SpecificItemSetup_OnAddToVariant(variant);
             }
