@@ -3707,9 +3707,7 @@ public class Mech : MonoBehaviour {
         }
 
         private ZSound Load(string n) {
-            ZSound s = null;
-            s = QuickSoundLoad(n);
-            return s;
+            return QuickSoundLoad(n);
         }
     }
     public enum MechAnimType {
