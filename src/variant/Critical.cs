@@ -451,7 +451,7 @@ public class Critical
 	/// <returns>The added critical.</returns>
 	/// <param name="bp">Bp.</param>
 	/// <param name="ownerVariant">Owner variant.</param>
-	public static Critical Shit (CriticalBlueprint bp, Variant ownerVariant) {
+	public static Critical AddModular (CriticalBlueprint bp, Variant ownerVariant) {
 		if (bp != null) {
 			switch (bp.specificType) {
 			case CriticalBlueprint.SpecificType.ModularArmor :
@@ -461,17 +461,17 @@ public class Critical
 				int criticalsNeeded = bp.CriticalsNeeded (MechPart.AutoFixed, ownerVariant);
 				if (ownerVariant.totalCriticalSpace + ownerVariant.armorCriticalCount >= criticalsNeeded) {
 					if (bp.isSplitModularCustomizable) {
-						LinkedList<CriticalBlueprint> whatever = new LinkedList<CriticalBlueprint> ();
+						LinkedList<CriticalBlueprint> pieces = new LinkedList<CriticalBlueprint> ();
 						for (int i = 0; i < criticalsNeeded; i++) {
-							whatever.AddLast (bp);
+							pieces.AddLast (bp);
 						}
-						int shitguard = 0;
-						while (whatever.Count > 0) {
-							shitguard++;
+						int loopGuard = 0;
+						while (pieces.Count > 0) {
+							loopGuard++;
 
-							result = CriticalDistribute (whatever, ownerVariant, MechPart.TorsoC);
+							result = CriticalDistribute (pieces, ownerVariant, MechPart.TorsoC);
 
-							if (shitguard > 100) {
+							if (loopGuard > 100) {
 								Debug.LogError ("Stack overflow!");
 								break;
 							}

@@ -87,7 +87,7 @@ public class Variant {
 			Critical.Add (this, Main.vault.GetFromID (518), Critical.MechPart.AutoFixed, true);
 			Critical.Add (this, Main.vault.GetFromID (519), Critical.MechPart.AutoFixed, true);
 		
-			Critical.Shit (Main.vault.GetFromID (602), this);
+			Critical.AddModular (Main.vault.GetFromID (602), this);
 		
 			//Armor Time! balance time!
 			armorTons = 8.0f;
