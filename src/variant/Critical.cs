@@ -98,9 +98,9 @@ public class Critical
 			return _owner;
 		} set {
 			bool load_mechlab_post = false;
-			bool actuator_noshow_out = false;
+			bool ownerChanged = false;
 			if (_owner != value) {
-				actuator_noshow_out = true;
+				ownerChanged = true;
 
 				if (ownerVariant != null) {
 					ownerVariant.criticals.Remove (this);
@@ -114,21 +114,21 @@ public class Critical
 
 					switch (blueprint.criticalType) {
 					case CriticalBlueprint.CriticalType.Weapon:
-						LinkedList<int> emptySigns = null;
+						LinkedList<int> removedKeys = null;
 						foreach (KeyValuePair<int, Weapon> item in ownerVariant.weapons) {
 							if (item.Value.crit == this) {
-								if (emptySigns == null) {
-									emptySigns = new LinkedList<int>();
+								if (removedKeys == null) {
+									removedKeys = new LinkedList<int>();
 								}
-								emptySigns.AddLast (item.Key);
+								removedKeys.AddLast (item.Key);
 								if (ownerVariant.currentWeapon == item.Value) {
 									ownerVariant.currentWeapon = null;
 								}
 							}
 						}
-						if (emptySigns != null) {
-							foreach (int name in emptySigns) {
-								ownerVariant.weapons.Remove (name);
+						if (removedKeys != null) {
+							foreach (int key in removedKeys) {
+								ownerVariant.weapons.Remove (key);
 							}
 						}
 						if (MainUI.mainUI != null && MainUI.mainUI.weapons != null) {
@@ -198,7 +198,7 @@ public class Critical
 				}
 			}
 			_owner = value;
-			if (actuator_noshow_out == true) {
+			if (ownerChanged == true) {
 				if (ownerVariant != null) {
 					if (ownerVariant.engine == this) {
 						ownerVariant.engine.engineRate = Mathf.RoundToInt (ownerVariant.tonnage * 2);
