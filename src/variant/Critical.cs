@@ -318,11 +318,11 @@ public class Critical
 						if (ml.diagram != null) {
 							foreach (MainUI.CriticalLabItem ci in ml.diagram.items) {
 								if (ci.blueprint == _blueprint) {
-									string nil = string.Empty;
+									string prefix = string.Empty;
 									if (ci.critical.engineHeatsink) {
-										nil = "Engine ";
+										prefix = "Engine ";
 									}
-									ci.label.text = nil + ci.blueprint.name;
+									ci.label.text = prefix + ci.blueprint.name;
 									ci.crt.text = ci.crits.ToString ();
 									ci.ton.text = ci.weight.ToString ();
 								}
