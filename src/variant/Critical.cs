@@ -868,31 +868,31 @@ public class Critical
 			case CriticalBlueprint.SpecificType.HeatSink :
 				CriticalBlueprint current = CurrentHeatsinkType (m);
 				if (current != null) {
-					bool jp_updated = false;
-					bool on = true;
-					LinkedList<Critical> jump_jets = null;
+					bool heatsinksRetyped = false;
+					bool onlyEngineHeatsinks = true;
+					LinkedList<Critical> engineHeatsinks = null;
 					foreach (Critical ig in m.criticals){
 						if (ig.blueprint.specificType == CriticalBlueprint.SpecificType.HeatSink){
 							if (!ig.engineHeatsink){
-								on = false;
+								onlyEngineHeatsinks = false;
 							} else {
-								if (jump_jets == null){
-									jump_jets = new LinkedList<Critical> ();
+								if (engineHeatsinks == null){
+									engineHeatsinks = new LinkedList<Critical> ();
 								}
-								jump_jets.AddLast(ig);
+								engineHeatsinks.AddLast(ig);
 							}
 						}
 					}
-					if (on == true && jump_jets != null){
-						foreach (Critical ji in jump_jets){
+					if (onlyEngineHeatsinks == true && engineHeatsinks != null){
+						foreach (Critical ji in engineHeatsinks){
 							ji.blueprint = bp;
-							if (jp_updated != true){
-								jp_updated = true;
+							if (heatsinksRetyped != true){
+								heatsinksRetyped = true;
 							}
 						}
-						jp_updated = true;
+						heatsinksRetyped = true;
 					}
-					if (bp != current && jp_updated != true) {
+					if (bp != current && heatsinksRetyped != true) {
 						result = false;
 					}
 				}
