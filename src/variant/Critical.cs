@@ -966,31 +966,31 @@ public class Critical
 	/// <param name="part">Part.</param>
 	public static void QuickRandomWeapon(Variant v, MechPart part){
 		if (v != null) {
-			Dictionary <int, KeyValuePair<int, CriticalBlueprint>> whackadoodle = new Dictionary<int, KeyValuePair<int, CriticalBlueprint>> ();
+			Dictionary <int, KeyValuePair<int, CriticalBlueprint>> weaponChoices = new Dictionary<int, KeyValuePair<int, CriticalBlueprint>> ();
 
 			int counter = 0;
 			Critical add = null;
 
-			foreach (KeyValuePair<int, CriticalBlueprint> whig in Main.vault.stockpile) {
-				switch (whig.Value.specificType){
+			foreach (KeyValuePair<int, CriticalBlueprint> entry in Main.vault.stockpile) {
+				switch (entry.Value.specificType){
 				case CriticalBlueprint.SpecificType.Laser :
 				case CriticalBlueprint.SpecificType.ParticleCannon :
 				case CriticalBlueprint.SpecificType.GaussCannon :
 				case CriticalBlueprint.SpecificType.MissileLauncher :
-					whackadoodle.Add (counter, whig);
+					weaponChoices.Add (counter, entry);
 					counter++;
 					break;
 				}
 			}
 
-			counter = Random.Range (0, whackadoodle.Count);
-			KeyValuePair<int, CriticalBlueprint> whag = whackadoodle [counter];
+			counter = Random.Range (0, weaponChoices.Count);
+			KeyValuePair<int, CriticalBlueprint> choice = weaponChoices [counter];
 
-			Critical.Add (v, Main.vault.stockpile [whag.Key], part, false);
-			if (whag.Value.canSometimesUseAmmo && whag.Value.ammoTypesUsed != null && whag.Value.ammoTypesUsed.Count > 0) {
-				Critical.Add (v, whag.Value.ammoTypesUsed.First.Value, part, false);
-				Critical.Add (v, whag.Value.ammoTypesUsed.First.Value, part, false);
-				Critical.Add (v, whag.Value.ammoTypesUsed.First.Value, part, false);
+			Critical.Add (v, Main.vault.stockpile [choice.Key], part, false);
+			if (choice.Value.canSometimesUseAmmo && choice.Value.ammoTypesUsed != null && choice.Value.ammoTypesUsed.Count > 0) {
+				Critical.Add (v, choice.Value.ammoTypesUsed.First.Value, part, false);
+				Critical.Add (v, choice.Value.ammoTypesUsed.First.Value, part, false);
+				Critical.Add (v, choice.Value.ammoTypesUsed.First.Value, part, false);
 			}
 		}
 	}
