@@ -321,7 +321,7 @@ public class CriticalsReader
         return rowList[i];
     }
 
-    public Row Find_Rate(int find)
+    public Row Find_ID(int find)
     {
         return rowList.Find(
             delegate (Row x)
@@ -331,7 +331,7 @@ public class CriticalsReader
         );
     }
 
-    public List<Row> FindAll_Rate(int find)
+    public List<Row> FindAll_ID(int find)
     {
         return rowList.FindAll(
             delegate (Row x)
