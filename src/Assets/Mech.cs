@@ -2348,17 +2348,17 @@ public class Mech : MonoBehaviour {
                 break;
             case MechAnimType.Fallen:
             case MechAnimType.GetUp:
-                MotionPart<Vector3, Quaternion> login = null;
+                MotionPart<Vector3, Quaternion> hip = null;
                 foreach(var i in motion.parts) {
                     i.frames.RemoveAt(i.frames.Count - 1);
                     if(i.name == "hip")
                     {
-                        login = i;
+                        hip = i;
                     }
                 }
-                if(login != null) {
+                if(hip != null) {
                     if(customName == "getupf") {
-                        getupForwardOffset = login.frames[login.frames.Count - 1].translation - hipStandPosition;
+                        getupForwardOffset = hip.frames[hip.frames.Count - 1].translation - hipStandPosition;
                         customGetup = new CachedMechAnimation.CustomVectorOffset(getupForwardOffset);
                     }
                 }
@@ -2645,12 +2645,12 @@ public class Mech : MonoBehaviour {
 
             GameObject modelG;
             string t = "mech_" + chassisCodename;
-            var kall = JsonZmesh.FromID(t);
-            if(kall == null) {
-                kall = JSONNode.Parse(LoadData_MechnameAndPrefix(Main.reader.rawMechModelData, t));
-                JsonZmesh.Register(kall, t);//Initiate caching method for the model json
+            var modelJson = JsonZmesh.FromID(t);
+            if(modelJson == null) {
+                modelJson = JSONNode.Parse(LoadData_MechnameAndPrefix(Main.reader.rawMechModelData, t));
+                JsonZmesh.Register(modelJson, t);//Initiate caching method for the model json
             }
-            modelG = Main.LoadIndObject3D(kall, Main.reader.mechMaterials);
+            modelG = Main.LoadIndObject3D(modelJson, Main.reader.mechMaterials);
             Main.SetLayerRecursively(modelG, 2);
             modelG.transform.GetChild(0).SetParent(transform);
             Destroy(modelG);
@@ -2851,8 +2851,8 @@ public class Mech : MonoBehaviour {
             sound_shutDown = QuickSoundLoad("mech_engine_down");
 
             torsoCollider = torso.gameObject.AddComponent<BoxCollider>();
-            var aa = torsoPolygons.gameObject.GetComponent<ZNodeInstance>();
-            if(aa != null) {
+            var torsoNodeInstance = torsoPolygons.gameObject.GetComponent<ZNodeInstance>();
+            if(torsoNodeInstance != null) {
                 torsoCollider.size = torsoPolygons.gameObject.GetComponent<ZNodeInstance>().zNode.object3D.bboxes.unk140.size;
                 torsoCollider.center = torsoPolygons.gameObject.GetComponent<ZNodeInstance>().zNode.object3D.bboxes.unk140.center;
             }
