@@ -2514,27 +2514,27 @@ public class Mech : MonoBehaviour {
 
         IK_Matrix(Vector3.Distance(upperLimb.position, foot.position), foot, upperLimb, lowerLimb, footLeafTrans, chicken);
 
-        TransformOperator lol = TransformOperator.Get();
-        Transform goalThatYea = lol.tr;
+        TransformOperator aim = TransformOperator.Get();
+        Transform aimAtGoal = aim.tr;
 
         TransformOperator temp3 = TransformOperator.Get();
         Transform upperLimbUpHint = temp3.tr;
 
-        goalThatYea.SetParent(upperLimb);
-        goalThatYea.localPosition = Vector3.zero;
-        goalThatYea.LookAt(footLeafTrans.position, -upperLimb.up);
+        aimAtGoal.SetParent(upperLimb);
+        aimAtGoal.localPosition = Vector3.zero;
+        aimAtGoal.LookAt(footLeafTrans.position, -upperLimb.up);
 
         upperLimbUpHint.SetParent(upperLimb);
         upperLimbUpHint.localPosition = Vector3.zero;
         upperLimbUpHint.localRotation = Quaternion.identity;
-        upperLimbUpHint.SetParent(goalThatYea);
+        upperLimbUpHint.SetParent(aimAtGoal);
 
         Vector3 f = Vector3.Cross(YZplane, foot.position - upperLimb.position);
-        goalThatYea.LookAt(foot.position, f);
+        aimAtGoal.LookAt(foot.position, f);
         upperLimb.rotation = upperLimbUpHint.rotation;
 
         temp3.Release();
-        lol.Release();
+        aim.Release();
         thigh.rotation = upperLimb.rotation;
         calf.rotation = lowerLimb.rotation;
 
