@@ -54,15 +54,15 @@ public class Vault
         {
             if (_laserType == null)
             {
-                int id = 0;
+                int index = 0;
                 foreach (KeyValuePair<int, CriticalBlueprint> kvp in stockpile)
                 {
-                    if (kvp.Value.specificType == CriticalBlueprint.SpecificType.Laser && id == 6)
+                    if (kvp.Value.specificType == CriticalBlueprint.SpecificType.Laser && index == 6)
                     {
                         _laserType = kvp.Value;
                         break;
                     }
-                    ++id;
+                    ++index;
                 }
             }
             return _laserType;
