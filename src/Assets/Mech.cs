@@ -131,9 +131,9 @@ public class Mech : MonoBehaviour {
         stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.VariantHeader));
         stateBundleList.AddLast(BitConverter.GetBytes((int)variant.chassis));
         {
-            byte[] nameFolder = JoinArray(stateBundleList);
-            bundleOfDoom.AddLast(nameFolder);
-            fullBundleLength += nameFolder.Length;
+            byte[] header = JoinArray(stateBundleList);
+            bundleOfDoom.AddLast(header);
+            fullBundleLength += header.Length;
         }
         if(bundleOfDoom.Count != 0) {
             SerializedBundle s = new SerializedBundle();
@@ -225,9 +225,9 @@ public class Mech : MonoBehaviour {
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.customFlag3));
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.customFloat1));
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.customFloat2));
-                    byte[] nameFolder = JoinArray(stateBundleList);
-                    bundleOfDoom.AddLast(nameFolder);
-                    fullBundleLength += nameFolder.Length;
+                    byte[] criticalBlock = JoinArray(stateBundleList);
+                    bundleOfDoom.AddLast(criticalBlock);
+                    fullBundleLength += criticalBlock.Length;
                 }
                 if(bundleOfDoom.Count != 0) {
                     SerializedBundle s = new SerializedBundle();
