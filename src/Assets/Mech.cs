@@ -128,12 +128,12 @@ public class Mech : MonoBehaviour {
         LinkedList<byte[]> bundleOfDoom = new LinkedList<byte[]>();//Each byte[] is a different unit of bytes, joined at the end by JoinArray
         int fullBundleLength = 0;//Total amount of bytes, used to create the amalgamation of everyone :D
         stateBundleList.Clear();
-        stateBundleList.AddLast(BitConverter.GetBytes(9));
+        stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.VariantHeader));
         stateBundleList.AddLast(BitConverter.GetBytes((int)variant.chassis));
         {
-            byte[] nameFolder = JoinArray(stateBundleList);
-            bundleOfDoom.AddLast(nameFolder);
-            fullBundleLength += nameFolder.Length;
+            byte[] header = JoinArray(stateBundleList);
+            bundleOfDoom.AddLast(header);
+            fullBundleLength += header.Length;
         }
         if(bundleOfDoom.Count != 0) {
             SerializedBundle s = new SerializedBundle();
@@ -215,7 +215,7 @@ public class Mech : MonoBehaviour {
                 LinkedList<byte[]> bundleOfDoom = new LinkedList<byte[]>();//Each byte[] is a different unit of bytes, joined at the end by JoinArray
                 int fullBundleLength = 0;//Total amount of bytes, used to create the amalgamation of everyone :D
                 stateBundleList.Clear();
-                stateBundleList.AddLast(BitConverter.GetBytes(10));
+                stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.Critical));
                 {
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.blueprint.id));
                     stateBundleList.AddLast(BitConverter.GetBytes((int)critical.mechPart));
@@ -225,9 +225,9 @@ public class Mech : MonoBehaviour {
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.customFlag3));
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.customFloat1));
                     stateBundleList.AddLast(BitConverter.GetBytes(critical.customFloat2));
-                    byte[] nameFolder = JoinArray(stateBundleList);
-                    bundleOfDoom.AddLast(nameFolder);
-                    fullBundleLength += nameFolder.Length;
+                    byte[] criticalBlock = JoinArray(stateBundleList);
+                    bundleOfDoom.AddLast(criticalBlock);
+                    fullBundleLength += criticalBlock.Length;
                 }
                 if(bundleOfDoom.Count != 0) {
                     SerializedBundle s = new SerializedBundle();
@@ -259,7 +259,7 @@ public class Mech : MonoBehaviour {
 
         if(mNode.speedTarget != netVars.oldSpeedTarget || mNode.leftNeed != netVars.oldTurningSpeed_L || mNode.rightNeed != netVars.oldTurningSpeed_R || nodeDirection != netVars.oldNodeDirection) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(1));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.MovementVectors));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.speedTarget));
             stateBundleList.AddLast(BitConverter.GetBytes(nodeDirection));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.leftNeed));
@@ -279,7 +279,7 @@ public class Mech : MonoBehaviour {
 
         if(torsoTwist.x != netVars.oldTorsoX || torsoTwist.y != netVars.oldTorsoY) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(8));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.TorsoTwist));
             stateBundleList.AddLast(BitConverter.GetBytes(torsoTwist.x));
             stateBundleList.AddLast(BitConverter.GetBytes(torsoTwist.y));
             {
@@ -295,7 +295,7 @@ public class Mech : MonoBehaviour {
         if(netVars.oldAimPoint != aimPoint.position) {
             stateBundleList.Clear();
 
-            stateBundleList.AddLast(BitConverter.GetBytes(2));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.AimPoint));
             stateBundleList.AddLast(BitConverter.GetBytes(aimPoint.position.x));
             stateBundleList.AddLast(BitConverter.GetBytes(aimPoint.position.y));
             stateBundleList.AddLast(BitConverter.GetBytes(aimPoint.position.z));
@@ -313,7 +313,7 @@ public class Mech : MonoBehaviour {
             {
                 stateBundleList.Clear();
 
-                stateBundleList.AddLast(BitConverter.GetBytes(3));
+                stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.VerticalSpeed));
                 stateBundleList.AddLast(BitConverter.GetBytes(mNode.speedVertical));
                 {
                     byte[] vertSpeed = JoinArray(stateBundleList);
@@ -331,7 +331,7 @@ public class Mech : MonoBehaviour {
         if(netVars.oldHeat != heat || forceUpdate) {
             stateBundleList.Clear();
 
-            stateBundleList.AddLast(BitConverter.GetBytes(7));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.Heat));
             stateBundleList.AddLast(BitConverter.GetBytes(heat));
             {
                 byte[] heat = JoinArray(stateBundleList);
@@ -343,36 +343,36 @@ public class Mech : MonoBehaviour {
 
         if(mNode.transform.position.x != netVars.oldPosX || forceUpdate) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(4));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.PositionX));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.transform.position.x));
             {
                 byte[] positionx = JoinArray(stateBundleList);
                 bundleOfDoom.AddLast(positionx);
                 fullBundleLength += positionx.Length;
             }
-            netVars.oldPosX = (float)mNode.transform.position.x;
+            netVars.oldPosX = mNode.transform.position.x;
         }
         if(mNode.transform.position.y != netVars.oldPosY || forceUpdate) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(5));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.PositionY));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.transform.position.y));
             {
                 byte[] positiony = JoinArray(stateBundleList);
                 bundleOfDoom.AddLast(positiony);
                 fullBundleLength += positiony.Length;
             }
-            netVars.oldPosY = (float)mNode.transform.position.y;
+            netVars.oldPosY = mNode.transform.position.y;
         }
         if(mNode.transform.position.z != netVars.oldPosZ || forceUpdate) {
             stateBundleList.Clear();
-            stateBundleList.AddLast(BitConverter.GetBytes(6));
+            stateBundleList.AddLast(BitConverter.GetBytes((int)NetWrapper.CompactDataType.PositionZ));
             stateBundleList.AddLast(BitConverter.GetBytes(mNode.transform.position.z));
             {
                 byte[] positionz = JoinArray(stateBundleList);
                 bundleOfDoom.AddLast(positionz);
                 fullBundleLength += positionz.Length;
             }
-            netVars.oldPosZ = (float)mNode.transform.position.z;
+            netVars.oldPosZ = mNode.transform.position.z;
         }
         if(bundleOfDoom.Count != 0) {
 
@@ -1022,7 +1022,7 @@ public class Mech : MonoBehaviour {
             case Chassis.Puma:
                 return 35;
             default:
-                if ((object)dfn != null)
+                if (dfn != null)
                 {
                     return dfn.max_mass;
                 }
@@ -1177,7 +1177,7 @@ public class Mech : MonoBehaviour {
     ZSound sound_powerup;
     ZSound sound_shutDown;
 
-    float _adafa;
+    float _animation_Translation_Run;
 
     #region Mech Animation related
     /// <summary>
@@ -1185,10 +1185,10 @@ public class Mech : MonoBehaviour {
     /// </summary>
     public float animation_Translation_Run {
         get {
-            return _adafa;
+            return _animation_Translation_Run;
         }
         set {
-            _adafa = value;
+            _animation_Translation_Run = value;
         }
     }
     #endregion
@@ -2348,17 +2348,17 @@ public class Mech : MonoBehaviour {
                 break;
             case MechAnimType.Fallen:
             case MechAnimType.GetUp:
-                MotionPart<Vector3, Quaternion> login = null;
+                MotionPart<Vector3, Quaternion> hip = null;
                 foreach(var i in motion.parts) {
                     i.frames.RemoveAt(i.frames.Count - 1);
                     if(i.name == "hip")
                     {
-                        login = i;
+                        hip = i;
                     }
                 }
-                if(login != null) {
+                if(hip != null) {
                     if(customName == "getupf") {
-                        getupForwardOffset = login.frames[login.frames.Count - 1].translation - hipStandPosition;
+                        getupForwardOffset = hip.frames[hip.frames.Count - 1].translation - hipStandPosition;
                         customGetup = new CachedMechAnimation.CustomVectorOffset(getupForwardOffset);
                     }
                 }
@@ -2514,27 +2514,27 @@ public class Mech : MonoBehaviour {
 
         IK_Matrix(Vector3.Distance(upperLimb.position, foot.position), foot, upperLimb, lowerLimb, footLeafTrans, chicken);
 
-        TransformOperator lol = TransformOperator.Get();
-        Transform goalThatYea = lol.tr;
+        TransformOperator aim = TransformOperator.Get();
+        Transform aimAtGoal = aim.tr;
 
         TransformOperator temp3 = TransformOperator.Get();
         Transform upperLimbUpHint = temp3.tr;
 
-        goalThatYea.SetParent(upperLimb);
-        goalThatYea.localPosition = Vector3.zero;
-        goalThatYea.LookAt(footLeafTrans.position, -upperLimb.up);
+        aimAtGoal.SetParent(upperLimb);
+        aimAtGoal.localPosition = Vector3.zero;
+        aimAtGoal.LookAt(footLeafTrans.position, -upperLimb.up);
 
         upperLimbUpHint.SetParent(upperLimb);
         upperLimbUpHint.localPosition = Vector3.zero;
         upperLimbUpHint.localRotation = Quaternion.identity;
-        upperLimbUpHint.SetParent(goalThatYea);
+        upperLimbUpHint.SetParent(aimAtGoal);
 
         Vector3 f = Vector3.Cross(YZplane, foot.position - upperLimb.position);
-        goalThatYea.LookAt(foot.position, f);
+        aimAtGoal.LookAt(foot.position, f);
         upperLimb.rotation = upperLimbUpHint.rotation;
 
         temp3.Release();
-        lol.Release();
+        aim.Release();
         thigh.rotation = upperLimb.rotation;
         calf.rotation = lowerLimb.rotation;
 
@@ -2645,12 +2645,12 @@ public class Mech : MonoBehaviour {
 
             GameObject modelG;
             string t = "mech_" + chassisCodename;
-            var kall = JsonZmesh.FromID(t);
-            if(kall == null) {
-                kall = JSONNode.Parse(LoadData_MechnameAndPrefix(Main.reader.rawMechModelData, t));
-                JsonZmesh.Register(kall, t);//Initiate caching method for the model json
+            var modelJson = JsonZmesh.FromID(t);
+            if(modelJson == null) {
+                modelJson = JSONNode.Parse(LoadData_MechnameAndPrefix(Main.reader.rawMechModelData, t));
+                JsonZmesh.Register(modelJson, t);//Initiate caching method for the model json
             }
-            modelG = Main.LoadIndObject3D(kall, Main.reader.mechMaterials);
+            modelG = Main.LoadIndObject3D(modelJson, Main.reader.mechMaterials);
             Main.SetLayerRecursively(modelG, 2);
             modelG.transform.GetChild(0).SetParent(transform);
             Destroy(modelG);
@@ -2851,8 +2851,8 @@ public class Mech : MonoBehaviour {
             sound_shutDown = QuickSoundLoad("mech_engine_down");
 
             torsoCollider = torso.gameObject.AddComponent<BoxCollider>();
-            var aa = torsoPolygons.gameObject.GetComponent<ZNodeInstance>();
-            if(aa != null) {
+            var torsoNodeInstance = torsoPolygons.gameObject.GetComponent<ZNodeInstance>();
+            if(torsoNodeInstance != null) {
                 torsoCollider.size = torsoPolygons.gameObject.GetComponent<ZNodeInstance>().zNode.object3D.bboxes.unk140.size;
                 torsoCollider.center = torsoPolygons.gameObject.GetComponent<ZNodeInstance>().zNode.object3D.bboxes.unk140.center;
             }
@@ -3707,9 +3707,7 @@ public class Mech : MonoBehaviour {
         }
 
         private ZSound Load(string n) {
-            ZSound s = null;
-            s = QuickSoundLoad(n);
-            return s;
+            return QuickSoundLoad(n);
         }
     }
     public enum MechAnimType {

@@ -98,9 +98,9 @@ public class Critical
 			return _owner;
 		} set {
 			bool load_mechlab_post = false;
-			bool actuator_noshow_out = false;
+			bool ownerChanged = false;
 			if (_owner != value) {
-				actuator_noshow_out = true;
+				ownerChanged = true;
 
 				if (ownerVariant != null) {
 					ownerVariant.criticals.Remove (this);
@@ -114,21 +114,21 @@ public class Critical
 
 					switch (blueprint.criticalType) {
 					case CriticalBlueprint.CriticalType.Weapon:
-						LinkedList<int> emptySigns = null;
+						LinkedList<int> removedKeys = null;
 						foreach (KeyValuePair<int, Weapon> item in ownerVariant.weapons) {
 							if (item.Value.crit == this) {
-								if (emptySigns == null) {
-									emptySigns = new LinkedList<int>();
+								if (removedKeys == null) {
+									removedKeys = new LinkedList<int>();
 								}
-								emptySigns.AddLast (item.Key);
+								removedKeys.AddLast (item.Key);
 								if (ownerVariant.currentWeapon == item.Value) {
 									ownerVariant.currentWeapon = null;
 								}
 							}
 						}
-						if (emptySigns != null) {
-							foreach (int name in emptySigns) {
-								ownerVariant.weapons.Remove (name);
+						if (removedKeys != null) {
+							foreach (int key in removedKeys) {
+								ownerVariant.weapons.Remove (key);
 							}
 						}
 						if (MainUI.mainUI != null && MainUI.mainUI.weapons != null) {
@@ -198,7 +198,7 @@ public class Critical
 				}
 			}
 			_owner = value;
-			if (actuator_noshow_out == true) {
+			if (ownerChanged == true) {
 				if (ownerVariant != null) {
 					if (ownerVariant.engine == this) {
 						ownerVariant.engine.engineRate = Mathf.RoundToInt (ownerVariant.tonnage * 2);
@@ -318,11 +318,11 @@ public class Critical
 						if (ml.diagram != null) {
 							foreach (MainUI.CriticalLabItem ci in ml.diagram.items) {
 								if (ci.blueprint == _blueprint) {
-									string nil = string.Empty;
+									string prefix = string.Empty;
 									if (ci.critical.engineHeatsink) {
-										nil = "Engine ";
+										prefix = "Engine ";
 									}
-									ci.label.text = nil + ci.blueprint.name;
+									ci.label.text = prefix + ci.blueprint.name;
 									ci.crt.text = ci.crits.ToString ();
 									ci.ton.text = ci.weight.ToString ();
 								}
@@ -451,7 +451,7 @@ public class Critical
 	/// <returns>The added critical.</returns>
 	/// <param name="bp">Bp.</param>
 	/// <param name="ownerVariant">Owner variant.</param>
-	public static Critical Shit (CriticalBlueprint bp, Variant ownerVariant) {
+	public static Critical AddModular (CriticalBlueprint bp, Variant ownerVariant) {
 		if (bp != null) {
 			switch (bp.specificType) {
 			case CriticalBlueprint.SpecificType.ModularArmor :
@@ -461,17 +461,17 @@ public class Critical
 				int criticalsNeeded = bp.CriticalsNeeded (MechPart.AutoFixed, ownerVariant);
 				if (ownerVariant.totalCriticalSpace + ownerVariant.armorCriticalCount >= criticalsNeeded) {
 					if (bp.isSplitModularCustomizable) {
-						LinkedList<CriticalBlueprint> whatever = new LinkedList<CriticalBlueprint> ();
+						LinkedList<CriticalBlueprint> pieces = new LinkedList<CriticalBlueprint> ();
 						for (int i = 0; i < criticalsNeeded; i++) {
-							whatever.AddLast (bp);
+							pieces.AddLast (bp);
 						}
-						int shitguard = 0;
-						while (whatever.Count > 0) {
-							shitguard++;
+						int loopGuard = 0;
+						while (pieces.Count > 0) {
+							loopGuard++;
 
-							result = CriticalDistribute (whatever, ownerVariant, MechPart.TorsoC);
+							result = CriticalDistribute (pieces, ownerVariant, MechPart.TorsoC);
 
-							if (shitguard > 100) {
+							if (loopGuard > 100) {
 								Debug.LogError ("Stack overflow!");
 								break;
 							}
@@ -868,31 +868,31 @@ public class Critical
 			case CriticalBlueprint.SpecificType.HeatSink :
 				CriticalBlueprint current = CurrentHeatsinkType (m);
 				if (current != null) {
-					bool jp_updated = false;
-					bool on = true;
-					LinkedList<Critical> jump_jets = null;
+					bool heatsinksRetyped = false;
+					bool onlyEngineHeatsinks = true;
+					LinkedList<Critical> engineHeatsinks = null;
 					foreach (Critical ig in m.criticals){
 						if (ig.blueprint.specificType == CriticalBlueprint.SpecificType.HeatSink){
 							if (!ig.engineHeatsink){
-								on = false;
+								onlyEngineHeatsinks = false;
 							} else {
-								if (jump_jets == null){
-									jump_jets = new LinkedList<Critical> ();
+								if (engineHeatsinks == null){
+									engineHeatsinks = new LinkedList<Critical> ();
 								}
-								jump_jets.AddLast(ig);
+								engineHeatsinks.AddLast(ig);
 							}
 						}
 					}
-					if (on == true && jump_jets != null){
-						foreach (Critical ji in jump_jets){
+					if (onlyEngineHeatsinks == true && engineHeatsinks != null){
+						foreach (Critical ji in engineHeatsinks){
 							ji.blueprint = bp;
-							if (jp_updated != true){
-								jp_updated = true;
+							if (heatsinksRetyped != true){
+								heatsinksRetyped = true;
 							}
 						}
-						jp_updated = true;
+						heatsinksRetyped = true;
 					}
-					if (bp != current && jp_updated != true) {
+					if (bp != current && heatsinksRetyped != true) {
 						result = false;
 					}
 				}
@@ -966,31 +966,31 @@ public class Critical
 	/// <param name="part">Part.</param>
 	public static void QuickRandomWeapon(Variant v, MechPart part){
 		if (v != null) {
-			Dictionary <int, KeyValuePair<int, CriticalBlueprint>> whackadoodle = new Dictionary<int, KeyValuePair<int, CriticalBlueprint>> ();
+			Dictionary <int, KeyValuePair<int, CriticalBlueprint>> weaponChoices = new Dictionary<int, KeyValuePair<int, CriticalBlueprint>> ();
 
 			int counter = 0;
 			Critical add = null;
 
-			foreach (KeyValuePair<int, CriticalBlueprint> whig in Main.vault.stockpile) {
-				switch (whig.Value.specificType){
+			foreach (KeyValuePair<int, CriticalBlueprint> entry in Main.vault.stockpile) {
+				switch (entry.Value.specificType){
 				case CriticalBlueprint.SpecificType.Laser :
 				case CriticalBlueprint.SpecificType.ParticleCannon :
 				case CriticalBlueprint.SpecificType.GaussCannon :
 				case CriticalBlueprint.SpecificType.MissileLauncher :
-					whackadoodle.Add (counter, whig);
+					weaponChoices.Add (counter, entry);
 					counter++;
 					break;
 				}
 			}
 
-			counter = Random.Range (0, whackadoodle.Count);
-			KeyValuePair<int, CriticalBlueprint> whag = whackadoodle [counter];
+			counter = Random.Range (0, weaponChoices.Count);
+			KeyValuePair<int, CriticalBlueprint> choice = weaponChoices [counter];
 
-			Critical.Add (v, Main.vault.stockpile [whag.Key], part, false);
-			if (whag.Value.canSometimesUseAmmo && whag.Value.ammoTypesUsed != null && whag.Value.ammoTypesUsed.Count > 0) {
-				Critical.Add (v, whag.Value.ammoTypesUsed.First.Value, part, false);
-				Critical.Add (v, whag.Value.ammoTypesUsed.First.Value, part, false);
-				Critical.Add (v, whag.Value.ammoTypesUsed.First.Value, part, false);
+			Critical.Add (v, Main.vault.stockpile [choice.Key], part, false);
+			if (choice.Value.canSometimesUseAmmo && choice.Value.ammoTypesUsed != null && choice.Value.ammoTypesUsed.Count > 0) {
+				Critical.Add (v, choice.Value.ammoTypesUsed.First.Value, part, false);
+				Critical.Add (v, choice.Value.ammoTypesUsed.First.Value, part, false);
+				Critical.Add (v, choice.Value.ammoTypesUsed.First.Value, part, false);
 			}
 		}
 	}
@@ -1199,6 +1199,6 @@ public class Critical
 		if (c != null){
 			return (new CriticalMini{id = c.blueprint.id, mechPart =(int)c.mechPart, customFlag1 = c.customFlag1, customFlag2 = c.customFlag2, customFlag3 = c.customFlag3, customInt1 = c.customInt1, customFloat1 = c.customFloat1, customFloat2 = c.customFloat2});	
 		}
-		return (CriticalMini)null;
+		return null;
 	}
 }
